@@ -1,0 +1,11 @@
+namespace Communication.Model
+{
+    /// <summary>
+    /// Normal is 0 and is the default mode.
+    /// </summary>
+    public enum WorkModel
+    {
+        Normal,
+        BackGround
+    }
+}
