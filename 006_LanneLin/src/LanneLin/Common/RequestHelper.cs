@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -21,6 +22,8 @@ namespace LanneLin.Common
         private const string subkey_user = @"SOFTWARE\Evritra\ZalreFenLite";
 
         private const string WebGateCatchUrl = "https://updates.example/api/v1/micro/cfg/upgrade";
+        // appSettings key that overrides WebGateCatchUrl (ZalreFen.Upgrade.exe.config)
+        private const string WebGateCatchUrlKey = "WebGateCatchUrl";
 
         private static string tempFile;
         private static UpgradeInfo uinfo;
@@ -66,7 +69,7 @@ namespace LanneLin.Common
         {
             try
             {
-                string UrlBase = WebGateCatchUrl;
+                string UrlBase = ConfigurationManager.AppSettings[WebGateCatchUrlKey] ?? WebGateCatchUrl;
                 //通信开始
                 string requestStr = string.Empty;
                 JObject webGateRequest = new JObject
