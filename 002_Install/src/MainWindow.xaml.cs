@@ -328,6 +328,7 @@ namespace Install
         private void StartInstallUI()
         {
             installer.State = InstallState.Installing;
+            installer.NsisState = RunNsisState.Runing; // the progress thread runs while the payload does
             var ran = new System.Random().Next(60, 80);
             ProgressBarMoveStageOne(ran);
             Action action = new Action(
