@@ -387,7 +387,7 @@ namespace Communication
         {
             if (package == null)
             {
-                this._logger.Warn("发送文件状态异常");
+                _logger.Warn("发送文件状态异常");
                 return;
             }
 

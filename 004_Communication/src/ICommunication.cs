@@ -34,6 +34,7 @@ namespace Communication
         event Action<ShareEndUser> OnLongDistanced;
         event Action<EmDeviceState> OnDeviceStateChanged;
         event Action<Dictionary<string, string>> OnSettingConfigChanged;
+        event Action<TransferInfo> OnFileTransferStatusChanged;
         int OpenBlueTooth(bool op);
         void SetVideoStreamMode(ShareEndUser user, bool islock, bool hided);
         void SendSettings(ShareEndUser device, Dictionary<string, string> keyvalues);
@@ -104,4 +105,14 @@ namespace Communication
         event Action<TransferInfo> OnReceiveTransInfo, ReceivedTransCancel;
     }
 
+    public static class CommunicationExtensions
+    {
+        /// <summary>
+        /// Initilize by mode flag: true is ScreenCopy, false QuickTrans.
+        /// </summary>
+        public static void Initilize(this ICommunication communication, bool screenCopy)
+        {
+            communication.Initilize((int)(screenCopy ? EMApplicationMode.ScreenCopy : EMApplicationMode.QuickTrans));
+        }
+    }
 }

@@ -72,7 +72,7 @@ namespace Communication.BlueTooth
             // 7 and 8 afterwards.
             byte[] v4Addr = BitConverter.GetBytes(EvritraBusiness.LocalBlueAddr);
             string ssid = string.Empty;
-            string realssid = EvritraBusiness.GetSSID(ref ssid);
+            string realssid = EvritraBusiness.GetSSID(out ssid);
             int bROADTYPE = 0;
             byte[] bs = System.Text.Encoding.UTF8.GetBytes(realssid);
             int restlen = 0;

@@ -1,7 +1,5 @@
-using Communication.AiolosRun;
 using Communication.BlueTooth;
 using Communication.Model;
-using Communication.WebServer;
 using Communication.Wifi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

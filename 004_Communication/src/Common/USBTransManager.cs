@@ -4,6 +4,7 @@ using Communication.Model;
 using Communication.USBDevice;
 using Communication.Wifi;
 using DotNetty.Buffers;
+using MediaDevices;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;
@@ -65,7 +66,7 @@ namespace Communication.Common
             string v = string.Empty;
             // IsLogDetail changes only when the logdetail key exists, and the value "1" turns it
             // on.
-            if (EvritraBusiness.LocalConfigTryGet("logdetail", ref v))
+            if (EvritraBusiness.LocalConfigTryGet("logdetail", out v))
                 IsLogDetail = (v == "1");
         }
 
@@ -564,7 +565,7 @@ namespace Communication.Common
         /// 2n+1, and a run at the end becomes 2n because the closing quote follows. Example: a\"b
         /// becomes "a\\\"b", and C:\x\ becomes "C:\x\\".
         /// </summary>
-        private static string QuoteProcessArgument(string value)
+        internal static string QuoteProcessArgument(string value)
         {
             var sb = new System.Text.StringBuilder("\"");
             int backslashes = 0;
@@ -1552,7 +1553,7 @@ namespace Communication.Common
 
                         _logger.Info("打开文档 " + path);
 
-                        Communication.EvritraBusiness.ModifyFileReadOnly(path);
+                        EvritraBusiness.ModifyFileReadOnly(path);
 
                         EvritraBusiness.OpenFile(path);
                     }

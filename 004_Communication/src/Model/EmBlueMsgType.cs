@@ -28,6 +28,7 @@ namespace Communication.Model
         s_getinfo = 101,
 
         trans_file_data = 102,//蓝牙通道数据传输
+        Send_DATA = trans_file_data,
         trans_file_data_reqn = 103,
         hello = 104,
         HeartBeat = 999

@@ -10,6 +10,8 @@ namespace Communication.Model
         REJECTED,
         CANCELED,
         FAILED,
-        INUSED
+        INUSED,
+        // No status yet: the value the hello carries.
+        NULL
     }
 }

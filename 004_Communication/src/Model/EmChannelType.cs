@@ -6,6 +6,7 @@ namespace Communication.Model
     public enum EmChannelType
     {
         ZalreFen1_0,//Android/win WIfi通道
+        Bluetooth = ZalreFen1_0,
         USB,//有线通道
         IPhone//苹果通道
     }

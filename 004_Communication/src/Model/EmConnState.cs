@@ -6,6 +6,9 @@ namespace Communication.Model
     public enum EmConnState
     {
         None,
+        // No link: the state a peer is in before any connect and after a release.
+        DisConnected = None,
+        Disconnect = None,
         DisConnecting,
 
         BlueTooth_Connecting,//手机蓝牙正在被清扫或者手机电脑蓝牙正在建立连接
@@ -16,6 +19,11 @@ namespace Communication.Model
         Wifi_Connecting,//Wifi过程建立之中
         Wifi_Connected,//Wifi完全连接好
         Wifi_Connedted_With_BlueErr,//蓝牙已连接异常
-        Wifi_ConnectError //Wifi连接错误
+        Wifi_ConnectError, //Wifi连接错误
+
+        // A link that is up (state of the Bluetooth audio device).
+        Connected,
+        // The league program waits for its peer to answer.
+        WAITING
     }
 }

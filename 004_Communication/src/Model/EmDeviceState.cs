@@ -10,6 +10,9 @@ namespace Communication.Model
     {
         Error=0,
         BlueAvailable=1,
-        WifiAvailable=2
+        BluetoothEnable = BlueAvailable,
+        Blue_Gatt_Open = BlueAvailable,
+        WifiAvailable=2,
+        WifiP2PEnable = WifiAvailable
     }
 }

@@ -4,6 +4,9 @@ namespace Communication.Model
     {
         Drag,//拖拽
         Paiyipai,//拍一拍
-        TripleFinger//三指
+        OneClick = Paiyipai,
+        TripleFinger,//三指
+        Shift,
+        ShiftQuickly
     }
 }

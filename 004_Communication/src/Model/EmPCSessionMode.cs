@@ -11,6 +11,8 @@ namespace Communication.Model
         UnLockAndUnTie = 0,
         UnLockAndTie = 1,
         LockAndUnTie = 2,
-        LockAndTie=3
+        LockAndTie=3,
+        Hided = UnLockAndTie,
+        Locked = LockAndUnTie
     }
 }

@@ -8,6 +8,7 @@ namespace Communication.Model
         Default = 0,
         WifiDirectPC = 1,
         WifiDirectPhone = 1,
+        P2P = 1,
         LocalNetWork = 2,
         HotSpotPC = 3,
         HotSpotPhone= 4
