@@ -1,5 +1,3 @@
-using ZalreFen.Multilanguage;
-using ZalreFen.Transfer;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -19,6 +17,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Communication.Model;
+using Communication.Wifi;
 
 namespace ZalreFen.League
 {
@@ -157,7 +156,7 @@ namespace ZalreFen.League
                          && (long)AppManager.Instance.GetCurrentDevice().BleAddr != bleAddress
                          && TransManager.Instance.isDisConnect == false
                          && (uStatus != EmUserUIState.RemoteSettingEnd)
-                         && (TransStateHolder.Instance.WorkState == EmWorkState.Idle || TransStateHolder.Instance.WorkState == EmWorkState.Sending_GattConnect))
+                         && (TransStateHolder.Instance.WorkState == EmWorkState.None || TransStateHolder.Instance.WorkState == EmWorkState.Sending_GattConnect))
                     {
                         _logger.Info(string.Format("重新发起连接请求 {0} changed from {1} {2} {3} = {4}"
                             , bleAddress, AppManager.Instance.GetCurrentDevice().BleAddr, bluetoothAddress, device.UserName, Name));
@@ -184,7 +183,7 @@ namespace ZalreFen.League
                 && (long)AppManager.Instance.GetCurrentDevice().BleAddr != bleAddress 
                 && TransManager.Instance.isDisConnect == false
                 && (uStatus != EmUserUIState.RemoteSettingEnd)
-                &&(TransStateHolder.Instance.WorkState == EmWorkState.Idle || TransStateHolder.Instance.WorkState == EmWorkState.Sending_GattConnect))
+                &&(TransStateHolder.Instance.WorkState == EmWorkState.None || TransStateHolder.Instance.WorkState == EmWorkState.Sending_GattConnect))
             {
                 _logger.Info(string.Format("重新发起连接请求 {0} changed from {1} {2} {3} = {4}"
                     , bleAddress, AppManager.Instance.GetCurrentDevice().BleAddr, bluetoothAddress, newDevice.UserName, Name));
@@ -389,7 +388,7 @@ namespace ZalreFen.League
             _logger.Info("Read request from " + Address.ToString("X12"));
             
             string message = EvritraBusiness.LocalWifiMacAddr;
-            int port = 8787;
+            int port = WebSocketPorter.Instance.Port;
             String submessage = string.Format("{{\"state\":0,\"mac\":\"{0}\",\"port\":{1}}}", message, port);
             byte[] sendata = Encoding.ASCII.GetBytes(submessage);
             int res = Value.SetData(sendata);

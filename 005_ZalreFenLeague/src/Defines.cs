@@ -1,5 +1,4 @@
 using System;
-using ZalreFen.Communication;
 
 namespace ZalreFen.League
 {
@@ -105,7 +104,44 @@ namespace ZalreFen.League
         StateChanged,
 
     }
-    public delegate void DelegateShareUserChanged(ZalreFen.Communication.Model.ShareEndUser user, bool isadd);
-    public delegate void DeleteFlagUserChanged(EmFlagChanged flag, ZalreFen.Communication.Model.ShareEndUser user);
+    /// <summary>
+    /// Field kind written before the short id of a BLE info packet.
+    /// </summary>
+    public enum EmDesType : byte
+    {
+        FlagField = 1,
+    }
+    /// <summary>
+    /// Packet code of a BLE info packet: a transfer request or the answer to one.
+    /// </summary>
+    public enum EmBleInfoCode : byte
+    {
+        TranType = 1,
+        TaskACK = 2,
+    }
+    /// <summary>
+    /// JSON control "action" of the WebSocket link; 0 is the handshake.
+    /// </summary>
+    public enum EmHandling
+    {
+        Send_NegotiationReq = 0,
+    }
+    /// <summary>
+    /// JSON control "type" of the WebSocket link: 0 is a request, 1 the answer sent over Wi-Fi Direct.
+    /// </summary>
+    public enum EmDataType
+    {
+        WifiDirect = 1,
+    }
+    /// <summary>
+    /// What the user did to a link, as told to the peer.
+    /// </summary>
+    public enum NotifyAction
+    {
+        InMultiBreakLink,
+        TransferUpdateUser,
+    }
+    public delegate void DelegateShareUserChanged(Communication.Model.ShareEndUser user, bool isadd);
+    public delegate void DeleteFlagUserChanged(EmFlagChanged flag, Communication.Model.ShareEndUser user);
     public delegate void DoAnimationAgain(bool end);
 }

@@ -4,7 +4,6 @@ using wclCommon;
 using wclBluetooth;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using ZalreFen.Multilanguage;
 
 
 namespace ZalreFen.League

@@ -414,7 +414,7 @@ namespace ZalreFen.League
             // CurrentUser must be set before the next-but-one line dereferences it.
             TransManager.Instance.CurrentUser = device;
             TransferInfo info = new TransferInfo();
-            TransManager.Instance.CurrentUser.EmTransDirType = EmTransDir.Sending;
+            TransManager.Instance.CurrentUser.EmTransDirType = EmTransDir.Send;
             device.ConntionState = EmConnState.WAITING;
             // Callbacks are registered before GattClientConnect so that early GATT replies reach
             // TransManager.
@@ -431,7 +431,7 @@ namespace ZalreFen.League
         {
             // The Wi-Fi Direct and WebSocket servers are started before the GATT handshake so they
             // can take the phone's connection once it answers.
-            WifiDirectServer.Instance.Start();
+            WifiDirectServer.Instance.Start(device);
             WebSocketPorter.Instance.ServerStart(TransManager.Instance);
 
             // The package is queued for the device before the connection starts, so it is ready

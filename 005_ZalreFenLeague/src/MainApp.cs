@@ -3,7 +3,6 @@ using System;
 using System.Runtime.Remoting.Messaging;
 using Communication;
 using Communication.Model;
-using LOEngine;
 using ZalreFen.League;
 
 namespace ZalreFen.League

@@ -1,6 +1,4 @@
 using iCloud_Huanji_WIN.UsbWireless;
-using ZalreFen.League.Models;
-using ZalreFen.League.Socket;
 using ZalreFen.League.Wifi;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
@@ -14,6 +12,7 @@ using wclBluetooth;
 using wclCommunication;
 using System.Net;
 using Communication.Model;
+using Communication.Common;
 using Newtonsoft.Json;
 using LOEngineSDK;
 using System.IO;

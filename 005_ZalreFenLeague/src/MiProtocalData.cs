@@ -82,8 +82,8 @@ namespace ZalreFen.League
 
 
                 MiProtocalData miInfo = new MiProtocalData();
-                // Any header other than "action" maps to Ack.
-                miInfo.HeadType = (headTypeStr == "action" ? EmHeadType.Action : EmHeadType.Ack);
+                // Any header other than "action" maps to Acknowledgement.
+                miInfo.HeadType = (headTypeStr == "action" ? EmHeadType.Action : EmHeadType.Acknowledgement);
                 // A pid that is not numeric makes int.Parse throw, which leads to a null result.
                 miInfo.Pid = int.Parse(piadStr);
 

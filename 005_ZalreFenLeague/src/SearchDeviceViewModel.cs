@@ -1,5 +1,4 @@
-using ZalreFen.Communication.Model;
-using ZalreFen.Utility;
+using Communication.Model;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using NLog;

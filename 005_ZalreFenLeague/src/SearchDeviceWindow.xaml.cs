@@ -1,5 +1,5 @@
-using ZalreFen.Communication.Connect;
-using ZalreFen.Communication.Model;
+using Communication.Common;
+using Communication.Model;
 using NLog;
 using System;
 using System.Collections.ObjectModel;

@@ -7,9 +7,9 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using NLog;
 using System.Timers;
-using ZalreFen.Usage.Plugins;
 using System.Windows.Media;
 using System.Management;
+using Communication.Common;
 
 namespace ZalreFen.League
 {

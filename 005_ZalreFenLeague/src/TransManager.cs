@@ -1,5 +1,4 @@
 using ZalreFen.League.LegacyAp;
-using ZalreFen.League.UI;
 using ZalreFen.League.Wifi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -893,7 +892,7 @@ namespace ZalreFen.League
                 }
                 obj["from"] = EvritraBusiness.LocalWifiMacAddr;
                 obj["to"] = Instance.G_PhoneMac;
-                obj["port"] = 8787;
+                obj["port"] = port;
                 obj["d_type"] = 2;
                 obj["name"] = EvritraBusiness.GetDeviceName();
                 obj["mac"] = EvritraBusiness.LocalWifiMacAddr;
@@ -1103,7 +1102,7 @@ namespace ZalreFen.League
 
                 action1["state"] = intState;
                 action1["mac"] = mac;
-                action1["port"] = 8787;
+                action1["port"] = WebSocketPorter.Instance.Port;
                 action1["p2p"] = Getp2pIp();
                 action1["wlan"] = GetWlanIp();
                 action1["ssid"] = LegacyAp.LegacyAp.Instance.ssid;

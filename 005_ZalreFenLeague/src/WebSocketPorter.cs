@@ -1,4 +1,4 @@
-using ZalreFen.Communication.Model;
+using Communication.Model;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;
@@ -629,9 +629,17 @@ namespace ZalreFen.League
                     return;
                 }
 
-                var json = JObject.Parse(arg.Data);
-                var type = json["type"].Value<int>();
-                var action = json["action"].Value<int>();
+                // Only JSON control frames carry type and action; text-protocol frames
+                // ("action:..." / "ack:...") go straight to Client_OnMessage.
+                JObject json = null;
+                int type = -1;
+                int action = -1;
+                if (arg.Data.StartsWith("{"))
+                {
+                    json = JObject.Parse(arg.Data);
+                    type = json["type"].Value<int>();
+                    action = json["action"].Value<int>();
+                }
 
                 if (action == 0 && type == 0)
                 {
@@ -658,6 +666,8 @@ namespace ZalreFen.League
                     if (ws.ReadyState == WebSocketState.Open)
                     {
                         ws.SendAsync(strSend, null);
+                        if (!strSend.StartsWith("{"))
+                            return;
                         json = JObject.Parse(strSend);
                         type = json["type"].Value<int>();
                         action = json["action"].Value<int>();

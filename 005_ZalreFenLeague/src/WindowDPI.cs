@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace ZalreFen.League
 {
 	/// <summary>
@@ -15,5 +18,40 @@ namespace ZalreFen.League
 		PROCESS_DPI_UNAWARE = 0,
 		PROCESS_SYSTEM_DPI_AWARE = 1,
 		PROCESS_PER_MONITOR_DPI_AWARE = 2
+	}
+	/// <summary>
+	/// DPI of the screen and of a window, as Windows reports them (96 is 100 %).
+	/// </summary>
+	internal static class WindowDPI
+	{
+		private const int LOGPIXELSX = 88;
+
+		[DllImport("user32.dll")]
+		public static extern uint GetDpiForWindow(IntPtr hwnd);
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr GetDC(IntPtr hwnd);
+
+		[DllImport("user32.dll")]
+		private static extern int ReleaseDC(IntPtr hwnd, IntPtr hdc);
+
+		[DllImport("gdi32.dll")]
+		private static extern int GetDeviceCaps(IntPtr hdc, int index);
+
+		/// <summary>
+		/// Horizontal DPI of the whole screen.
+		/// </summary>
+		public static double GetSystemDPI()
+		{
+			IntPtr hdc = GetDC(IntPtr.Zero);
+			try
+			{
+				return GetDeviceCaps(hdc, LOGPIXELSX);
+			}
+			finally
+			{
+				ReleaseDC(IntPtr.Zero, hdc);
+			}
+		}
 	}
 }

@@ -13,7 +13,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 
 using Communication;
-using Communication.Utils;
 using Communication.Model;
 
 using Newtonsoft.Json;
