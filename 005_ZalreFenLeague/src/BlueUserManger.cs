@@ -18,6 +18,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Communication.Model;
 using Communication.Wifi;
+using Communication.Common;
 
 namespace ZalreFen.League
 {

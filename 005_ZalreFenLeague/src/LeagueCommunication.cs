@@ -1,6 +1,7 @@
 using NLog;
 using Communication;
 using Communication.Model;
+using Communication.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -124,6 +124,24 @@ namespace ZalreFen.League
             return true;
         }
 
+        /// <summary>
+        /// Queues the package for the phone under a new task id unless the same package already
+        /// waits or runs for it; the phone asks for it once it opens the WebSocket.
+        /// </summary>
+        internal void ReisterTransPack(PackageBase package, ShareEndUser enduser)
+        {
+            if (package == null || !TransCheck(enduser, package))
+                return;
+            TransferInfo trInfo = new TransferInfo();
+            trInfo.TransId = GetRandomId();
+            trInfo.TransDir = EmTransDir.Send;
+            trInfo.Package = package;
+            trInfo.EndUser = enduser;
+            trInfo.TranState = EmTransState.Wait;
+            Queue.Register(enduser.UserName, package.Name, trInfo);
+            enduser.AddTrans(trInfo);
+        }
+
         #region interface
         /// <summary>
         /// The first frame after a client opens offers protocol version 1; the phone's reply is
@@ -252,6 +270,7 @@ namespace ZalreFen.League
             {
                 trinfo.TranState = EmTransState.Cancel;
             }
+            OnFileTransferStatusChanged?.Invoke(trinfo);
             _logger.Info(string.Format("trans state {0} {1} {2}", id, trinfo, state));
             _logger.Info("left trans count " + Queue.GetPreSendCount());
             // OnFileTransferOver fires only once no transfers remain to send, and it carries the

@@ -1,4 +1,5 @@
 using Communication.Model;
+using Communication.Common;
 using Newtonsoft.Json.Linq;
 using NLog;
 using System;

@@ -1,3 +1,4 @@
+using Communication.Common;
 using ZalreFen;
 using ZalreFen.League;
 
@@ -12,6 +13,7 @@ namespace LeagueTrans
         {
             Startup += (sender, e) =>
             {
+                EvritraBusiness.Initialize();
                 LeagueCommunication.GetInstance().Initilize(0);
                 AppManager.Instance.Start();
                 MainWindow = new ZalreFen.League.MainWindow();

@@ -14,6 +14,7 @@ using System.Security.Cryptography;
 
 using Communication;
 using Communication.Model;
+using Communication.Common;
 
 using Newtonsoft.Json;
 using NLog;
