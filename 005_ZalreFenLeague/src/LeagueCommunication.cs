@@ -415,7 +415,7 @@ namespace ZalreFen.League
             // CurrentUser must be set before the next-but-one line dereferences it.
             TransManager.Instance.CurrentUser = device;
             TransferInfo info = new TransferInfo();
-            TransManager.Instance.CurrentUser.EmTransDirType = EmTransDir.Send;
+            TransManager.Instance.CurrentUser.EmTransDirType = EmTransDir.Sending;
             device.ConntionState = EmConnState.WAITING;
             // Callbacks are registered before GattClientConnect so that early GATT replies reach
             // TransManager.
