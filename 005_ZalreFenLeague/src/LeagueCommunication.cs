@@ -1,6 +1,7 @@
 using NLog;
 using Communication;
 using Communication.Model;
+using Communication.Common;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -431,7 +432,7 @@ namespace ZalreFen.League
         {
             // The Wi-Fi Direct and WebSocket servers are started before the GATT handshake so they
             // can take the phone's connection once it answers.
-            WifiDirectServer.Instance.Start();
+            WifiDirectServer.Instance.Start(device);
             WebSocketPorter.Instance.ServerStart(TransManager.Instance);
 
             // The package is queued for the device before the connection starts, so it is ready
