@@ -54,7 +54,8 @@ namespace ZalreFen
         public string lastestConnetedData = string.Empty;
 
         /// <summary>
-        /// Follows the Bluetooth state and answers the phone's connection requests and replies.
+        /// Follows the Bluetooth state, answers the phone's connection requests and replies, and
+        /// takes the files a linked phone sends.
         /// </summary>
         public void Start()
         {
@@ -63,6 +64,7 @@ namespace ZalreFen
             icomm.OnReceiveConnectionRequest += task => ShowTips(task, EmPopUpType.POPUP_NORMAL);
             icomm.OnReceiveDisConnectionRequest += task => ShowTips(task, EmPopUpType.POPUP_QUIT);
             icomm.OnReceiveConnectionResponse += OnConnectionResponse;
+            icomm.OnReceiveTransInfo += icomm.DoAcceptTrans;
         }
 
         private void ShowTips(ConnectionTask task, EmPopUpType type)

@@ -1337,25 +1337,48 @@ namespace ZalreFen.League
 
         #region 取消正在传输的线程
         /// <summary>
-        /// Sends refuse (action 4) for the current connection and marks it disconnected.
+        /// Tells the phone the task is cancelled (status type 3), then sends refuse (action 4) for
+        /// the current connection and marks it disconnected.
         /// </summary>
         internal void DoCancelTrans(TransferInfo tranInfo)
         {
+            WebSocketPorter.Instance.SendMessage(Msg_BuildCancel(tranInfo));
             CancelConnection();
         }
         #endregion
 
         #region 开始传输数据
         /// <summary>
-        /// Accepting a transfer accepts the connection and starts the ping timer.
+        /// Accepting a transfer accepts the connection, starts the ping timer and downloads the
+        /// phone's file from the URL of its request into the local store folder; the package's
+        /// FileFullPath then names the local file.
         /// </summary>
         internal void DoAcceptTrans(TransferInfo tranInfo)
         {
             AcceptConnection();
+            PacketFile package = tranInfo.Package as PacketFile;
+            string url = package.FileFullPath;
+            package.FileFullPath = GetDownloadZipPath(package.Name);
+            tranInfo.TranState = EmTransState.Sending;
+            System.Net.WebClient wc = new System.Net.WebClient();
+            wc.DownloadFileCompleted += Wc_DownloadFileCompleted;
+            _logger.Info("开始下载 " + url + " -> " + package.FileFullPath);
+            wc.DownloadFileAsync(new Uri(url), package.FileFullPath, tranInfo);
         }
 
+        /// <summary>
+        /// Reports the download to the phone as status type 1 (done) or 2 (failed) and raises the
+        /// transfer's new state.
+        /// </summary>
         private void Wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            TransferInfo tranInfo = (TransferInfo)e.UserState;
+            bool done = e.Error == null && !e.Cancelled;
+            _logger.Info("下载结束 " + tranInfo.TransId + " " + (done ? "ok" : e.Error?.Message));
+            tranInfo.TranState = done ? EmTransState.Success : EmTransState.Fail;
+            WebSocketPorter.Instance.SendMessage(done ? Msg_BuildFinish(tranInfo) : Msg_BuildNetError(tranInfo));
+            OnFileTransferStatusChanged?.Invoke(tranInfo);
+            ((System.Net.WebClient)sender).Dispose();
         }
 
         private string GetDownloadZipPath(string name)

@@ -5,7 +5,8 @@ using ZalreFen.League;
 namespace LeagueTrans
 {
     /// <summary>
-    /// The League program: starts the League link and opens its main window.
+    /// The League program: starts the League link and opens its main window; with --show (the
+    /// default) also the nearby-device list.
     /// </summary>
     public class App : System.Windows.Application
     {
@@ -18,6 +19,8 @@ namespace LeagueTrans
                 AppManager.Instance.Start();
                 MainWindow = new ZalreFen.League.MainWindow();
                 MainWindow.Show();
+                if (System.Array.IndexOf(args, "--show") >= 0)
+                    AppManager.Instance.SearchDevicesWindowPop(0, 0);
             };
         }
     }
