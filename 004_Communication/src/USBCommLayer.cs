@@ -86,7 +86,9 @@ namespace Communication
 
         public void Initilize(int n)
         {
-            //Nop
+            USBTransManager.Instance.Initialize();
+            USBTransManager.Instance.ReceivedTransRequest += info => OnReceiveTransInfo?.Invoke(info);
+            USBTransManager.Instance.ReceivedTransCancel += info => ReceivedTransCancel?.Invoke(info);
         }
 
         public void ClearBlueList()
@@ -158,7 +160,7 @@ namespace Communication
 
         public void DoAcceptTrans(TransferInfo tranInfo)
         {
-            Debugger.Break();
+            USBTransManager.Instance.SendServerAcceptTrans(tranInfo);
         }
 
         public void DoCancelTrans(TransferInfo tranInfo)
@@ -169,7 +171,7 @@ namespace Communication
 
         public void DoRejectTrans(TransferInfo tranInfo)
         {
-            Debugger.Break();
+            USBTransManager.Instance.SendServerRejectTrans(tranInfo);
         }
 
         internal void FireOnFileTransferStatusChanged(TransferInfo trInfo)

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Communication.Tests
 {
+    [Collection("DelayWorker")]
     public class DelayWorkerTests
     {
         private bool _cancelledRan;
@@ -33,6 +34,8 @@ namespace Communication.Tests
                 DelayWorker.CancelInvoke(new Action(Cancelled));
                 using (new Timer(_ => dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => frame.Continue = false)), null, 5000, Timeout.Infinite))
                     Dispatcher.PushFrame(frame);
+                // Later delayed calls from threads without a dispatcher must not go to this one.
+                dispatcher.InvokeShutdown();
             });
             kept = ui;
             ui.IsBackground = true;

@@ -1822,7 +1822,8 @@ namespace Communication.Common
                             // Only single-file entries are started from here.
                             if (trans.Package is PacketFile)
                             {
-                                EmEndType remoteClient = trans.TransDir == EmTransDir.Receive ? EmEndType.Phone : EmEndType.Pc;
+                                // The end the file goes to, as StartTransPack takes it.
+                                EmEndType remoteClient = trans.TransDir == EmTransDir.Receive ? EmEndType.Pc : EmEndType.Phone;
 
                                 _logger.Info(string.Format(" ======= ID = {0}  type = {1}", trans.TransId, remoteClient));
 
