@@ -24,10 +24,8 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using PcToPhoneWindow.Common;
 using PcToPhoneWindow.Common.DPI;
-using PcToPhoneWindow.Communication;
 using PcToPhoneWindow.Properties;
 using PcToPhoneWindow.ViewModel;
-using Constant = Communication.Margin.Constant;
 
 
 namespace PcToPhoneWindow.View
