@@ -4,7 +4,6 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Model;
 using PcToPhoneWindow.View;
 using PcToPhoneWindow.ViewModel;
 using System;
@@ -35,6 +34,7 @@ namespace PcToPhoneWindow
             bool showwindow = true;
             // Registered first so that failures anywhere later in startup still reach the handler.
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+            InitializeComponent();
             //检查是否有程序实例开启：互斥体代替，没实例开启时执行其他方法，已找到实例时将消息传过去
             bool isfirstwindow = IsFirstZalreFenLiteWindow();
             int uiMessage = ConvertMsgCode(args);
@@ -522,7 +522,7 @@ namespace PcToPhoneWindow
         /// <summary>
         /// install
         /// </summary>
-        private void AddFileContextMenuItem()
+        internal void AddFileContextMenuItem()
         {
             try
             {

@@ -235,7 +235,7 @@ namespace PcToPhoneWindow.Common
 
         public static void CahngeSettingStyle()
         {
-            int heigth = AppManager.currentScreen.Height;
+            double heigth = AppManager.currentScreen.Height;
 
             bool ishigh = false; ;
             try
@@ -909,7 +909,7 @@ namespace PcToPhoneWindow.Common
                 return;
             }
             PhonePluginWindow phonePluginWindow = PhonePluginWindow.GetInstance();
-            phonePluginWindow.updatePopUp("", getPhoneTypeName(getAutoConnectSerial()), PhonePluginWindow.EmPopUpType.POPUP_DISCONNECT);
+            phonePluginWindow.updatePopUp("", getPhoneTypeName(getAutoConnectSerial()), PhonePluginWindow.EmPopUpType.POPUP_DISCONNECT, 0);
             phonePluginWindow.PopShow(30000);
 
         }
@@ -935,7 +935,7 @@ namespace PcToPhoneWindow.Common
                     return;
                 }
                 PhonePluginWindow phonePluginWindow = PhonePluginWindow.GetInstance();
-                phonePluginWindow.updatePopUp("", getPhoneTypeName(getAutoConnectSerial()), PhonePluginWindow.EmPopUpType.POPUP_FIRST_IN);
+                phonePluginWindow.updatePopUp("", getPhoneTypeName(getAutoConnectSerial()), PhonePluginWindow.EmPopUpType.POPUP_FIRST_IN, 0);
                 phonePluginWindow.PopShow(30000);
             }));
         }
@@ -1450,7 +1450,7 @@ namespace PcToPhoneWindow.Common
             CurrentSession.SetConnecting();
 
             //to connecting
-            Instance.DeviceConnWay = shareEndUser.EmChannelType == EmChannelType.USB ? EmDeviceConnWay.USB : EmDeviceConnWay.WifiDirect;
+            Instance.DeviceConnWay = shareEndUser.EmChannelType == EmChannelType.USB ? EmDeviceConnWay.USBLine : EmDeviceConnWay.WifiDirect;
             Instance.MainViewModel.Device_RegistCallback();
             Instance.MainViewModel.SelectEndUser = shareEndUser;
             Instance.MainViewModel.SelectEndUser.UserState = EmUserUIState.BLUECONNECTING;
@@ -1460,7 +1460,7 @@ namespace PcToPhoneWindow.Common
                 IsReconn = isRetry;
                 comlayer.Connect(shareEndUser, isRetry);
             }
-            else if (Instance.DeviceConnWay == EmDeviceConnWay.USB)
+            else if (Instance.DeviceConnWay == EmDeviceConnWay.USBLine)
             {
                 USBEquipment.MakeSureServerExist();
                 killAdbProcess();

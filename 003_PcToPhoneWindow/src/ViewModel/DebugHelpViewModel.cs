@@ -1,6 +1,5 @@
 using NLog;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Common.Helper;
 using System;
 using System.Windows.Input;
 using System.Windows.Threading;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Common.Helper;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -1,5 +1,4 @@
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Common.Helper;
 using System.Windows;
 
 namespace PcToPhoneWindow.ViewModel

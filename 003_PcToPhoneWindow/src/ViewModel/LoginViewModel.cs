@@ -1,7 +1,7 @@
 using GalaSoft.MvvmLight;
-using ZalreFen.Communication.Common;
-using ZalreFen.Communication.Model;
-using ZalreFen.Communication.USBDevice;
+using Communication.Common;
+using Communication.Model;
+using Communication.USBDevice;
 using PcToPhoneWindow.Common;
 using System;
 using System.Collections.ObjectModel;
