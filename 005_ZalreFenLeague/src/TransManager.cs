@@ -1,5 +1,4 @@
 using ZalreFen.League.LegacyAp;
-using ZalreFen.League.UI;
 using ZalreFen.League.Wifi;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -123,6 +122,24 @@ namespace ZalreFen.League
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Queues the package for the phone under a new task id unless the same package already
+        /// waits or runs for it; the phone asks for it once it opens the WebSocket.
+        /// </summary>
+        internal void ReisterTransPack(PackageBase package, ShareEndUser enduser)
+        {
+            if (package == null || !TransCheck(enduser, package))
+                return;
+            TransferInfo trInfo = new TransferInfo();
+            trInfo.TransId = GetRandomId();
+            trInfo.TransDir = EmTransDir.Send;
+            trInfo.Package = package;
+            trInfo.EndUser = enduser;
+            trInfo.TranState = EmTransState.Wait;
+            Queue.Register(enduser.UserName, package.Name, trInfo);
+            enduser.AddTrans(trInfo);
         }
 
         #region interface
@@ -253,6 +270,7 @@ namespace ZalreFen.League
             {
                 trinfo.TranState = EmTransState.Cancel;
             }
+            OnFileTransferStatusChanged?.Invoke(trinfo);
             _logger.Info(string.Format("trans state {0} {1} {2}", id, trinfo, state));
             _logger.Info("left trans count " + Queue.GetPreSendCount());
             // OnFileTransferOver fires only once no transfers remain to send, and it carries the
@@ -893,7 +911,7 @@ namespace ZalreFen.League
                 }
                 obj["from"] = EvritraBusiness.LocalWifiMacAddr;
                 obj["to"] = Instance.G_PhoneMac;
-                obj["port"] = 8787;
+                obj["port"] = port;
                 obj["d_type"] = 2;
                 obj["name"] = EvritraBusiness.GetDeviceName();
                 obj["mac"] = EvritraBusiness.LocalWifiMacAddr;
@@ -1103,7 +1121,7 @@ namespace ZalreFen.League
 
                 action1["state"] = intState;
                 action1["mac"] = mac;
-                action1["port"] = 8787;
+                action1["port"] = WebSocketPorter.Instance.Port;
                 action1["p2p"] = Getp2pIp();
                 action1["wlan"] = GetWlanIp();
                 action1["ssid"] = LegacyAp.LegacyAp.Instance.ssid;

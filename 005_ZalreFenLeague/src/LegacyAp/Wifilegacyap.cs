@@ -13,8 +13,8 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 
 using Communication;
-using Communication.Utils;
 using Communication.Model;
+using Communication.Common;
 
 using Newtonsoft.Json;
 using NLog;
