@@ -18,6 +18,7 @@ using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Interop;
 using Communication;
+using Communication.Common;
 
 namespace PcToPhoneWindow
 {

@@ -39,7 +39,7 @@ namespace PcToPhoneWindow
 
         static string getprogramdatapath()
         { 
-            return PcToPhoneWindow.Common.EvritraBusiness.PathForProgramData() + "lib\\";
+            return Communication.Common.EvritraBusiness.PathForProgramData() + "lib\\";
         }
         public bool CheckIsReady()
         {
@@ -109,7 +109,7 @@ namespace PcToPhoneWindow
 
                 string url = "https://codec-cdn.example/codec/20191210/avcodec-58.dll";
                 string datapath = CodecHelper.getprogramdatapath();
-                PcToPhoneWindow.Common.EvritraBusiness.MakeSurePath(datapath);
+                Communication.Common.EvritraBusiness.MakeSurePath(datapath);
 
                 string dllpath = datapath + "avcodec-58.dll";
                 if (File.Exists(dllpath))

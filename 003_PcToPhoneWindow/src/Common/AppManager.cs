@@ -69,6 +69,8 @@ namespace PcToPhoneWindow.Common
         private EmLayoutMode layoutMode;
         private ICommunication icomm = LeagueCommunication.GetInstance();
         private ICommunication comlayer;
+        /// <summary>Bluetooth and Wi-Fi (CommunicationLayer); comlayer carries the phones on USB.</summary>
+        private ICommunication wifiLayer;
         public int GAMETYPE = -1;
         public int lastType = -1;
 
@@ -155,6 +157,8 @@ namespace PcToPhoneWindow.Common
 
             comlayer = USBCommLayer.Instance;
             comlayer.Initilize(true);
+            wifiLayer = CommunicationLayer.Instance;
+            wifiLayer.Initilize(true);
             MainViewModel = new AToWViewModel();
 
             comlayer.OnDeviceConnectStatusChanged += Comlayer_OnDeviceConnectStatusChanged;
@@ -173,6 +177,15 @@ namespace PcToPhoneWindow.Common
             comlayer.OnLongDistanced += Comlayer_OnLongDistanced;
             comlayer.OnWifiDeviceOpend += Comlayer_OnWifiDeviceOpend;
             DeviceState = comlayer.DeviceState;
+            wifiLayer.OnDeviceConnectStatusChanged += Comlayer_OnDeviceConnectStatusChanged;
+            // Raised on the radio's threads; the handler opens windows.
+            wifiLayer.OnDeviceListChanged += (user, state) => Application.Current.Dispatcher.BeginInvoke(new Action(() => Comlayer_OnDeviceListChanged(user, state)));
+            wifiLayer.OnDeviceStateChanged += Comlayer_OnDeviceStateChanged;
+            wifiLayer.OnFileTransferStatusChanged += Comlayer_OnFileTransferStatusChanged;
+            wifiLayer.OnReceiveTransInfo += Comlayer_OnReceiveTransInfo;
+            wifiLayer.OnSettingConfigChanged += Comlayer_OnSettingConfigChanged;
+            wifiLayer.OnLongDistanced += Comlayer_OnLongDistanced;
+            wifiLayer.OnWifiDeviceOpend += Comlayer_OnWifiDeviceOpend;
 
             icomm.Initilize(false);
             
@@ -623,7 +636,7 @@ namespace PcToPhoneWindow.Common
             if (IsVideoInHidden != hidewindow)
             {
                 IsVideoInHidden = hidewindow;
-                comlayer.SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
+                LayerOf(MainViewModel.SelectEndUser).SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
             }
 
         }
@@ -641,11 +654,11 @@ namespace PcToPhoneWindow.Common
                 IsStateInLocked = true;
                 if (MainViewModel.SelectEndUser == null)
                 {
-                    comlayer.OpenBlueTooth(false);
+                    wifiLayer.OpenBlueTooth(false);
                 }
                 else
                 {
-                    comlayer.SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
+                    LayerOf(MainViewModel.SelectEndUser).SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
                 }
             }
             if (e.Reason == SessionSwitchReason.SessionUnlock)
@@ -653,11 +666,11 @@ namespace PcToPhoneWindow.Common
                 IsStateInLocked = false;
                 if (MainViewModel.SelectEndUser == null)
                 {
-                    comlayer.OpenBlueTooth(true);
+                    wifiLayer.OpenBlueTooth(true);
                 }
                 else
                 {
-                    comlayer.SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
+                    LayerOf(MainViewModel.SelectEndUser).SetVideoStreamMode(MainViewModel.SelectEndUser, IsStateInLocked, IsVideoInHidden);
                 }
             }
         }
@@ -669,7 +682,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info($"GoToSleep light ={lighton}");
                 if (lighton)
                 {
-                    comlayer.OpenBlueTooth(true);
+                    wifiLayer.OpenBlueTooth(true);
                     return;
                 }
                 
@@ -684,7 +697,7 @@ namespace PcToPhoneWindow.Common
                 }
 
                 _logger.Debug($"GoToSleep close bluetooth");
-                comlayer.OpenBlueTooth(false);
+                wifiLayer.OpenBlueTooth(false);
             }
         }
         public EmSDLConnState Device_ConnState
@@ -1327,6 +1340,7 @@ namespace PcToPhoneWindow.Common
             _logger.Info("窗口关闭");
             
             comlayer.Close();
+            wifiLayer.Close();
             PhonePluginWindow.GetInstance().Close();
             if (IPhoneWraper.HasInstance())
             {
@@ -1346,7 +1360,7 @@ namespace PcToPhoneWindow.Common
         }
         public void SendFile(ShareEndUser enduser, PackageBase package)
         {
-            comlayer.SendFile(enduser, package);
+            LayerOf(enduser).SendFile(enduser, package);
         }
         public void USBSendFileToPC(ShareEndUser device, PackageBase package)
         {
@@ -1458,7 +1472,7 @@ namespace PcToPhoneWindow.Common
             if (Instance.DeviceConnWay == EmDeviceConnWay.WifiDirect)
             {
                 IsReconn = isRetry;
-                comlayer.Connect(shareEndUser, isRetry);
+                wifiLayer.Connect(shareEndUser, isRetry);
             }
             else if (Instance.DeviceConnWay == EmDeviceConnWay.USBLine)
             {
@@ -1482,15 +1496,24 @@ namespace PcToPhoneWindow.Common
         public MessageWindow messageWindow = null;
         public void SendSettings(Dictionary<string, string> dic)
         {
-            comlayer.SendSettings(MainViewModel.SelectEndUser, dic);
+            LayerOf(MainViewModel.SelectEndUser).SendSettings(MainViewModel.SelectEndUser, dic);
         }
         public void DisConnect(ShareEndUser device)
         {
-            comlayer.DisConnect(device);
+            LayerOf(device).DisConnect(device);
         }
+        /// <summary>
+        /// The layer that carries a phone: USB/adb, or Bluetooth and Wi-Fi for the others.
+        /// </summary>
+        private ICommunication LayerOf(ShareEndUser user)
+        {
+            return user == null || user.EmChannelType == EmChannelType.USB ? comlayer : wifiLayer;
+        }
+
         public void ClearBlueList()
         {
             comlayer.ClearBlueList();
+            wifiLayer.ClearBlueList();
         }
 
         AToWTips aToWTips = null;
@@ -1534,7 +1557,7 @@ namespace PcToPhoneWindow.Common
         {
             get
             {
-                bluetoothIsActive = (comlayer.DeviceState & EmDeviceState.BluetoothEnable) != 0;
+                bluetoothIsActive = (wifiLayer.DeviceState & EmDeviceState.BluetoothEnable) != 0;
                 return bluetoothIsActive;
             }
         }
@@ -1557,7 +1580,7 @@ namespace PcToPhoneWindow.Common
         #region 文件管理
         public void NavPhoneFile(TransferInfo transferInfo)
         {
-            comlayer.NavPhoneFile(transferInfo);
+            LayerOf(transferInfo.EndUser).NavPhoneFile(transferInfo);
         }
         private void Comlayer_OnReceiveTransInfo(TransferInfo trInfo)
         {
@@ -1570,7 +1593,7 @@ namespace PcToPhoneWindow.Common
             if (DropMode == EmDropMode.DropToPc)
             {
                 _logger.Info($"current operator is draging {trInfo}");
-                comlayer.DoRejectTrans(trInfo);
+                LayerOf(trInfo.EndUser).DoRejectTrans(trInfo);
                 CommunicationLayer.Instance.GetTransferList().Remove(trInfo);
                 return;
             }
@@ -1591,7 +1614,7 @@ namespace PcToPhoneWindow.Common
                 messageWindow.SetCurrentTransferInfo(trInfo);
                 trInfo.SavePath = MainViewModel.SettingVM.AToWSaveWindowPath;
                 _logger.Info(string.Format("SaveAndOpen path = {0} ", trInfo.SavePath));
-                comlayer.DoAcceptTrans(trInfo);
+                LayerOf(trInfo.EndUser).DoAcceptTrans(trInfo);
             }
             else if (trInfo.TransAction == EmTransAction.Save)
             {
@@ -1607,15 +1630,15 @@ namespace PcToPhoneWindow.Common
                     messageWindow.SetCurrentTransferInfo(trInfo);
                     trInfo.SavePath = System.IO.Path.GetDirectoryName(savepath);
                     _logger.Info(string.Format("drag file to {0} ", trInfo.SavePath));
-                    if (Communication.EvritraBusiness.IsDirectoryAccessed(trInfo.SavePath))
+                    if (Communication.Common.EvritraBusiness.IsDirectoryAccessed(trInfo.SavePath))
                     {
-                        comlayer.DoAcceptTrans(trInfo);
+                        LayerOf(trInfo.EndUser).DoAcceptTrans(trInfo);
                     }
                     else
                     {
                         res = false;
                         _logger.Info("no access right");
-                        comlayer.DoRejectTrans(trInfo);
+                        LayerOf(trInfo.EndUser).DoRejectTrans(trInfo);
                         trInfo.TranState = EmTransState.TransNoAccess;
                     }
                 }
@@ -1623,7 +1646,7 @@ namespace PcToPhoneWindow.Common
                 {
                     _logger.Info("Drag into unknown place..");
                     trInfo.TranState = EmTransState.TransAutoReject;
-                    comlayer.DoRejectTrans(trInfo);
+                    LayerOf(trInfo.EndUser).DoRejectTrans(trInfo);
                     CommunicationLayer.Instance.GetTransferList().Remove(trInfo);
                     res = false;
                 }
@@ -1663,7 +1686,7 @@ namespace PcToPhoneWindow.Common
                 _logger.Info("未连接状态，没有用户");
                 return;
             }
-            comlayer.PhoneOpenAsyncScreen(MainViewModel.SelectEndUser, ret);
+            LayerOf(MainViewModel.SelectEndUser).PhoneOpenAsyncScreen(MainViewModel.SelectEndUser, ret);
         }
 
 
@@ -1955,7 +1978,7 @@ namespace PcToPhoneWindow.Common
                         BigDataMethod.reportEvent("AW1007", "fail", "miss");
                     }
                 }
-                if (PcToPhoneWindow.Control.ReconnectionControl.Instance.Visibility == Visibility.Visible
+                if (PcToPhoneWindow.Control.ReconnectionControl.Instance?.Visibility == Visibility.Visible
                         && PcToPhoneWindow.Control.ReconnectionControl.Instance.NewTryConnId != sessionid)
                 {
                     _logger.Info($"Current retry conn ignore error {state} {PcToPhoneWindow.Control.ReconnectionControl.Instance.NewTryConnId}<>{sessionid}");
@@ -2049,7 +2072,7 @@ namespace PcToPhoneWindow.Common
             _logger.Info(" SCDelaylistener_Changed ");
             if (MainViewModel.SelectEndUser != null)
             {
-                comlayer.DisConnect(MainViewModel.SelectEndUser);
+                LayerOf(MainViewModel.SelectEndUser).DisConnect(MainViewModel.SelectEndUser);
             }
         }
 
