@@ -125,9 +125,14 @@ namespace PcToPhoneWindow.Common
     public enum EmLayoutMode
     {
         Vertical = 0,
+        // The screens name the docked window, its frame shown and not hidden at the edge, also so.
+        FullScreenShowBounds = Vertical,
+        Fixed = Vertical,
         EdgeHide = 1,
         Horizontal = 2,
-        FullScreen = 3
+        FullScreen = 3,
+        // The phone picture enlarged to the whole screen (full-screen bar).
+        Microscope = FullScreen
 
     }
     /// <summary>
@@ -211,6 +216,8 @@ namespace PcToPhoneWindow.Common
     public enum EmDropMode
     {
         None = 0,
+        // No drag yet, or the last one is over.
+        UnInit = None,
         DropToPhone,
         DropToPc
     }

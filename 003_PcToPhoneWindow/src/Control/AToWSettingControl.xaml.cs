@@ -1,3 +1,4 @@
+using Communication.Common;
 using NLog;
 using PcToPhoneWindow.Common;
 using System;

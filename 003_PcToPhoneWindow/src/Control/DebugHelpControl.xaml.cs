@@ -505,7 +505,10 @@ namespace PcToPhoneWindow.Control
             Phone_MZ,
             Phone_YJ,
             Phone_SX,
-            Phone_UNIVERSAL
+            Phone_UNIVERSAL,
+            // Tag of a brand entry in the fold-out list: open (its steps shown) or closed.
+            Occupying,
+            empty
         };
     }
 }

@@ -14,6 +14,7 @@ using Communication.Common;
 
 using NLog;
 using Communication.MediaDevices;
+using MediaDevices;
 using PcToPhoneWindow.Common;
 using Communication.MediaDevices.Common;
 

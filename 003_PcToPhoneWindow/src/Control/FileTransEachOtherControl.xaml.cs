@@ -1,3 +1,4 @@
+using Communication.Common;
 using Communication.Model;
 using ZalreFen.League;
 using NLog;
@@ -196,7 +197,7 @@ namespace PcToPhoneWindow.Control
             {
                 // All dropped paths are packed into one package and sent to the single user under
                 // the pointer.
-                PackageBase data = ZalreFen.League.EvritraBusiness.PacketLoadFiles(files, false);
+                PackageBase data = EvritraBusiness.PacketLoadFiles(files, false);
                 AppManager.Instance.LeagueSendFile(user, data);
             }
         }

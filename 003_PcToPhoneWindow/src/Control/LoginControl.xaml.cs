@@ -4,7 +4,6 @@ using Communication.Model;
 using NLog;
 using PcToPhoneWindow;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Model;
 using PcToPhoneWindow.View;
 using PcToPhoneWindow.ViewModel;
 using System;

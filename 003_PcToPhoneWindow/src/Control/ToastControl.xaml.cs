@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using NLog;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.View;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -80,12 +79,11 @@ namespace PcToPhoneWindow.Control
         {
             if (IsFullScreen)
             {
-                FullScreenBar.GetInstance().QuitUI(true);
+                AppManager.Instance.MainViewModel.quitFullScreenKeyMapUI(true);
             }
             else
             {
-                Visibility = Visibility.Hidden;
-                FullScreenHideAll();
+                AppManager.Instance.MainViewModel.ShowKeyMapToastUI(false, false);
                 WindowsHelper.SetWindowToFront_PCM(AppManager.Instance.MainViewModel.PhoneHandle);
             }
         }

@@ -1,10 +1,8 @@
 using Communication;
 using Communication.Common;
 using Communication.Model;
-using Communication.Storage;
 using NLog;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Control.FilemanagerControls;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,5 @@
 using Communication;
+using Communication.Common;
 using Communication.Model;
 using PcToPhoneWindow.Common;
 using System.Windows;

@@ -1,3 +1,4 @@
+using Communication.Common;
 using Communication.Model;
 using NLog;
 using PcToPhoneWindow.Common;
@@ -53,7 +54,7 @@ namespace PcToPhoneWindow.View
                 return;
             }
             _logger.Info($"each other: send {filePath} to {user.UserName}");
-            PackageBase data = ZalreFen.League.EvritraBusiness.PacketLoadFiles(new[] { filePath }, false);
+            PackageBase data = EvritraBusiness.PacketLoadFiles(new[] { filePath }, false);
             AppManager.Instance.LeagueSendFile(user, data);
         }
 

@@ -1,10 +1,7 @@
-using CaptureScreen;
 using Communication;
 using Communication.Model;
 using NLog;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Common.AsynWork.Worker;
-using PcToPhoneWindow.Model.Message;
 using PcToPhoneWindow.ViewModel;
 using System.Windows;
 using System.Windows.Controls;

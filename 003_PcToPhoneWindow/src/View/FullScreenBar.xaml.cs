@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using NLog;
-using NotifyMsg;
 using PcToPhoneWindow.Common;
 using PcToPhoneWindow.ViewModel;
 using ZalreFen.Common;

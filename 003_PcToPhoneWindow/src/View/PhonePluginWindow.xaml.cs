@@ -1,3 +1,4 @@
+using Communication.Common;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -5,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Communication.Model;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Model;
 using NLog;
 using Microsoft.Win32;
 
@@ -96,7 +96,7 @@ namespace PcToPhoneWindow.View
             Communication.Common.DelayWorker.CancelInvoke(new Action(Delay_Hide));
         }
 
-        public void updatePopUp(string phoneModel,string phoneType, EmPopUpType tppe,int outType)
+        public void updatePopUp(string phoneModel,string phoneType, EmPopUpType tppe,int outType = 0)
         {
             SetImageSource(phoneType);
             // SetLocation uses this.Width and this.Height, which are fixed at 360 by 200 in the

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using PcToPhoneWindow.Common;
-using PcToPhoneWindow.Model.Message;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -1,3 +1,4 @@
+using Communication.Common;
 using Microsoft.Win32;
 using NLog;
 using System;
@@ -87,7 +88,7 @@ namespace PcToPhoneWindow.View
         private void TextBlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Both hotline TextBlocks share this handler.
-            Common.EvritraBusiness.OpenUrlOnDefaultbrowser(MultiLanguage.Languages.KEY_evritra_service_me);
+            EvritraBusiness.OpenUrlOnDefaultbrowser(MultiLanguage.Languages.KEY_evritra_service_me);
         }
         /// <summary>
         /// 官网
@@ -96,7 +97,7 @@ namespace PcToPhoneWindow.View
         /// <param name="e"></param>
         private void TextBlock_MouseLeftButtonDown_1(object sender, MouseButtonEventArgs e)
         {
-            Common.EvritraBusiness.OpenUrlOnDefaultbrowser(MultiLanguage.Languages.KEY_evritra_website);
+            EvritraBusiness.OpenUrlOnDefaultbrowser(MultiLanguage.Languages.KEY_evritra_website);
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)

@@ -18,6 +18,8 @@ namespace PcToPhoneWindow.ViewModel
     public enum EmKMType
     {
         KeyClick = 0,
+        // A plain keyboard key (the new-key dialog lists letters, digits, TAB and SPACE for it).
+        KEYBOARD = KeyClick,
         KeyDoubleClick,
         KeyDirection,
         MouseLeftClick,
