@@ -24,8 +24,8 @@ namespace PcToPhoneWindow.Control
     public partial class LoginControl : UserControl
     {
         /// <summary>
-        /// View model created by this control and set as its DataContext; the event wiring and
-        /// state flags below go through AppManager.Instance.MainViewModel.LoginVM instead.
+        /// The main view model's LoginVM, set as this control's DataContext: the device list and
+        /// the state flags it shows are the ones the program updates.
         /// </summary>
         private LoginViewModel loginViewModel;
         private Storyboard storyboard;
@@ -43,12 +43,12 @@ namespace PcToPhoneWindow.Control
         {
             InitializeComponent();
 
-            loginViewModel = new LoginViewModel();
-            this.DataContext = loginViewModel;
-
             // Without this check, the designer would try to load the pack image frames and reach
             // AppManager.
             if (IsInDesignMode) return;
+
+            loginViewModel = AppManager.Instance.MainViewModel.LoginVM;
+            this.DataContext = loginViewModel;
 
             GetAnimation();
             // Sorting by UserState descending keeps phones with higher state values at the top of

@@ -750,6 +750,23 @@ namespace PcToPhoneWindow.View
       AppManager.Instance.MainViewModel.ShowTransFileControl();
     }
 
+    /// <summary>
+    /// The settings boxes are bound to ShowSetting; the view model then shows or leaves the page.
+    /// </summary>
+    private void Setting_Click(object sender, RoutedEventArgs e)
+    {
+      aToWVM.SettingClick();
+    }
+
+    /// <summary>
+    /// The second-platform boxes are bound to IPhoneChecked; the view model then shows or leaves
+    /// the page.
+    /// </summary>
+    private void IPhone_Click(object sender, RoutedEventArgs e)
+    {
+      aToWVM.IPhoneBtnClick();
+    }
+
     bool ret111=false;
     private void Button_Click_1(object sender, RoutedEventArgs e)
     {
