@@ -24,10 +24,8 @@ using Newtonsoft.Json.Linq;
 using NLog;
 using PcToPhoneWindow.Common;
 using PcToPhoneWindow.Common.DPI;
-using PcToPhoneWindow.Communication;
 using PcToPhoneWindow.Properties;
 using PcToPhoneWindow.ViewModel;
-using Constant = Communication.Margin.Constant;
 
 
 namespace PcToPhoneWindow.View
@@ -750,6 +748,23 @@ namespace PcToPhoneWindow.View
     private void Border_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
       AppManager.Instance.MainViewModel.ShowTransFileControl();
+    }
+
+    /// <summary>
+    /// The settings boxes are bound to ShowSetting; the view model then shows or leaves the page.
+    /// </summary>
+    private void Setting_Click(object sender, RoutedEventArgs e)
+    {
+      aToWVM.SettingClick();
+    }
+
+    /// <summary>
+    /// The second-platform boxes are bound to IPhoneChecked; the view model then shows or leaves
+    /// the page.
+    /// </summary>
+    private void IPhone_Click(object sender, RoutedEventArgs e)
+    {
+      aToWVM.IPhoneBtnClick();
     }
 
     bool ret111=false;
