@@ -793,6 +793,7 @@ namespace PcToPhoneWindow.Common
         private void Icomm_league_OnReceiveTransInfo(TransferInfo trInfo)
         {
             _logger.Info("本电脑接已收到文件" + trInfo);
+            icomm.DoAcceptTrans(trInfo);
         }
         private void Icomm_league_OnFileTransferStatusChanged(TransferInfo trinfo)
         {
