@@ -381,6 +381,7 @@ namespace Communication
 
         public void ConnectGattServer(ShareEndUser device, ConnectionTask task)
         {
+            BlueToothDevice.GetInstance().ConnectGatt(device);
         }
 
         public void SendFile(ShareEndUser device, PackageBase package)
@@ -680,7 +681,7 @@ namespace Communication
 
         public void ScanDevices()
         {
-            CommunicationLayer._instance.ScanDevices();
+            BlueToothDevice.GetInstance().SearchStart();
         }
 
         public void USBSendFileToPC(ShareEndUser device, PackageBase package)

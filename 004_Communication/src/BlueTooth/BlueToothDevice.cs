@@ -849,6 +849,26 @@ namespace Communication.BlueTooth
         {
             _logger.Info("GattClient_OnDisconnect");
         }
+
+        wclBluetooth.wclGattClient GattClient;
+
+        /// <summary>
+        /// Connects a GATT client to the peer, in place of the previous one; once it is
+        /// connected, GattClient_OnConnect writes this PC's SSID to the peer.
+        /// </summary>
+        internal Int32 ConnectGatt(ShareEndUser bendpoint)
+        {
+            if (GattClient != null)
+                GattClient.Disconnect();
+            GattClient = new wclBluetooth.wclGattClient();
+            GattClient.OnConnect += new wclCommunication.wclClientConnectionConnectEvent(GattClient_OnConnect);
+            GattClient.OnDisconnect += new wclCommunication.wclClientConnectionDisconnectEvent(GattClient_OnDisconnect);
+            GattClient.Address = (long)bendpoint.BleAddr;
+            Int32 Error = GattClient.Connect(GetRadio());
+            if (Error != 0)
+                _logger.Error("Gatt Connect Error: 0x" + Error.ToString("X8"));
+            return Error;
+        }
         #endregion
 
         #region 发送数据
@@ -897,8 +917,8 @@ namespace Communication.BlueTooth
         }
 
         /// <summary>
-        /// The return value is always -1, including after a send, so callers cannot use it to
-        /// detect success.
+        /// Returns 0 when the bytes went out on one of the peer's links, otherwise -1 or the
+        /// link's error.
         /// </summary>
         private Int32 SendMessage(ShareEndUser bendpoint, byte[] msg, int client1server2 = 0)//0 是发送client，1是发给server
         {
@@ -914,8 +934,7 @@ namespace Communication.BlueTooth
                 _logger.Info(bendpoint.BlueClient.DetailInfo());
                 return ret;
             }
-            bendpoint.BlueClient.SendMessage(msg);
-            return ret;
+            return bendpoint.BlueClient.SendMessage(msg);
         }
         #endregion
     }

@@ -934,7 +934,9 @@ namespace Communication.Common
             }
 
             string localsaveFile = tranInfo.SavePath;
-            BlueSaver writer = tranInfo.TempCreateBlueSaver(localsaveFile, filecount);
+            // SavePath is the folder: the saver made at the first block writes to a free name
+            // for the peer's file in it.
+            BlueSaver writer = tranInfo.TempCreateBlueSaver(EvritraBusiness.GetLocalStorePath(localsaveFile, filename), filecount);
 
             _logger.Info("准备写入文件" + localsaveFile);
             // filedata is base64 text, decoded to bytes before it is written.

@@ -24,6 +24,7 @@ namespace Communication.Wifi
         private readonly List<ShareEndUser> _cmdUsers = new List<ShareEndUser>();
         private bool _wired;
         private bool _fileServerRunning;
+        private bool _pcHostReady;
         private string _netAtStart;
         // Wi-Fi Direct flow: the command channel waits for the link and for the phone's answer.
         private bool _waitLink;
@@ -203,8 +204,31 @@ namespace Communication.Wifi
             }
             if (!string.IsNullOrEmpty(targetWifiAddr))
                 WifiDirectServer.Instance.setTargetWifiAddr(targetWifiAddr);
+            if (EvritraBusiness.CompatOldPhoneP2p)
+                StartPcHost(targetWifiAddr);
             if (startFileServer && !_fileServerRunning)
                 await StartFileServer();
+        }
+
+        /// <summary>
+        /// Old phones join a group this PC owns: it is hosted while connecting, and stopped when
+        /// the phone answers that it owns the group. The native library is set up once.
+        /// </summary>
+        private void StartPcHost(string targetWifiAddr)
+        {
+            try
+            {
+                if (!_pcHostReady)
+                {
+                    WifiDirectServer.Instance.Init(targetWifiAddr);
+                    _pcHostReady = true;
+                }
+                WifiDirectServer.Instance.PcHostStart();
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         /// <summary>
@@ -218,6 +242,8 @@ namespace Communication.Wifi
             try
             {
                 WifiDirectServer.Instance.Stop();
+                if (_pcHostReady)
+                    WifiDirectServer.Instance.PcHostStop();
             }
             catch (Exception ex)
             {
