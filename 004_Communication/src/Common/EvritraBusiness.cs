@@ -340,7 +340,15 @@ namespace Communication.Common
         public static object GetIconPath(string phoneType)
         {
             string name = string.IsNullOrEmpty(phoneType) ? "default" : phoneType.Trim().ToLowerInvariant();
-            return new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/Phone/" + name + ".png"));
+            try
+            {
+                return new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/Phone/" + name + ".png"));
+            }
+            catch (Exception)
+            {
+                // a brand with no icon of its own
+                return new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Images/Phone/default.png"));
+            }
         }
 
         /// <summary>
