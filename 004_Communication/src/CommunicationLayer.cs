@@ -82,6 +82,7 @@ namespace Communication
             EvritraBusiness.AppModel = (EMApplicationMode)type;
             TransManager.Instance.Initialize();
             TransManager.Instance.ReceivedTransRequest += Instance_OnReceiveTransRequest;
+            TransManager.Instance.ReceivedTransCancel += Instance_ReceivedTransCancel;
             
 
             BlueToothDevice.GetInstance().Initialize();
@@ -478,6 +479,11 @@ namespace Communication
         private void Instance_OnReceiveTransRequest(TransferInfo trInfo)
         {
             OnReceiveTransInfo?.Invoke(trInfo);
+        }
+
+        private void Instance_ReceivedTransCancel(TransferInfo trInfo)
+        {
+            ReceivedTransCancel?.Invoke(trInfo);
         }
 
         internal void FireOnSettingConfigChanged(Dictionary<string, string> kvalue)

@@ -1124,6 +1124,7 @@ namespace Communication.Common
                 CurrentTransferInfo.EndUser.UpdateIconState();
 
                 _queue.UnRegister(guid);
+                CommunicationLayer.Instance.FireOnFileTransferStatusChanged(CurrentTransferInfo);
 
                 // This is scheduled after UnRegister, so the next pick no longer sees this
                 // transfer.
@@ -1199,6 +1200,7 @@ namespace Communication.Common
                 tranInfo.EndUser.TransFinish(tranInfo);
                 tranInfo.EndUser.UpdateIconState();
                 _queue.UnRegister(guid);
+                CommunicationLayer.Instance.FireOnFileTransferStatusChanged(tranInfo);
             }
         }
 
@@ -1469,7 +1471,10 @@ namespace Communication.Common
             TransferInfo trInfo = _queue.Find(id);
 
             if (trInfo != null)
+            {
                 trInfo._SocketSendClient_OnProcessChange(fileallbyte, cnd, index, total);
+                CommunicationLayer.Instance.FireOnFileTransferStatusChanged(trInfo);
+            }
         }
 
         public void NotifyReceiveFileResult(string id, int ret, int index, int total)

@@ -338,7 +338,16 @@ namespace Communication.Wifi
             user.ConntionState = user.BlueClient.IsConnected ? EmConnState.Wifi_Connected : EmConnState.Wifi_Connedted_With_BlueErr;
             user.UserState = EmUserUIState.Connected;
             _logger.Info($"command channel up {user} {host}:{port}");
-            CommunicationLayer.Instance.FireConnectStatusChanged(session, user, EmUserUIState.Connected);
+            // As Connect does with FireWIFIStatusChanged: the link is up whatever the listeners
+            // do, and an exception must not leave this async void method.
+            try
+            {
+                CommunicationLayer.Instance.FireConnectStatusChanged(session, user, EmUserUIState.Connected);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+            }
         }
 
         /// <summary>
