@@ -24,7 +24,7 @@ namespace Communication.Tests
 
         static UsbJobsTests()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Path.GetDirectoryName(typeof(UsbJobsTests).Assembly.Location);
             while (!File.Exists(Path.Combine(dir, "stubs", "adb", "adb")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
             Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "adb") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
