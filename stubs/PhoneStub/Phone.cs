@@ -1,10 +1,11 @@
 // Stand-in for the phone app on the Wi-Fi side of Communication.dll (004_Communication): the
 // command server the PC connects to and the file channel the phone opens to the PC's file server.
 // Both carry frames of an 8-byte big-endian length, a 1-byte type (1 text, 2 file data, 3 device
-// info) and the payload; a file-data frame is followed by exactly `length` raw bytes. The hello
-// answer gives the address and port the command server really listens on and the file port the
-// phone really connected to. Files the PC sends are taken or refused by the caller's decision and
-// saved in a folder; files the phone offers go out once the PC accepts them.
+// info) and the payload; a file-data frame is followed by exactly `length` raw bytes, and the text
+// frame before it is the file header both sides build with EvritraBusiness.GetPhoneSpaceName. The
+// hello answer gives the address and port the command server really listens on and the file port
+// the phone really connected to. Files the PC sends are taken or refused by the caller's decision
+// and saved in a folder; files the phone offers go out once the PC accepts them.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Communication.Common;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -228,11 +230,11 @@ namespace Stubs
         {
             for (int i = 0; i < paths.Length; i++)
             {
-                JObject head = new JObject { ["uuid"] = uuid, ["filename"] = Path.GetFileName(paths[i]), ["name"] = Name, ["index"] = i, ["total"] = paths.Length };
                 byte[] content = File.ReadAllBytes(paths[i]);
+                string head = EvritraBusiness.GetPhoneSpaceName(uuid, Path.GetFileName(paths[i]), content.LongLength, i, paths.Length);
                 lock (writeLock)
                 {
-                    Write(fileChannel, Text, Json(head));
+                    Write(fileChannel, Text, Encoding.UTF8.GetBytes(head));
                     Write(fileChannel, FileData, content.LongLength, null);
                     fileChannel.Write(content, 0, content.Length);
                 }

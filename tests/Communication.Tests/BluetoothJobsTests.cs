@@ -1,178 +1,31 @@
 using Communication.BlueTooth;
 using Communication.Common;
-using Communication.Message;
 using Communication.Model;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
-using System.Windows.Threading;
 using wclBluetooth;
 using Xunit;
+using static Communication.Tests.CommunicationStart;
 
 namespace Communication.Tests
 {
-    [CollectionDefinition(Name, DisableParallelization = true)]
-    public class BluetoothCollection : ICollectionFixture<BluetoothFixture>
-    {
-        public const string Name = "Bluetooth radio";
-    }
-
-    /// <summary>
-    /// The Bluetooth side started once, as the programs start it: CommunicationLayer.Initilize on
-    /// a thread that runs a dispatcher (the programs' UI thread), on a machine whose stand-in radio
-    /// hears only what the tests hand it. The machine is on the Wi-Fi network Ssid (a netsh
-    /// stand-in on PATH answers for it).
-    /// </summary>
-    public sealed class BluetoothFixture : IDisposable
-    {
-        public const string Ssid = "Home Net";
-        public const ulong PcBlueAddr = 0x0C54A5112233;
-
-        private readonly string _bin = Path.Combine(Path.GetTempPath(), "bt_" + Guid.NewGuid().ToString("N"));
-        private readonly string _path = Environment.GetEnvironmentVariable("PATH");
-        private readonly Thread _ui;
-        private readonly DispatcherFrame _frame = new DispatcherFrame();
-        private Dispatcher _dispatcher;
-
-        public BluetoothFixture()
-        {
-            Directory.CreateDirectory(_bin);
-            string netsh = Path.Combine(_bin, "netsh");
-            File.WriteAllText(netsh, "#!/bin/sh\nif [ \"$1 $2 $3\" = \"wlan show interfaces\" ]; then\n  echo \"    Name                   : Wi-Fi\"\n  echo \"    SSID                   : " + Ssid + "\"\nfi\n");
-            Process.Start("chmod", "+x \"" + netsh + "\"").WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", _bin + Path.PathSeparator + _path);
-
-            ManualResetEventSlim ready = new ManualResetEventSlim();
-            _ui = new Thread(() =>
-            {
-                _dispatcher = Dispatcher.CurrentDispatcher;
-                ready.Set();
-                Dispatcher.PushFrame(_frame);
-            });
-            _ui.IsBackground = true;
-            _ui.Start();
-            ready.Wait();
-
-            On(() =>
-            {
-                CommunicationLayer.Instance.Initilize((int)EMApplicationMode.QuickTrans);
-                // This machine has no Bluetooth network adapter to read the PC's address from.
-                typeof(EvritraBusiness).GetProperty(nameof(EvritraBusiness.LocalBlueAddr)).SetValue(null, PcBlueAddr);
-                // The tests run the age-out themselves instead of waiting for the queue's timer.
-                BlueToothQueue.GetInstance().TrimIdleStop();
-            });
-            // The watcher starts a second after the radio opens, the server and beacon a second later.
-            WaitFor(() => On(() => wclBluetoothLeAdvertiser.OnAir.Count) > 0);
-        }
-
-        /// <summary>
-        /// Runs on the dispatcher thread and returns the result; an exception is rethrown here
-        /// (one escaping to this dispatcher would stop it).
-        /// </summary>
-        public T On<T>(Func<T> func)
-        {
-            T result = default(T);
-            Exception error = null;
-            ManualResetEventSlim done = new ManualResetEventSlim();
-            _dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
-            {
-                try { result = func(); }
-                catch (Exception ex) { error = ex; }
-                finally { done.Set(); }
-            }));
-            if (!done.Wait(15000))
-                throw new TimeoutException("dispatcher busy");
-            if (error != null)
-                throw new Exception("on the dispatcher thread", error);
-            return result;
-        }
-
-        public void On(Action action)
-        {
-            On(() => { action(); return 0; });
-        }
-
-        public static void WaitFor(Func<bool> condition)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.ElapsedMilliseconds > 20000)
-                    throw new TimeoutException();
-                Thread.Sleep(20);
-            }
-        }
-
-        public void Dispose()
-        {
-            try
-            {
-                On(() => CommunicationLayer.Instance.Close());
-                wclRemoteDevices.Clear();
-            }
-            finally
-            {
-                On(() => _frame.Continue = false);
-                _ui.Join(5000);
-                Environment.SetEnvironmentVariable("PATH", _path);
-                Directory.Delete(_bin, true);
-            }
-        }
-    }
-
-    [Collection(BluetoothCollection.Name)]
+    [Collection(CommunicationCollection.Name)]
     public class BluetoothJobsTests
     {
-        private readonly BluetoothFixture _bt;
+        private readonly CommunicationStart _bt;
 
-        public BluetoothJobsTests(BluetoothFixture bt)
+        public BluetoothJobsTests(CommunicationStart bt)
         {
             _bt = bt;
-        }
-
-        private static IList<ShareEndUser> Peers
-        {
-            get { return CommunicationLayer.Instance.GetDeviceList(); }
         }
 
         private void Hear(long from, sbyte rssi, byte[] frame)
         {
             _bt.On(() => wclBluetoothLeBeaconWatcher.Receive(from, rssi, MultiBeacon.COMPANY_ID, frame));
-        }
-
-        /// <summary>
-        /// A phone in range opens an RFCOMM link to this PC's server; returns the link and the
-        /// peer the PC made of it.
-        /// </summary>
-        private Tuple<wclRfCommLink, ShareEndUser> PhoneConnects(long address, string name)
-        {
-            wclRemoteDevice phone = wclRemoteDevices.Add(address, name);
-            wclRfCommLink link = _bt.On(() => phone.ConnectTo(wclUUIDs.SerialPortServiceClass_UUID));
-            Assert.NotNull(link);
-            return Tuple.Create(link, Peers.Single(u => u.BleAddr == (ulong)address));
-        }
-
-        private void Send(wclRfCommLink link, object message)
-        {
-            _bt.On(() => link.Write(MessageEncoder.SerializeText(JObject.FromObject(message).ToString(Formatting.None))));
-        }
-
-        /// <summary>The JSON texts the PC has written to the link since the last call.</summary>
-        private static List<JObject> Received(wclRfCommLink link)
-        {
-            List<JObject> texts = new List<JObject>();
-            MessageDecoder decoder = MessageDecoder.GetInstance(link);
-            if (decoder.DecodeData(link.Read()))
-                for (MessageData m = decoder.PopData(); m != null; m = decoder.PopData())
-                    if (m.Type == EmNettyMsgType.Text)
-                        texts.Add(JObject.Parse(m.GetText()));
-            return texts;
         }
 
         [Fact]
@@ -187,12 +40,12 @@ namespace Communication.Tests
             {
                 EvritraBusiness.IsScanPC = false;
                 Hear(0x0C54A5AABBCC, -50, beacon.Data);
-                Assert.DoesNotContain(Peers, u => u.BleAddr == BluetoothFixture.PcBlueAddr);
+                Assert.DoesNotContain(Peers, u => u.BleAddr == PcBlueAddr);
 
                 EvritraBusiness.IsScanPC = true;
                 Hear(0x0C54A5AABBCC, -50, beacon.Data);
-                ShareEndUser pc = Peers.Single(u => u.BleAddr == BluetoothFixture.PcBlueAddr);
-                Assert.Equal(BluetoothFixture.Ssid, pc.UserName);
+                ShareEndUser pc = Peers.Single(u => u.BleAddr == PcBlueAddr);
+                Assert.Equal(Ssid, pc.UserName);
                 Assert.Equal(EmEndType.Pc, pc.EndType);
                 Assert.Equal(0x0C54A5AABBCC, pc.ActiveAddress);
                 Assert.Equal(new[] { pc }, added);
@@ -271,10 +124,49 @@ namespace Communication.Tests
             Assert.True(connected.LastActiveTime > longAgo);
         }
 
+        /// <summary>
+        /// The Bluetooth-only block transfer is a job of the quick-transfer mode: TransManager
+        /// picks its TransMngQuickPost context once, at the start, and the screen-copy start of
+        /// this process sends nothing over Bluetooth. A second Initilize would wire every handler
+        /// twice, so the job gets a quick-transfer start in an app domain of its own (its own
+        /// singletons).
+        /// </summary>
         [Fact]
         public void BlockTransferWritesTheBytesItRead()
         {
-            Tuple<wclRfCommLink, ShareEndUser> conn = PhoneConnects(0x0A2B3C4D5E01, "Block phone");
+            string test = typeof(BluetoothJobsTests).Assembly.Location;
+            AppDomain domain = AppDomain.CreateDomain("quick transfer", null,
+                new AppDomainSetup { ApplicationBase = Path.GetDirectoryName(test), ConfigurationFile = test + ".config" });
+            try
+            {
+                domain.DoCallBack(BlockTransferInQuickTransferMode);
+                string failure = (string)domain.GetData("failure");
+                if (failure != null)
+                    Assert.Fail(failure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void BlockTransferInQuickTransferMode()
+        {
+            try
+            {
+                using (CommunicationStart start = new CommunicationStart(EMApplicationMode.QuickTrans))
+                    BlockTransfer(start);
+            }
+            catch (Exception ex)
+            {
+                // The assertion's exception cannot leave its app domain; its text can.
+                AppDomain.CurrentDomain.SetData("failure", ex.ToString());
+            }
+        }
+
+        private static void BlockTransfer(CommunicationStart bt)
+        {
+            Tuple<wclRfCommLink, ShareEndUser> conn = bt.PhoneConnects(0x0A2B3C4D5E01, "Block phone");
             wclRfCommLink link = conn.Item1;
             string dir = Path.Combine(Path.GetTempPath(), "bt_" + Guid.NewGuid().ToString("N"));
             string saveDir = Path.Combine(dir, "received");
@@ -290,19 +182,19 @@ namespace Communication.Tests
             {
                 // The phone offers a file; the PC takes it into the folder chosen for it.
                 string inId = Guid.NewGuid().ToString();
-                Send(link, new { type = 0, uuid = inId, filename = "photo.bin", filesize = 1300, count = 1 });
+                bt.Send(link, new { type = 0, uuid = inId, filename = "photo.bin", filesize = 1300, count = 1 });
                 Assert.Equal(inId, incoming.TransId);
                 incoming.SavePath = saveDir;
-                _bt.On(() => CommunicationLayer.Instance.DoAcceptTrans(incoming));
+                bt.On(() => CommunicationLayer.Instance.DoAcceptTrans(incoming));
                 Assert.Contains(Received(link), m => (int)m["type"] == 1 && (int)m["status"] == 1 && (string)m["uuid"] == inId);
 
                 // The PC offers its file; once accepted it sends block 0.
                 PackageBase package = CommunicationLayer.Instance.CreatePackageFrom(src);
-                _bt.On(() => TransManager.Instance.StartTransPack(package, conn.Item2));
+                bt.On(() => TransManager.Instance.StartTransPack(package, conn.Item2));
                 TransferInfo outgoing = conn.Item2.TransmissionList.Single(t => t.Package == package);
                 Assert.Equal(outgoing.TransId, (string)Received(link).Single(m => (int)m["type"] == 0)["uuid"]);
                 Assert.True(outgoing.HasAskTransQuest);
-                Send(link, new { type = 1, status = 1, uuid = outgoing.TransId });
+                bt.Send(link, new { type = 1, status = 1, uuid = outgoing.TransId });
 
                 // The phone hands each block the PC sends back to the PC as a block of the offered
                 // file, and asks the sender for the block the receiver asks for next.
@@ -311,7 +203,7 @@ namespace Communication.Tests
                 while (true)
                 {
                     int index = (int)block["fileindex"], count = (int)block["filecount"];
-                    Send(link, new { type = 102, uuid = inId, filename = (string)block["filename"], fileindex = index, filecount = count, filedata = (string)block["filedata"] });
+                    bt.Send(link, new { type = 102, uuid = inId, filename = (string)block["filename"], fileindex = index, filecount = count, filedata = (string)block["filedata"] });
                     List<JObject> asked = Received(link);
                     if (index + 1 == count)
                     {
@@ -319,7 +211,7 @@ namespace Communication.Tests
                         break;
                     }
                     Assert.Equal(index + 1, (int)asked.Single(m => (int)m["type"] == 103 && (string)m["uuid"] == inId)["fileindex"]);
-                    Send(link, new { type = 103, uuid = outgoing.TransId, fileindex = index + 1, filecount = count });
+                    bt.Send(link, new { type = 103, uuid = outgoing.TransId, fileindex = index + 1, filecount = count });
                     block = Received(link).Single(m => (int)m["type"] == 102 && (string)m["uuid"] == outgoing.TransId);
                     blocks++;
                 }
@@ -330,9 +222,6 @@ namespace Communication.Tests
             }
             finally
             {
-                EvritraBusiness.IsBlueToothDemo = false;
-                CommunicationLayer.Instance.OnReceiveTransInfo -= onOffer;
-                _bt.On(() => link.Close());
                 Directory.Delete(dir, true);
             }
         }
@@ -340,7 +229,7 @@ namespace Communication.Tests
         [Fact]
         public void DispatcherRoutesEachPhoneMessageToItsHandler()
         {
-            Tuple<wclRfCommLink, ShareEndUser> conn = PhoneConnects(0x0A2B3C4D5E02, "Router phone");
+            Tuple<wclRfCommLink, ShareEndUser> conn = _bt.PhoneConnects(0x0A2B3C4D5E02, "Router phone");
             wclRfCommLink link = conn.Item1;
             ShareEndUser phone = conn.Item2;
             string file = Path.GetTempFileName();
@@ -352,39 +241,39 @@ namespace Communication.Tests
             TransManager.Instance.ReceivedTransCancel += onCancel;
             try
             {
-                Send(link, new { type = 100, devicename = "Router phone", ico = "p.png", wifiserver = "02:00:00:00:5E:02", aptype = 1, apaddr = "192.168.43.1", appwd = "secret" });
+                _bt.Send(link, new { type = 100, devicename = "Router phone", ico = "p.png", wifiserver = "02:00:00:00:5E:02", aptype = 1, apaddr = "192.168.43.1", appwd = "secret" });
                 Assert.Equal(new object[] { "p.png", "02:00:00:00:5E:02", 1, "192.168.43.1", "secret" },
                     new object[] { phone.UserIcon, phone.WifiDirectAddr, phone.ApType, phone.ApAddr, phone.ApPassword });
 
-                Send(link, new { type = 0, uuid = "r-0", filename = "a.txt", filesize = 5, count = 1 });
-                Send(link, new { type = 4, uuid = "r-4", filename = "pictures", filesize = 9, count = 2 });
+                _bt.Send(link, new { type = 0, uuid = "r-0", filename = "a.txt", filesize = 5, count = 1 });
+                _bt.Send(link, new { type = 4, uuid = "r-4", filename = "pictures", filesize = 9, count = 2 });
                 Assert.Equal(new[] { "r-0", "r-4" }, offers.Select(t => t.TransId));
                 Assert.IsType<PacketFile>(offers[0].Package);
                 Assert.IsType<PacketMultiFile>(offers[1].Package);
                 Assert.All(offers, t => Assert.Equal(EmTransDir.Receive, t.TransDir));
 
-                Send(link, new { type = 5, status = 3, uuid = "r-0" });
+                _bt.Send(link, new { type = 5, status = 3, uuid = "r-0" });
                 Assert.Same(offers[0], cancelled);
                 Assert.Equal(EmTransState.Cancel, offers[0].TranState);
 
                 PackageBase package = CommunicationLayer.Instance.CreatePackageFrom(file);
                 _bt.On(() => TransManager.Instance.StartTransPack(package, phone));
                 TransferInfo outgoing = phone.TransmissionList.Single(t => t.Package == package);
-                Send(link, new { type = 1, status = 2, uuid = outgoing.TransId });
+                _bt.Send(link, new { type = 1, status = 2, uuid = outgoing.TransId });
                 Assert.Equal(EmTransState.Refuse, outgoing.TranState);
 
                 EvritraBusiness.PhoneAsP2POwner = false;
-                Send(link, new { type = 3, status = 0, p2pAddr = "02:00:00:00:5E:12", alive = true });
+                _bt.Send(link, new { type = 3, status = 0, p2pAddr = "02:00:00:00:5E:12", alive = true });
                 Assert.True(EvritraBusiness.PhoneAsP2POwner);
                 Assert.Equal(EmUserUIState.ConnectConfirmed, phone.UserState);
 
                 // Unknown or untyped messages are dropped.
-                Send(link, new { type = 77 });
-                Send(link, new { status = 2 });
+                _bt.Send(link, new { type = 77 });
+                _bt.Send(link, new { status = 2 });
                 Assert.True(link.Connected);
 
                 // The phone ends the session: the PC drops its link.
-                Send(link, new { type = 2, status = 2 });
+                _bt.Send(link, new { type = 2, status = 2 });
                 Assert.False(link.Connected);
                 Assert.False(phone.BlueClient.IsConnected);
             }
@@ -394,6 +283,7 @@ namespace Communication.Tests
                 CommunicationLayer.Instance.OnReceiveTransInfo -= onOffer;
                 TransManager.Instance.ReceivedTransCancel -= onCancel;
                 _bt.On(() => link.Close());
+                TransManager.Queue.ClearAll();
                 File.Delete(file);
             }
         }
@@ -410,8 +300,8 @@ namespace Communication.Tests
 
             _bt.On(() => CommunicationLayer.Instance.ConnectGattServer(new ShareEndUser { BleAddr = 0x0A2B3C4D5E03 }, null));
 
-            BluetoothFixture.WaitFor(() => phone.GetGattValue(ssid).Length > 0);
-            Assert.Equal(BluetoothFixture.Ssid, Encoding.UTF8.GetString(phone.GetGattValue(ssid)));
+            WaitFor(() => phone.GetGattValue(ssid).Length > 0);
+            Assert.Equal(Ssid, Encoding.UTF8.GetString(phone.GetGattValue(ssid)));
             Assert.Empty(phone.GetGattValue(other));
         }
     }

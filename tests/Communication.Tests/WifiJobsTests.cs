@@ -14,47 +14,22 @@ using Xunit;
 namespace Communication.Tests
 {
     /// <summary>
-    /// The Wi-Fi side is one set of singletons wired once by Initilize, so these tests share it
-    /// and run alone.
-    /// </summary>
-    [CollectionDefinition("Wi-Fi", DisableParallelization = true)]
-    public class WifiCollection : ICollectionFixture<WifiSide>
-    {
-    }
-
-    public class WifiSide
-    {
-        public WifiSide()
-        {
-            CommunicationLayer.Instance.Initilize((int)EMApplicationMode.ScreenCopy);
-            // The file server binds in the background; a disconnect stops it later.
-            SpinWait.SpinUntil(() => WifiWraper.GetInstance().FileServerPort > 0, 10000);
-            Port = WifiWraper.GetInstance().FileServerPort;
-            State = CommunicationLayer.Instance.DeviceState;
-        }
-
-        public int Port { get; }
-
-        public EmDeviceState State { get; }
-    }
-
-    /// <summary>
     /// The Wi-Fi jobs against the phone stand-in. Under Mono the steps that go through the WPF
     /// dispatcher (the hello answer's hand-over to the UI thread, the UI notifications, finishing
     /// bookkeeping) cannot run; the tests check everything on either side of them.
     /// </summary>
-    [Collection("Wi-Fi")]
+    [Collection(CommunicationCollection.Name)]
     public class WifiJobsTests : IDisposable
     {
         private const int Wait = 10000;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "wifi_" + Guid.NewGuid().ToString("N"));
         private readonly List<Phone> _phones = new List<Phone>();
         private readonly List<ShareEndUser> _users = new List<ShareEndUser>();
-        private readonly WifiSide _side;
+        private readonly CommunicationStart _start;
 
-        public WifiJobsTests(WifiSide side)
+        public WifiJobsTests(CommunicationStart start)
         {
-            _side = side;
+            _start = start;
         }
 
         private Phone NewPhone()
@@ -92,6 +67,10 @@ namespace Communication.Tests
 
             Assert.True(Until(() => user.ConntionState == EmConnState.Wifi_Connedted_With_BlueErr));
             Assert.True(phone.WaitCommandConnected(Wait));
+            // The phone's file channel is taken up under its Bluetooth address. A file accepted
+            // before that waits for the channel, and only a phone found over Bluetooth (which
+            // this one skipped) gets it sent when the channel joins.
+            Assert.True(Until(() => CNettyFileServer.GetInstance().GetClientChannel(phone.BlueAddr) != null));
             return user;
         }
 
@@ -100,8 +79,8 @@ namespace Communication.Tests
         [Fact]
         public void InitilizeStartsTheFileServer_AndReportsTheRadio()
         {
-            Assert.True(_side.Port > 0);
-            Assert.True(_side.State.HasFlag(EmDeviceState.BlueAvailable));
+            Assert.True(_start.FileServerPort > 0);
+            Assert.True(_start.State.HasFlag(EmDeviceState.BlueAvailable));
         }
 
         [Fact]
@@ -113,8 +92,6 @@ namespace Communication.Tests
             Assert.Equal("127.0.0.1", user.Equipment.SDLHostIP);
             Assert.Equal(EmWifiWay.LocalNetWork, user.WifiWay);
             Assert.Equal(EmUserUIState.Connected, user.UserState);
-            // The phone's file channel was taken up under its Bluetooth address.
-            Assert.True(Until(() => CNettyFileServer.GetInstance().GetClientChannel(phone.BlueAddr) != null));
 
             phone.Send(new JObject { ["type"] = 999 });
             JObject beat = phone.WaitFor(m => m.Value<int>("type") == 999, Wait);
@@ -300,6 +277,9 @@ namespace Communication.Tests
                 WifiWraper.GetInstance().CommandChnlDisConnect(user);
             foreach (Phone phone in _phones)
                 phone.Dispose();
+            // A transfer whose end passes the WPF dispatcher stays registered, and the next
+            // accepted file would pick it as the one to send.
+            TransManager.Queue.ClearAll();
             try
             {
                 Directory.Delete(_dir, true);
