@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Windows;
 using System.Windows.Interop;
 
@@ -16,9 +15,6 @@ namespace PcToPhoneWindow.Common
         private const uint SWP_NOSIZE = 0x0001;
         private const uint SWP_NOMOVE = 0x0002;
         private const uint SWP_NOACTIVATE = 0x0010;
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         public static extern bool TerminateProcess(IntPtr hProcess, uint uExitCode);
@@ -44,13 +40,12 @@ namespace PcToPhoneWindow.Common
         /// </summary>
         public static bool LocalConfigTryGet(string key, ref string value, string iniPath, string section)
         {
-            StringBuilder buffer = new StringBuilder(1024);
-            int length = GetPrivateProfileString(section, key, string.Empty, buffer, buffer.Capacity, iniPath);
-            if (length <= 0)
+            string read;
+            if (!Communication.Common.EvritraBusiness.IniTryGet(iniPath, section, key, out read) || read.Length == 0)
             {
                 return false;
             }
-            value = buffer.ToString();
+            value = read;
             return true;
         }
 

@@ -138,7 +138,10 @@ namespace Communication.Common
             return value ?? string.Empty;
         }
 
-        private static bool IniTryGet(string file, string section, string key, out string value)
+        /// <summary>
+        /// [section] key of an ini file; true when the key is there.
+        /// </summary>
+        public static bool IniTryGet(string file, string section, string key, out string value)
         {
             value = string.Empty;
             try
