@@ -1,7 +1,8 @@
 // Stand-in for the NSIS uninstaller (nsis.exe in the install folder) that the real installer
 // payload lays out. Run as `nsis.exe /S _?=<install folder>`, it removes what the installer
 // stand-in laid out: Lite\ZalreFen.exe, Lite\Uninstall.exe and the uninstall registry key.
-// Without _?= it works on its own folder, as NSIS does.
+// _?= takes the rest of the line, spaces included; without it the stand-in works on its own folder,
+// as NSIS does.
 using System;
 using System.IO;
 using System.Linq;
@@ -15,8 +16,9 @@ namespace NsisUninstaller
 
         static int Main(string[] args)
         {
-            string dir = args.Where(a => a.StartsWith("_?=")).Select(a => a.Substring(3)).FirstOrDefault()
-                ?? AppDomain.CurrentDomain.BaseDirectory;
+            string line = string.Join(" ", args);
+            int at = line.IndexOf("_?=", StringComparison.Ordinal);
+            string dir = at < 0 ? AppDomain.CurrentDomain.BaseDirectory : line.Substring(at + 3);
             string lite = Path.Combine(dir, "Lite");
             foreach (var file in new[] { "ZalreFen.exe", "Uninstall.exe" })
             {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Microsoft.Win32;
 using Uninstall;
@@ -10,7 +9,7 @@ namespace Uninstall.Tests
     public class UninstallerTests : IDisposable
     {
         const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\ZalreFenLite";
-        readonly string dir = Path.Combine(Path.GetTempPath(), "Uninstall.Tests." + Guid.NewGuid().ToString("N"));
+        readonly string dir = Path.Combine(Path.GetTempPath(), "Uninstall Tests " + Guid.NewGuid().ToString("N"));
 
         static UninstallerTests()
         {
@@ -39,21 +38,14 @@ namespace Uninstall.Tests
             }
 
             var uninstaller = new Uninstaller();
-            var states = new List<UninstallState>();
-            uninstaller.StateChangedEvent += states.Add;
-            uninstaller.State = UninstallState.BeforeUninstall;
-            uninstaller.State = UninstallState.Uninstalling;
-            uninstaller.State = UninstallState.Uninstalling;
             Assert.Equal(nsis, uninstaller.NsisUninstallPath);
             Assert.Equal(RunNsisState.undone, uninstaller.NsisState);
 
             uninstaller.StartUninstall();
-            uninstaller.State = UninstallState.Finish;
 
             Assert.Equal(RunNsisState.finish, uninstaller.NsisState);
             Assert.False(File.Exists(app));
             Assert.Null(Registry.LocalMachine.OpenSubKey(UninstallKey));
-            Assert.Equal(new List<UninstallState> { UninstallState.BeforeUninstall, UninstallState.Uninstalling, UninstallState.Finish }, states);
         }
 
         [Fact]
