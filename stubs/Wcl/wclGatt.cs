@@ -193,11 +193,6 @@ namespace wclBluetooth
             OnDisconnect?.Invoke(this, Reason);
         }
 
-        internal void Changed(ushort Handle, byte[] Value)
-        {
-            OnCharacteristicChanged?.Invoke(this, Handle, (byte[])Value?.Clone());
-        }
-
         private wclRemoteDevice Device
         {
             get { lock (wclEventQueue.Lock) return State == wclClientState.csConnected ? FDevice : null; }

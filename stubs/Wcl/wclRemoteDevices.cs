@@ -163,22 +163,6 @@ namespace wclBluetooth
                 return Characteristic(Handle)?.Value;
         }
 
-        /// <summary>Changes a characteristic's value; with Notify, connected clients get OnCharacteristicChanged.</summary>
-        public void SetGattValue(ushort Handle, byte[] Value, bool Notify)
-        {
-            List<wclGattClient> clients;
-            lock (wclEventQueue.Lock)
-            {
-                GattEntry entry = Characteristic(Handle);
-                if (entry == null)
-                    throw new ArgumentException("No characteristic with this handle.", nameof(Handle));
-                entry.Value = Value ?? new byte[0];
-                clients = Notify ? new List<wclGattClient>(FGattClients) : new List<wclGattClient>();
-            }
-            foreach (wclGattClient client in clients)
-                client.Changed(Handle, Value);
-        }
-
         private GattEntry Characteristic(ushort Handle)
         {
             return FGatt.Find(e => !e.IsService && e.Handle == Handle);

@@ -1,6 +1,6 @@
 // Stand-in for the commercial Bluetooth/WLAN library's WLAN client (namespace wclWiFi).
 // The machine has no WLAN interface until a caller adds one (wclWiFiAdapters.Add) and gives it
-// networks in range; Connect joins one of them and records the profile it was given.
+// networks in range; Connect joins one of them.
 using System;
 using System.Collections.Generic;
 using wclCommon;
@@ -100,12 +100,6 @@ namespace wclWiFi
             return adapter;
         }
 
-        public static void Clear()
-        {
-            lock (FAdapters)
-                FAdapters.Clear();
-        }
-
         internal static List<wclWiFiAdapter> All()
         {
             lock (FAdapters)
@@ -132,12 +126,6 @@ namespace wclWiFi
         public string Description { get; }
         public List<wclWiFiAvailableNetwork> Networks { get; } = new List<wclWiFiAvailableNetwork>();
 
-        /// <summary>The SSID joined last (null before any Connect).</summary>
-        public string ConnectedSsid { get; private set; }
-        /// <summary>The profile XML the last Connect was given.</summary>
-        public string ConnectedProfile { get; private set; }
-        public wclWiFiBssType ConnectedBssType { get; private set; }
-
         internal int Join(string Profile, string Ssid, wclWiFiBssType BssType)
         {
             lock (Networks)
@@ -154,9 +142,6 @@ namespace wclWiFi
                         network.Flags &= ~wclWiFiAvailableNetworkFlags.nfConnected;
                     Networks[i] = network;
                 }
-                ConnectedSsid = Ssid;
-                ConnectedProfile = Profile;
-                ConnectedBssType = BssType;
             }
             return wclErrors.WCL_E_SUCCESS;
         }

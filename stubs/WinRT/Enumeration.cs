@@ -220,7 +220,6 @@ namespace Windows.Devices.Enumeration
 
     public class DeviceInformationCustomPairing
     {
-        public event TypedEventHandler<DeviceInformationCustomPairing, DevicePairingRequestedEventArgs> PairingRequested;
     }
 
     /// <summary>Pairs with the peer if it is in range and accepts; see WiFiDirectPeer.AcceptsPairing.</summary>

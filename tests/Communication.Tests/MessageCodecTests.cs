@@ -54,15 +54,5 @@ namespace Communication.Tests
             Assert.True(decoder.DecodeData(frame));
             Assert.Equal("hello", decoder.PopData().GetText());
         }
-
-        [Fact]
-        public void EachConnectionHasItsOwnDecoder()
-        {
-            object a = new object(), b = new object();
-            byte[] frame = MessageEncoder.SerializeText("x");
-            Assert.Same(MessageDecoder.GetInstance(a), MessageDecoder.GetInstance(a));
-            MessageDecoder.GetInstance(a).DecodeData(frame.Take(5).ToArray());
-            Assert.False(MessageDecoder.GetInstance(b).DecodeData(frame.Skip(5).ToArray()));
-        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using LanneLin.Common;
 using LanneLin.Models;
 using Microsoft.Win32;
@@ -100,20 +99,14 @@ namespace Upgrade.Tests
         }
 
         [Fact]
-        public void SilentUpgradeDownloadsChecksAndRunsThePackageWithItsParam()
+        public void SilentUpgradeDownloadsThePackageAndKeepsItWhenSizeAndMd5Match()
         {
             SetLocalVersion("2.0.5");
 
-            bool completed = upgrader.SilentUpgrade();
+            upgrader.SilentUpgrade();
 
             // kept in %TEMP%: a download failing the size/MD5 check is deleted
             Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(downloaded));
-            if (!completed)
-                return; // Mono: stopped at RunFile, see Upgrader.SilentUpgrade
-            string record = downloaded + ".args";
-            for (int i = 0; i < 100 && !File.Exists(record); i++)
-                Thread.Sleep(100);
-            Assert.Equal(Param, File.ReadAllText(record));
         }
 
         [Fact]

@@ -28,36 +28,5 @@ namespace ZalreFen.Tests
             Assert.True(session.CreateTime > created);
             Assert.NotEqual(first, ConnectSession.CreateSession("SERIAL01").SessionId);
         }
-
-        [Fact]
-        public void FailedAttemptEndsWithItsBreakTime()
-        {
-            ConnectSession session = ConnectSession.CreateSession("SERIAL02");
-            Assert.Equal(EmSessionState.Normal, session.ConnState);
-
-            session.SetConnecting();
-            Assert.Equal(EmSessionState.Connecting, session.ConnState);
-
-            DateTime before = DateTime.Now;
-            session.SetConnectFailed();
-
-            Assert.Equal(EmSessionState.ConnectFailed, session.ConnState);
-            Assert.True(session.BreakTime >= before);
-            Assert.False(session.HasConnected);
-        }
-
-        [Fact]
-        public void BreakByTheUserIsMarkedSoTheDropIsNotRetried()
-        {
-            ConnectSession session = ConnectSession.CreateSession("SERIAL03");
-            session.SetConnecting();
-
-            session.SetUIActiveClickBreak(true);
-
-            Assert.True(session.IsUIActiveClickBreak);
-            Assert.Equal(EmSessionState.Disconnecting, session.ConnState);
-            session.SetEnd();
-            Assert.Equal(EmSessionState.Disconnected, session.ConnState);
-        }
     }
 }

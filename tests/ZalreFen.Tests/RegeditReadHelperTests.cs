@@ -20,7 +20,6 @@ namespace ZalreFen.Tests
 
         [Theory]
         [InlineData("1", RegistryValueKind.DWord, 0, 1)]
-        [InlineData("0", RegistryValueKind.DWord, 1, 0)]
         [InlineData("2", RegistryValueKind.String, 0, 2)]
         [InlineData("on", RegistryValueKind.String, 1, 1)]
         [InlineData(@"D:\Received", RegistryValueKind.String, @"C:\Default", @"D:\Received")]

@@ -41,7 +41,7 @@ namespace PcToPhoneWindow.Common
         }
 
         /// <summary>
-        /// Writes HKCU\subKey\name, creating the key when it is missing. With a DWord or QWord
+        /// Writes HKCU\subKey\name, creating the key when it is missing. With a DWord
         /// kind the text must be a number ("1", "0", "150"); otherwise it is stored as a string.
         /// </summary>
         public static bool SetOrCreateCurrentUser(string subKey, string name, string value, RegistryValueKind kind = RegistryValueKind.DWord)
@@ -53,10 +53,6 @@ namespace PcToPhoneWindow.Common
                     if (kind == RegistryValueKind.DWord && int.TryParse(value, out int number))
                     {
                         key.SetValue(name, number, RegistryValueKind.DWord);
-                    }
-                    else if (kind == RegistryValueKind.QWord && long.TryParse(value, out long longNumber))
-                    {
-                        key.SetValue(name, longNumber, RegistryValueKind.QWord);
                     }
                     else
                     {
