@@ -99,10 +99,11 @@ namespace PcToPhoneWindow.Control
         }
 
         /// <summary>
-        /// Turns key mapping on with the current game's map, as the tip window does.
+        /// Turns key mapping on: sets the master switch, then applies the current game's map as the tip window does.
         /// </summary>
         private void Open_Click(object sender, RoutedEventArgs e)
         {
+            AppManager.Instance.UpdateSettingConfig();
             HideToast();
             if (AppManager.Instance.IsShowKeyUI())
             {

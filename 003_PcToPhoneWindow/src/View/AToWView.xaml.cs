@@ -1129,6 +1129,7 @@ namespace PcToPhoneWindow.View
         Left -= leftwidth;
         t.X = -leftw;
       }
+      AppManager.Instance.MainViewModel.IsFolding = t.X >= 0;
 
       // The relayout is queued rather than run inline, so it sees the new column widths.
       DelayWorker.DelayInvoke(0, () =>
