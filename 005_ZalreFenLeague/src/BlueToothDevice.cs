@@ -275,6 +275,7 @@ namespace ZalreFen.League
         /// </summary>
         private void Server_OnWrite(object sender, wclGattLocalCharacteristic characteristic, long address, byte[] data)
         {
+            TransStateHolder.Instance.WorkState = EmWorkState.Receiving_GattConnect;
             serverInvoke?.ServerWriteValue(Encoding.UTF8.GetString(data));
         }
         #endregion

@@ -2,9 +2,11 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text;
 using System.Threading;
 using Communication.Model;
 using Newtonsoft.Json.Linq;
+using wclBluetooth;
 using ZalreFen.League;
 using Xunit;
 
@@ -84,13 +86,43 @@ namespace League.Tests
             }
         }
 
+        [Fact]
+        public void APhoneStartedLinkIsTakenUp()
+        {
+            using (var phone = new PhoneStandIn(TaskId, new byte[1]))
+            {
+                try
+                {
+                    Link(phone);
+
+                    Assert.Equal(EmWorkState.Receiving_WebSocketOk, TransStateHolder.Instance.WorkState);
+                    Assert.True(WebSocketPorter.Instance.IsCurrentHostAlive());
+                }
+                finally
+                {
+                    Unlink();
+                }
+            }
+        }
+
         /// <summary>
-        /// Opens the PC's WebSocket to the phone and waits for the phone's handshake to make it the
-        /// linked client; returns the transfer the phone's sendRequest for TaskId gives.
+        /// The phone starts the link: it writes its link details to this PC's GATT server, and the
+        /// PC opens its WebSocket to the phone (as TransManager.ServerWriteValue does; that method
+        /// names WPF's Application and does not run under Mono). Waits for the phone's handshake to
+        /// make it the linked client; returns the transfer the phone's sendRequest for TaskId gives.
         /// </summary>
         private static TransferInfo Link(PhoneStandIn phone)
         {
-            TransStateHolder.Instance.WorkState = EmWorkState.Receiving_WifiConnected;
+            BlueUserManger.Instance.InitGattServer();
+            var write = new wclGattUuid { LongUuid = BlueToothDevice.WRITE_UUID };
+            try
+            {
+                wclRemoteDevices.Add(0x0A0B0C0D0E01, "Pad").WriteLocal(write, Encoding.UTF8.GetBytes($"{{\"name\":\"Pad\",\"port\":{phone.Port}}}"));
+            }
+            catch (FileNotFoundException)
+            {
+                // PresentationFramework, which ServerWriteValue names
+            }
             TransManager.Instance.G_PhonePort = phone.Port;
             WebSocketPorter.Instance.ConnectToServer(TransManager.Instance, "127.0.0.1", phone.Port);
             Stopwatch watch = Stopwatch.StartNew();
