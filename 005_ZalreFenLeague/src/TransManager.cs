@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
@@ -138,6 +139,15 @@ namespace ZalreFen.League
             trInfo.Package = package;
             trInfo.EndUser = enduser;
             trInfo.TranState = EmTransState.Wait;
+            if (package is PacketMultiFile)
+            {
+                // The phone downloads a package of several files as one zip of them (GetZipFilePathById).
+                var multifile = package as PacketMultiFile;
+                multifile.CurrentFileFullPath = Path.Combine(Path.GetTempPath(), multifile.PackageId + ".zip");
+                using (ZipArchive zip = new ZipArchive(File.Create(multifile.CurrentFileFullPath), ZipArchiveMode.Create))
+                    foreach (PacketFile file in multifile.InnerFiles)
+                        zip.CreateEntryFromFile(file.FileFullPath, file.Name);
+            }
             Queue.Register(enduser.UserName, package.Name, trInfo);
             enduser.AddTrans(trInfo);
         }

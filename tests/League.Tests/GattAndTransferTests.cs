@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Linq;
 using Communication.Model;
@@ -38,19 +39,53 @@ namespace League.Tests
             icomm.SendFile(phone, icomm.CreatePackageFrom(file));
 
             TransferInfo queued = icomm.GetTransferList().Single(t => t.EndUser == phone);
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
-            var get = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{WebSocketPorter.Instance.Port}/download?taskId={queued.TransId}");
-            get.Timeout = 10000;
-            byte[] served;
-            using (WebResponse response = get.GetResponse())
-            using (var body = new MemoryStream())
-            {
-                response.GetResponseStream().CopyTo(body);
-                served = body.ToArray();
-            }
-            WebSocketPorter.Instance.ServerStop();
+            byte[] served = Download(queued.TransId);
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, served);
             Assert.Equal(EmTransState.Wait, queued.TranState);
+        }
+
+        [Fact]
+        public void SeveralFilesQueuedForAPhoneAreServedAsOneZip()
+        {
+            string[] files = { Path.Combine(Path.GetTempPath(), "league-a.bin"), Path.Combine(Path.GetTempPath(), "league-b.bin") };
+            File.WriteAllBytes(files[0], new byte[] { 1, 2 });
+            File.WriteAllBytes(files[1], new byte[] { 3 });
+            LeagueCommunication icomm = LeagueCommunication.GetInstance();
+            icomm.Initilize(0);
+            var phone = new ShareEndUser { UserName = "Tab", BleAddr = 0x0102030406 };
+
+            icomm.SendFile(phone, icomm.CreatePackageFrom(files));
+
+            TransferInfo queued = icomm.GetTransferList().Single(t => t.EndUser == phone);
+            using (var zip = new ZipArchive(new MemoryStream(Download(queued.TransId))))
+            {
+                Assert.Equal(new[] { "league-a.bin", "league-b.bin" }, zip.Entries.Select(e => e.FullName));
+                Assert.Equal(2, zip.Entries[0].Length);
+                Assert.Equal(1, zip.Entries[1].Length);
+            }
+        }
+
+        /// <summary>
+        /// The phone's GET of /download from this PC's HTTPS server; stops the server after.
+        /// </summary>
+        private static byte[] Download(string taskId)
+        {
+            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            var get = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{WebSocketPorter.Instance.Port}/download?taskId={taskId}");
+            get.Timeout = 10000;
+            try
+            {
+                using (WebResponse response = get.GetResponse())
+                using (var body = new MemoryStream())
+                {
+                    response.GetResponseStream().CopyTo(body);
+                    return body.ToArray();
+                }
+            }
+            finally
+            {
+                WebSocketPorter.Instance.ServerStop();
+            }
         }
     }
 }
