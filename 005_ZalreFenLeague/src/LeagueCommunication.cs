@@ -223,6 +223,10 @@ namespace ZalreFen.League
         /// </summary>
         public void Initilize(int n)
         {
+            // Runs once: the program and its connection prompt both call it, and a second run would
+            // wire every handler below again.
+            if (bluemanager != null)
+                return;
             // Must run before any GATT call, because it fills bluemanager.
             bluemanager = BlueUserManger.Instance;
 
@@ -240,8 +244,7 @@ namespace ZalreFen.League
             TransManager.Instance.OnFileTransferOver += Instance_OnFileTransferOver;
             TransManager.Instance.OnErrorState += Instance_OnErrorState;
             // Removing before adding keeps a handler from being attached twice if Initilize is
-            // called again. The other subscriptions here do not do this, so a repeated call
-            // doubles them.
+            // called again.
             TransManager.Instance.OnReceiveConnectionRequest -= Instance_OnReceiveConnectionRequest;
             TransManager.Instance.OnReceiveConnectionRequest += Instance_OnReceiveConnectionRequest;
             TransManager.Instance.OnReceiveConnectionResponse -= Instance_OnReceiveConnectionResponse;

@@ -1370,6 +1370,9 @@ namespace ZalreFen.League
             string url = package.FileFullPath;
             package.FileFullPath = GetDownloadZipPath(package.Name);
             tranInfo.TranState = EmTransState.Sending;
+            // The phone's own certificate is accepted for the phone's host, as MainWindow's download from the phone does.
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) =>
+                errors == System.Net.Security.SslPolicyErrors.None || (sender as System.Net.HttpWebRequest)?.RequestUri.Host == new Uri(url).Host;
             System.Net.WebClient wc = new System.Net.WebClient();
             wc.DownloadFileCompleted += Wc_DownloadFileCompleted;
             _logger.Info("开始下载 " + url + " -> " + package.FileFullPath);

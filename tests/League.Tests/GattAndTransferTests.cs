@@ -70,8 +70,8 @@ namespace League.Tests
         /// </summary>
         private static byte[] Download(string taskId)
         {
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             var get = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{WebSocketPorter.Instance.Port}/download?taskId={taskId}");
+            get.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             get.Timeout = 10000;
             try
             {

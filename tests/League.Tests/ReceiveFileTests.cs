@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Communication.Model;
@@ -15,9 +15,9 @@ namespace League.Tests
     /// <summary>
     /// Files a phone sends to this PC (the PC is the WebSocket client). The phone's sendRequest
     /// goes through TransManager.Client_OnMessage, which queues onto WPF's Application dispatcher
-    /// and so does not run under Mono: each test hands LeagueCommunication the transfer that the
-    /// request gives (the phone's download URL on the linked host and port), as the dispatcher
-    /// would.
+    /// and so does not run under Mono: each test raises TransManager's offer (OnReceiveTransInfo) of
+    /// the transfer that the request gives (the phone's download URL on the linked host and port),
+    /// as the dispatcher would, or hands that transfer to LeagueCommunication.
     /// </summary>
     public class ReceiveFileTests
     {
@@ -29,19 +29,24 @@ namespace League.Tests
         public void AcceptDownloadsThePhonesFileAndSendsItsStatus(bool phoneHasFile, int statusType, EmTransState state)
         {
             byte[] bytes = { 9, 8, 7, 6, 5, 4, 3 };
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             LeagueCommunication icomm = LeagueCommunication.GetInstance();
+            // The program starts it, and its connection prompt starts it again.
+            icomm.Initilize(0);
             icomm.Initilize(0);
             using (var phone = new PhoneStandIn(phoneHasFile ? TaskId : "other", bytes))
             using (var changed = new ManualResetEventSlim())
             {
                 TransferInfo trInfo = Link(phone);
                 Action<TransferInfo> onChanged = t => { if (t == trInfo && t.TranState == state) changed.Set(); };
+                int accepts = 0;
+                // The League program accepts each offer (AppManager.Start).
+                Action<TransferInfo> accept = t => { accepts++; icomm.DoAcceptTrans(t); };
                 icomm.OnFileTransferStatusChanged += onChanged;
+                icomm.OnReceiveTransInfo += accept;
                 string saved = null;
                 try
                 {
-                    icomm.DoAcceptTrans(trInfo);
+                    ((Action<TransferInfo>)typeof(TransManager).GetField("OnReceiveTransInfo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TransManager.Instance))(trInfo);
 
                     MiProtocalData status = MiProtocalData.ParseString(Next(phone, f => f.Contains(":status?")));
                     Assert.True(changed.Wait(10000));
@@ -49,12 +54,14 @@ namespace League.Tests
                     Assert.Equal(EmHeadType.Action, status.HeadType);
                     Assert.Equal(TaskId, status.Extra.taskId);
                     Assert.Equal(statusType, status.Extra.type);
+                    Assert.Equal(1, accepts);
                     if (phoneHasFile)
                         Assert.Equal(bytes, File.ReadAllBytes(saved));
                 }
                 finally
                 {
                     icomm.OnFileTransferStatusChanged -= onChanged;
+                    icomm.OnReceiveTransInfo -= accept;
                     Unlink();
                     if (saved != null && File.Exists(saved))
                         File.Delete(saved);
