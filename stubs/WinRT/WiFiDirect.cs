@@ -126,7 +126,7 @@ namespace Windows.Devices.WiFiDirect
     {
         public bool IsEnabled { get; set; }
         public string Ssid { get; set; }
-        public Windows.Security.Credentials.PasswordCredential Passphrase { get; set; }
+        public Windows.Security.Credentials.PasswordCredential Passphrase { get; set; } = new Windows.Security.Credentials.PasswordCredential();
     }
 
     public class WiFiDirectAdvertisement

@@ -797,7 +797,7 @@ namespace PcToPhoneWindow.Common
         }
         private void Icomm_league_OnFileTransferStatusChanged(TransferInfo trinfo)
         {
-            if (trinfo.TranState == EmTransState.TransFinished)
+            if (trinfo.TranState == EmTransState.TransFinished && trinfo.TransDir == EmTransDir.Receive)
             {
                 Process.Start((trinfo.Package as PacketFile).FileFullPath);
             }
