@@ -1,10 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using Communication.Model;
 using Newtonsoft.Json.Linq;
+using wclBluetooth;
 using ZalreFen.League;
 using Xunit;
 
@@ -13,9 +15,9 @@ namespace League.Tests
     /// <summary>
     /// Files a phone sends to this PC (the PC is the WebSocket client). The phone's sendRequest
     /// goes through TransManager.Client_OnMessage, which queues onto WPF's Application dispatcher
-    /// and so does not run under Mono: each test hands LeagueCommunication the transfer that the
-    /// request gives (the phone's download URL on the linked host and port), as the dispatcher
-    /// would.
+    /// and so does not run under Mono: each test raises TransManager's offer (OnReceiveTransInfo) of
+    /// the transfer that the request gives (the phone's download URL on the linked host and port),
+    /// as the dispatcher would, or hands that transfer to LeagueCommunication.
     /// </summary>
     public class ReceiveFileTests
     {
@@ -27,19 +29,24 @@ namespace League.Tests
         public void AcceptDownloadsThePhonesFileAndSendsItsStatus(bool phoneHasFile, int statusType, EmTransState state)
         {
             byte[] bytes = { 9, 8, 7, 6, 5, 4, 3 };
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             LeagueCommunication icomm = LeagueCommunication.GetInstance();
+            // The program starts it, and its connection prompt starts it again.
+            icomm.Initilize(0);
             icomm.Initilize(0);
             using (var phone = new PhoneStandIn(phoneHasFile ? TaskId : "other", bytes))
             using (var changed = new ManualResetEventSlim())
             {
                 TransferInfo trInfo = Link(phone);
                 Action<TransferInfo> onChanged = t => { if (t == trInfo && t.TranState == state) changed.Set(); };
+                int accepts = 0;
+                // The League program accepts each offer (AppManager.Start).
+                Action<TransferInfo> accept = t => { accepts++; icomm.DoAcceptTrans(t); };
                 icomm.OnFileTransferStatusChanged += onChanged;
+                icomm.OnReceiveTransInfo += accept;
                 string saved = null;
                 try
                 {
-                    icomm.DoAcceptTrans(trInfo);
+                    ((Action<TransferInfo>)typeof(TransManager).GetField("OnReceiveTransInfo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TransManager.Instance))(trInfo);
 
                     MiProtocalData status = MiProtocalData.ParseString(Next(phone, f => f.Contains(":status?")));
                     Assert.True(changed.Wait(10000));
@@ -47,12 +54,14 @@ namespace League.Tests
                     Assert.Equal(EmHeadType.Action, status.HeadType);
                     Assert.Equal(TaskId, status.Extra.taskId);
                     Assert.Equal(statusType, status.Extra.type);
+                    Assert.Equal(1, accepts);
                     if (phoneHasFile)
                         Assert.Equal(bytes, File.ReadAllBytes(saved));
                 }
                 finally
                 {
                     icomm.OnFileTransferStatusChanged -= onChanged;
+                    icomm.OnReceiveTransInfo -= accept;
                     Unlink();
                     if (saved != null && File.Exists(saved))
                         File.Delete(saved);
@@ -84,13 +93,43 @@ namespace League.Tests
             }
         }
 
+        [Fact]
+        public void APhoneStartedLinkIsTakenUp()
+        {
+            using (var phone = new PhoneStandIn(TaskId, new byte[1]))
+            {
+                try
+                {
+                    Link(phone);
+
+                    Assert.Equal(EmWorkState.Receiving_WebSocketOk, TransStateHolder.Instance.WorkState);
+                    Assert.True(WebSocketPorter.Instance.IsCurrentHostAlive());
+                }
+                finally
+                {
+                    Unlink();
+                }
+            }
+        }
+
         /// <summary>
-        /// Opens the PC's WebSocket to the phone and waits for the phone's handshake to make it the
-        /// linked client; returns the transfer the phone's sendRequest for TaskId gives.
+        /// The phone starts the link: it writes its link details to this PC's GATT server, and the
+        /// PC opens its WebSocket to the phone (as TransManager.ServerWriteValue does; that method
+        /// names WPF's Application and does not run under Mono). Waits for the phone's handshake to
+        /// make it the linked client; returns the transfer the phone's sendRequest for TaskId gives.
         /// </summary>
         private static TransferInfo Link(PhoneStandIn phone)
         {
-            TransStateHolder.Instance.WorkState = EmWorkState.Receiving_WifiConnected;
+            BlueUserManger.Instance.InitGattServer();
+            var write = new wclGattUuid { LongUuid = BlueToothDevice.WRITE_UUID };
+            try
+            {
+                wclRemoteDevices.Add(0x0A0B0C0D0E01, "Pad").WriteLocal(write, Encoding.UTF8.GetBytes($"{{\"name\":\"Pad\",\"port\":{phone.Port}}}"));
+            }
+            catch (FileNotFoundException)
+            {
+                // PresentationFramework, which ServerWriteValue names
+            }
             TransManager.Instance.G_PhonePort = phone.Port;
             WebSocketPorter.Instance.ConnectToServer(TransManager.Instance, "127.0.0.1", phone.Port);
             Stopwatch watch = Stopwatch.StartNew();
