@@ -1,7 +1,7 @@
 // Stand-in for the commercial Bluetooth/WLAN library's GATT client and GATT server
 // (namespace wclBluetooth). The client reads and writes the GATT database of a device a caller
-// put in range (wclRemoteDevice.AddGattService/AddGattCharacteristic); the server answers the
-// reads, writes and subscriptions such a device makes (wclRemoteDevice.ReadLocal/...).
+// put in range (wclRemoteDevice.AddGattService/AddGattCharacteristic); the server takes the
+// writes such a device makes (wclRemoteDevice.WriteLocal); no device reads or subscribes.
 // Devices here hold no descriptors.
 using System;
 using System.Collections.Generic;
@@ -328,20 +328,6 @@ namespace wclBluetooth
             return null;
         }
 
-        internal static int RemoteRead(wclRemoteDevice Device, wclGattUuid Uuid, out byte[] Value)
-        {
-            Value = null;
-            wclGattLocalCharacteristic characteristic = Find(Uuid, out wclGattServer server);
-            if (characteristic == null)
-                return wclErrors.WCL_E_GATT_NOT_FOUND;
-            if ((characteristic.Props & wclGattLocalCharacteristicProperty.Read) == 0)
-                return wclErrors.WCL_E_GATT_NOT_PERMITTED;
-            wclGattLocalCharacteristicValue value = new wclGattLocalCharacteristicValue();
-            server.OnRead?.Invoke(server, characteristic, Device.Address, value);
-            Value = value.Data ?? new byte[0];
-            return wclErrors.WCL_E_SUCCESS;
-        }
-
         internal static int RemoteWrite(wclRemoteDevice Device, wclGattUuid Uuid, byte[] Value)
         {
             wclGattLocalCharacteristic characteristic = Find(Uuid, out wclGattServer server);
@@ -350,19 +336,6 @@ namespace wclBluetooth
             if ((characteristic.Props & wclGattLocalCharacteristicProperty.Write) == 0)
                 return wclErrors.WCL_E_GATT_NOT_PERMITTED;
             server.OnWrite?.Invoke(server, characteristic, Device.Address, (byte[])Value.Clone());
-            return wclErrors.WCL_E_SUCCESS;
-        }
-
-        internal static int RemoteSubscribe(wclRemoteDevice Device, wclGattUuid Uuid, bool Subscribe)
-        {
-            wclGattLocalCharacteristic characteristic = Find(Uuid, out wclGattServer server);
-            if (characteristic == null)
-                return wclErrors.WCL_E_GATT_NOT_FOUND;
-            characteristic.Subscribe(Device, Subscribe);
-            if (Subscribe)
-                server.OnSubscribed?.Invoke(server, characteristic, Device.Address);
-            else
-                server.OnUnsubscribed?.Invoke(server, characteristic, Device.Address);
             return wclErrors.WCL_E_SUCCESS;
         }
     }
@@ -394,8 +367,6 @@ namespace wclBluetooth
 
     public class wclGattLocalCharacteristic
     {
-        private readonly List<wclRemoteDevice> FSubscribers = new List<wclRemoteDevice>();
-
         internal wclGattLocalCharacteristic(wclGattUuid Uuid, wclGattLocalCharacteristicProperty Props)
         {
             this.Uuid = Uuid;
@@ -405,43 +376,22 @@ namespace wclBluetooth
         public wclGattUuid Uuid { get; }
         public wclGattLocalCharacteristicProperty Props { get; }
 
-        internal void Subscribe(wclRemoteDevice Device, bool Subscribe)
-        {
-            lock (wclEventQueue.Lock)
-            {
-                FSubscribers.Remove(Device);
-                if (Subscribe)
-                    FSubscribers.Add(Device);
-            }
-        }
-
-        /// <summary>Sends Data to the subscribed device at Address, or to every subscriber when Address is 0.</summary>
+        /// <summary>Sends Data to the subscribed device at Address, or to every subscriber when Address is 0:
+        /// no device subscribes here, so it reaches none.</summary>
         public int Notify(long Address, byte[] Data)
         {
             if (Data == null)
                 return wclErrors.WCL_E_INVALID_ARGUMENT;
-            List<wclRemoteDevice> targets;
-            lock (wclEventQueue.Lock)
-                targets = FSubscribers.FindAll(d => Address == 0 || d.Address == Address);
-            if (Address != 0 && targets.Count == 0)
-                return wclErrors.WCL_E_CONNECTION_NOT_ACTIVE;
-            foreach (wclRemoteDevice device in targets)
-                device.Notified(Data);
-            return wclErrors.WCL_E_SUCCESS;
+            return Address == 0 ? wclErrors.WCL_E_SUCCESS : wclErrors.WCL_E_CONNECTION_NOT_ACTIVE;
         }
     }
 
-    /// <summary>The value a read request gets, filled by the OnRead handler.</summary>
+    /// <summary>The value a read request gets, filled by the OnRead handler (no device reads here).</summary>
     public class wclGattLocalCharacteristicValue
     {
-        internal byte[] Data { get; private set; }
-
         public int SetData(byte[] Data)
         {
-            if (Data == null)
-                return wclErrors.WCL_E_INVALID_ARGUMENT;
-            this.Data = (byte[])Data.Clone();
-            return wclErrors.WCL_E_SUCCESS;
+            return Data == null ? wclErrors.WCL_E_INVALID_ARGUMENT : wclErrors.WCL_E_SUCCESS;
         }
     }
 }

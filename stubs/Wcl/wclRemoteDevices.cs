@@ -61,7 +61,6 @@ namespace wclBluetooth
         private readonly List<wclRfCommLink> FLinks = new List<wclRfCommLink>();
         private readonly List<GattEntry> FGatt = new List<GattEntry>();
         private readonly List<wclGattClient> FGattClients = new List<wclGattClient>();
-        private readonly List<byte[]> FNotifications = new List<byte[]>();
         private ushort FNextHandle = 1;
 
         internal wclRemoteDevice(long Address, string Name, wclBluetoothDeviceType DeviceType)
@@ -227,42 +226,10 @@ namespace wclBluetooth
         #endregion
 
         #region The device as a client of this machine's GATT server (wclGattServer)
-        /// <summary>Reads a characteristic of this machine's running GATT server.</summary>
-        public int ReadLocal(wclGattUuid Characteristic, out byte[] Value)
-        {
-            return wclGattServer.RemoteRead(this, Characteristic, out Value);
-        }
-
+        /// <summary>Writes a characteristic of this machine's running GATT server.</summary>
         public int WriteLocal(wclGattUuid Characteristic, byte[] Value)
         {
             return wclGattServer.RemoteWrite(this, Characteristic, Value);
-        }
-
-        public int SubscribeLocal(wclGattUuid Characteristic)
-        {
-            return wclGattServer.RemoteSubscribe(this, Characteristic, true);
-        }
-
-        public int UnsubscribeLocal(wclGattUuid Characteristic)
-        {
-            return wclGattServer.RemoteSubscribe(this, Characteristic, false);
-        }
-
-        /// <summary>Takes the values this machine's GATT server notified to the device so far.</summary>
-        public List<byte[]> TakeNotifications()
-        {
-            lock (wclEventQueue.Lock)
-            {
-                List<byte[]> taken = new List<byte[]>(FNotifications);
-                FNotifications.Clear();
-                return taken;
-            }
-        }
-
-        internal void Notified(byte[] Value)
-        {
-            lock (wclEventQueue.Lock)
-                FNotifications.Add((byte[])Value.Clone());
         }
         #endregion
     }

@@ -207,30 +207,10 @@ namespace Windows.Devices.WiFiDirect
         }
     }
 
-    /// <summary>Hears the connection requests peers make (WiFiDirectPeer.RequestConnection).</summary>
+    /// <summary>Hears the connection requests peers make: no peer here makes one.</summary>
     public class WiFiDirectConnectionListener
     {
-        private static readonly List<WiFiDirectConnectionListener> FListeners = new List<WiFiDirectConnectionListener>();
-
-        public WiFiDirectConnectionListener()
-        {
-            lock (FListeners)
-                FListeners.Add(this);
-        }
-
         public event TypedEventHandler<WiFiDirectConnectionListener, WiFiDirectConnectionRequestedEventArgs> ConnectionRequested;
-
-        internal static void Request(WiFiDirectPeer Peer)
-        {
-            List<WiFiDirectConnectionListener> listeners;
-            lock (FListeners)
-                listeners = new List<WiFiDirectConnectionListener>(FListeners);
-            foreach (WiFiDirectConnectionListener listener in listeners)
-            {
-                WiFiDirectConnectionRequestedEventArgs args = new WiFiDirectConnectionRequestedEventArgs(new WiFiDirectConnectionRequest(new DeviceInformation(Peer)));
-                ThreadPool.QueueUserWorkItem(_ => listener.ConnectionRequested?.Invoke(listener, args));
-            }
-        }
     }
 
     /// <summary>The Wi-Fi Direct peers in range of this machine; none unless a caller adds one.</summary>
@@ -325,12 +305,6 @@ namespace Windows.Devices.WiFiDirect
                 FName = value;
                 DeviceWatcher.PeerRenamed(this);
             }
-        }
-
-        /// <summary>The peer asks to connect to this machine; connection listeners hear it.</summary>
-        public void RequestConnection()
-        {
-            WiFiDirectConnectionListener.Request(this);
         }
 
         /// <summary>The link drops; every device object for the peer raises ConnectionStatusChanged.</summary>
