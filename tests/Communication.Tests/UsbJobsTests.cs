@@ -133,12 +133,18 @@ namespace Communication.Tests
         public async Task FilesPushedToThePhoneAndPulledBackKeepTheirContent()
         {
             ShareEndUser phone = Attach("SER-P");
-            string one = PcFile("one.bin", 300000, 7), two = PcFile("two.txt", 5000, 3);
+            string one = PcFile("one.bin", 300000, 7), two = PcFile("two.txt", 5000, 3), three = PcFile("three.txt", 4000, 5);
 
             // Several files go as one package; the main program joins folder and name with '\'.
+            // Another drop follows at once.
             USBCommLayer.Instance.SendFile(phone, USBCommLayer.Instance.CreateUSBPackageFrom(new[] { one, two }, new[] { one, two },
                 new[] { "/sdcard/Download\\one.bin", "/sdcard/Download\\two.txt" }, new[] { 300000L, 5000L }));
-            await WaitFor(() => Finished("one.bin") && Finished("two.txt"));
+            USBCommLayer.Instance.SendFile(phone, USBCommLayer.Instance.CreateUSBPackageFrom(three, three, "/sdcard/Download/three.txt", 4000));
+            await WaitFor(() => Finished("one.bin") && Finished("two.txt") && Finished("three.txt"));
+            // Each file went once: no numbered second copy on the phone, one finish each.
+            Assert.Equal(new[] { "one.bin", "three.txt", "two.txt" },
+                Directory.GetFiles(Path.Combine(_root, "SER-P", "sdcard", "Download")).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(3, _events.Count(e => e.Item2 == EmTransState.Finish));
             Assert.Equal(File.ReadAllBytes(one), File.ReadAllBytes(Path.Combine(_root, "SER-P", "sdcard", "Download", "one.bin")));
             Assert.Equal(File.ReadAllBytes(two), File.ReadAllBytes(Path.Combine(_root, "SER-P", "sdcard", "Download", "two.txt")));
             Assert.Contains(_events, e => e.Item1 == "one.bin" && e.Item3 > 0 && e.Item3 < 100);
@@ -152,6 +158,7 @@ namespace Communication.Tests
             Assert.Equal(EmTransDir.Receive, pulled.TransDir);
             Assert.Equal(EmTransState.Finish, pulled.TranState);
             Assert.Equal(100, pulled.Progress);
+            Assert.Equal(back, ((PacketFile)pulled.Package).FileFullPath);
         }
 
         [Fact]

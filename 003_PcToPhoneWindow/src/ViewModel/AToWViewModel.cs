@@ -6,11 +6,13 @@ using NLog;
 using PcToPhoneWindow.Common;
 using PcToPhoneWindow.View;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Windows;
+using System.Windows.Data;
 using System.Windows.Input;
 
 namespace PcToPhoneWindow.ViewModel
@@ -48,6 +50,9 @@ namespace PcToPhoneWindow.ViewModel
             LoginVM.ShareEndUsers = AppManager.Instance.GetDeviceList();
             DebugHelpVM = new DebugHelpViewModel();
             TransferInfoList = CommunicationLayer.Instance.GetTransferList();
+            // Transfers are also registered on pool threads: the list's bindings take those
+            // changes, reading it under the lock they are made under.
+            BindingOperations.EnableCollectionSynchronization(TransferInfoList, ((ICollection)TransferInfoList).SyncRoot);
             CurrentTransferInfoList = new List<string>();
             QuitFullScreenBtnCommand = new CommandBase(QuitFullScreenMode);
         }

@@ -763,7 +763,8 @@ namespace Communication.Common
 
         /// <summary>
         /// Files of a USB copy: source and target path and size of each; the name is taken from
-        /// <paramref name="files"/> or, without it, from the source path.
+        /// <paramref name="files"/> or, without it, from the source path. A copy from the phone
+        /// names no local files: its file on this PC is the target.
         /// </summary>
         public static PackageBase USBPacketLoadFiles(string[] files, string[] oPath, string[] dPath, long[] fileSize, bool single)
         {
@@ -777,6 +778,7 @@ namespace Communication.Common
                 {
                     PackageId = Guid.NewGuid(),
                     Name = name,
+                    FileFullPath = files == null && dPath != null && i < dPath.Length ? dPath[i] : null,
                     OriginalPath = oPath[i],
                     DestinationPath = dPath != null && i < dPath.Length ? dPath[i] : null,
                     FileSize = size,

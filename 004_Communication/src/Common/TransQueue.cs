@@ -1,4 +1,5 @@
 using Communication.Model;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -17,6 +18,7 @@ namespace Communication.Common
         protected readonly object _lock = new object();
         private readonly List<TransferInfo> _active = new List<TransferInfo>();
         private readonly ObservableCollection<TransferInfo> _all = new ObservableCollection<TransferInfo>();
+        private readonly HashSet<string> _started = new HashSet<string>();
 
         /// <summary>
         /// For each active transfer id, the peer and package it was registered with.
@@ -31,7 +33,8 @@ namespace Communication.Common
                 _active.Add(trans);
                 dicNameTrans[trans.TransId] = user + "/" + pkgName;
                 if (!_all.Contains(trans))
-                    _all.Add(trans);
+                    lock (((ICollection)_all).SyncRoot)
+                        _all.Add(trans);
             }
         }
 
@@ -41,6 +44,7 @@ namespace Communication.Common
             {
                 _active.RemoveAll(t => t.TransId == id);
                 dicNameTrans.Remove(id ?? string.Empty);
+                _started.Remove(id ?? string.Empty);
             }
         }
 
@@ -58,6 +62,16 @@ namespace Communication.Common
         {
             lock (_lock)
                 return _active.FirstOrDefault(t => t.TranState == EmTransState.WillTransmit && CanStart(t));
+        }
+
+        /// <summary>
+        /// Counts a picked transfer as running from the moment its code starts it, before its
+        /// progress reports it transmitting, until it is unregistered.
+        /// </summary>
+        public void SetStarted(string id)
+        {
+            lock (_lock)
+                _started.Add(id);
         }
 
         /// <summary>
@@ -90,6 +104,9 @@ namespace Communication.Common
                     && t.TransDir == trans.TransDir && t.PackageMd5 == trans.PackageMd5);
         }
 
+        /// <summary>
+        /// Transfers are added to it under its SyncRoot, on whichever thread registers them.
+        /// </summary>
         public ObservableCollection<TransferInfo> GetAllTrans()
         {
             return _all;
@@ -104,6 +121,7 @@ namespace Communication.Common
             {
                 _active.Clear();
                 dicNameTrans.Clear();
+                _started.Clear();
             }
         }
 
@@ -114,7 +132,7 @@ namespace Communication.Common
 
         public int TransingNum
         {
-            get { return CountActive(t => t.TranState == EmTransState.Transmitting); }
+            get { return CountActive(t => t.TranState == EmTransState.Transmitting || _started.Contains(t.TransId)); }
         }
 
         public int TransDirCount(EmTransDir dir)

@@ -665,6 +665,7 @@ namespace Communication.Common
 
                 if (info != null)
                 {
+                    _queue.SetStarted(info.TransId);
                     try
                     {
                         // The task is not awaited, so the catch below sees only exceptions raised
@@ -788,6 +789,7 @@ namespace Communication.Common
 
                 if (info != null)
                 {
+                    _queue.SetStarted(info.TransId);
                     try
                     {
                         Task.Run(() =>
