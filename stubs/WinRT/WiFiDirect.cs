@@ -180,11 +180,6 @@ namespace Windows.Devices.WiFiDirect
 
     public class WiFiDirectConnectionRequest : IDisposable
     {
-        internal WiFiDirectConnectionRequest(DeviceInformation DeviceInformation)
-        {
-            this.DeviceInformation = DeviceInformation;
-        }
-
         public DeviceInformation DeviceInformation { get; }
 
         public void Dispose()
@@ -195,11 +190,6 @@ namespace Windows.Devices.WiFiDirect
     public class WiFiDirectConnectionRequestedEventArgs
     {
         private readonly WiFiDirectConnectionRequest FRequest;
-
-        internal WiFiDirectConnectionRequestedEventArgs(WiFiDirectConnectionRequest Request)
-        {
-            FRequest = Request;
-        }
 
         public WiFiDirectConnectionRequest GetConnectionRequest()
         {
