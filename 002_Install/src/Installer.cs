@@ -183,7 +183,6 @@ namespace Install
 
                 
                 nsisState = RunNsisState.undone;
-                nsisState = RunNsisState.finish;
                 return;
             }
             catch (Exception ex)
