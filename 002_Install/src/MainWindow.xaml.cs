@@ -341,20 +341,31 @@ namespace Install
 
         private void StartInstall()
         {
-            this.Dispatcher.Invoke(new Action(
-                () =>
-                {
-                    string dirName = text.Text;
-                    if (Directory.CreateDirectory(dirName).Root.ToString() == dirName)
+            try
+            {
+                this.Dispatcher.Invoke(new Action(
+                    () =>
                     {
-                        dirName += ExtSubdirName;
-                    }
-                    installer.InstallPath = dirName;
-                }));
+                        string dirName = installer.InstallPath;
+                        if (Directory.CreateDirectory(dirName).Root.ToString() == dirName)
+                        {
+                            dirName += ExtSubdirName;
+                        }
+                        installer.InstallPath = dirName;
+                    }));
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error(ex);
+                MessageBox.Show("安装失败");
+                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
+                return;
+            }
 
             if (!installer.ReleaseEmbeddedFile())
             {
                 MessageBox.Show("安装失败");
+                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
                 return;
             }
             installer.StartInstall();
@@ -362,6 +373,11 @@ namespace Install
             installer.WriteNsisUninstallKey();
             installer.WriteUnstallExeRegistryKey();
             installer.RemoveEmbeddedFile(); //删除嵌入的exe
+            if (installer.NsisState != RunNsisState.finish)
+            {
+                MessageBox.Show("安装失败");
+                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
+            }
 
         }
 
