@@ -44,8 +44,10 @@ namespace PcToPhoneWindow
                 //如果已开启且重新连接，等待之前的关闭干净后，启动新程序界面
                 if (uiMessage == AToW_RESTART)
                 {
-                    while (IsFirstZalreFenLiteWindow())
+                    while (!IsFirstZalreFenLiteWindow())
                     {
+                        mutex?.Dispose();
+                        mutex = null;
                         Thread.Sleep(500);
                     }
                 }
@@ -441,7 +443,7 @@ namespace PcToPhoneWindow
             }
             else
             {
-                process.StartInfo.Arguments = "tray";
+                process.StartInfo.Arguments = "restart tray";
             }
 
             process.StartInfo.UseShellExecute = false;
@@ -529,7 +531,7 @@ namespace PcToPhoneWindow
             {
                 //注册右键点击文件时的操作
                 string menuName = "通过 Lenovo互传进行无线传输";//右键点击项显示的名称
-                string exePath = AppDomain.CurrentDomain.BaseDirectory + @"ZalreFen.exe eachother %1";//程序路径
+                string exePath = "\"" + AppDomain.CurrentDomain.BaseDirectory + "ZalreFen.exe\" eachother \"%1\"";//程序路径
                 // "*\shell" applies the entry to every file type. "%1" is replaced with the
                 // clicked file's path. Failures are only logged.
                 RegistryKey wondowsRk = Registry.ClassesRoot.OpenSubKey(@"*\shell", true); //打开Windows 右键注册表
