@@ -58,7 +58,7 @@ namespace PcToPhoneWindow
                     isReady = true;
 
                     IntPtr ret = WraperAPI.LoadLibrary(path);
-                    _logger.Debug(string.Format("load {0} = {1}", path, ret.ToInt32().ToString("X")));
+                    _logger.Debug(string.Format("load {0} = {1}", path, ret.ToString("X")));
 
                     AddEnvironment(CodecHelper.getprogramdatapath());
 
