@@ -148,8 +148,8 @@ namespace PcToPhoneWindow.Common
                 return 0;
             }
 
-            // res is never assigned from any native call, so callers always get 0 whatever the
-            // library returns.
+            // res holds the native library's return value; the IPhonebyLan and unknown paths
+            // still return 0.
             int res = 0;
             try
             {
@@ -161,11 +161,11 @@ namespace PcToPhoneWindow.Common
                         {
                             if (AppManager.Instance.RunTimeArch == EmRunTimeArch.PipLineExe)
                             {
-                                scr_do_action_old_child(hwpd, command, json, ref device);
+                                res = scr_do_action_old_child(hwpd, command, json, ref device);
                             }
                             else
                             {
-                                scr_do_action_old(hwpd, command, json, ref device);
+                                res = scr_do_action_old(hwpd, command, json, ref device);
                             }
 
                         }
@@ -174,11 +174,11 @@ namespace PcToPhoneWindow.Common
                         {
                             if (AppManager.Instance.RunTimeArch == EmRunTimeArch.PipLineExe)
                             {
-                                scr_do_action_old_child(hwpd, command, json, ref device);
+                                res = scr_do_action_old_child(hwpd, command, json, ref device);
                             }
                             else
                             {
-                                scr_do_action_usb(hwpd, command, json, ref device);
+                                res = scr_do_action_usb(hwpd, command, json, ref device);
                             }
 
                         }
