@@ -112,7 +112,6 @@ namespace PcToPhoneWindow
             }
             else
             {
-                Communication.Common.DelayWorker.CancelInvoke(new Action(SessionTimeout));
                 Communication.Common.DelayWorker.CancelInvoke(new Action(SessionAfterConnect10));
             }
         }
