@@ -24,6 +24,10 @@ namespace PcToPhoneWindow.Control
             // Subscribed only after the storyboard is built, so Begin always has the rotation to
             // run.
             this.IsVisibleChanged += UserControl_IsVisibleChanged;
+            if (this.IsVisible)
+            {
+                story.Begin();
+            }
         }
 
         private void InitStoryBoard()
