@@ -21,6 +21,7 @@ using Communication.MediaDevices.Common;
 using PcToPhoneWindow.View;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace PcToPhoneWindow.Control
 {
@@ -258,7 +259,10 @@ namespace PcToPhoneWindow.Control
                     currentADBPath = "";
                     ADB_FolderInfos.Clear();
                     ADB_Strlist.Clear();
-                    ADB_ShowItem();
+                    if (!"/".Equals(newPath))
+                    {
+                        ADB_ShowItem();
+                    }
                     return;
                 }
 
@@ -484,6 +488,12 @@ namespace PcToPhoneWindow.Control
             return path.Replace("(", "\\(").Replace(")", "\\)");
         }
 
+        private string ToShellArg(string value)
+        {
+            string quoted = "'" + value.Replace("'", "'\\''") + "'";
+            return Regex.Replace(quoted, "(\\\\*)\"", "$1$1\\\"");
+        }
+
         private string getNewName(string res)
         {
             string name = "Temp";
@@ -610,7 +620,7 @@ namespace PcToPhoneWindow.Control
             string phoneNum = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
 
             string path = "sdcard" + folderName;
-            string command = string.Format(@"-s {0} shell ""ls -Al  ""{1}""", phoneNum, path.Replace(" ","\\ "));
+            string command = string.Format(@"-s {0} shell ""ls -Al  {1}""", phoneNum, ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")")));
             _logger.Info(string.Format("getFolder > commond = {0}", command));    
             return RunResult(command).Trim('\n').Trim('\r');
         }
@@ -621,7 +631,7 @@ namespace PcToPhoneWindow.Control
             //手机序列号
             string phoneNum = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
 
-            string command = string.Format("adb  -s {0} shell \"" + @" ls -A ""{1}"" |" + " wc -l\" ", phoneNum, path.Replace(" ", "\\ "));
+            string command = string.Format("adb  -s {0} shell \" ls -A {1} | wc -l\" ", phoneNum, ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")")));
             string count = AppManager.Instance.RunResult(command);
             return count.Replace("\r", "").Replace("\n", "");
         }
@@ -2824,11 +2834,7 @@ namespace PcToPhoneWindow.Control
                     Task.Run(() => {
 
                         string deviceID = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
-                        path = ConvertSpecialStr(path);
-                        if (path.Contains(" "))
-                        {
-                            path = path.Replace(" ", "\\ ");
-                        }
+                        path = ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")"));
                         string command = string.Format("adb  -s {0} shell rm -r \"{1}\"", deviceID, path);
                         _logger.Info(string.Format("  DeleteFile  -> commond = {0}", command));
                         AppManager.Instance.RunResult(command);
