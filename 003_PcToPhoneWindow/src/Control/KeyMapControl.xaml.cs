@@ -62,6 +62,7 @@ namespace PcToPhoneWindow.Control
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             isload = true;
+            Window_Size = new Size(gridroot.ActualWidth, gridroot.ActualHeight);
 
             LoadComboxItem();
             LoadNewViewItem();
