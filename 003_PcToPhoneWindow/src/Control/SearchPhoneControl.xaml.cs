@@ -100,7 +100,7 @@ namespace PcToPhoneWindow.Control
 
         private void SearchPhoneControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (this.Visibility == Visibility.Visible)
+            if ((bool)e.NewValue)
             {
                 if (this.animationTrans == null)
                 {
