@@ -323,6 +323,8 @@ namespace PcToPhoneWindow.Control
             else if (info.TranState == EmTransState.NOT_EXIST)
             {
                 var pack = info.Package as PacketFile;
+                if (pack == null)
+                    return;
                 _logger.Info ($"OpenDir TransFile = {pack.Name};{DateTime.Now.ToString ("yyyy-MM-dd hh:mm:ss fff")}");
 
                 if (!File.Exists (pack.FileFullPath))
