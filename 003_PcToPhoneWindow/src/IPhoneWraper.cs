@@ -142,11 +142,20 @@ namespace PcToPhoneWindow
                 while (true)
                 {
                     var bytesRead = pipeServerRead.Read(data, 0, 4);
+                    if (bytesRead == 0)
+                        break;
                     int len = BitConverter.ToInt32(data, 0);
 
                     if (len > 256)
                     {
-                        bytesRead = pipeServerRead.Read(data, 0, 256);
+                        int remaining = len;
+                        while (remaining > 0)
+                        {
+                            bytesRead = pipeServerRead.Read(data, 0, Math.Min(remaining, 256));
+                            if (bytesRead == 0)
+                                return;
+                            remaining -= bytesRead;
+                        }
                     }
                     else
                     {
