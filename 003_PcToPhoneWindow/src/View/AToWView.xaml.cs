@@ -363,9 +363,11 @@ namespace PcToPhoneWindow.View
         if (s == -1 || guid_s == -1)
           return false;
         guid_s += 1;
-        // If the underscore comes after the last dot, this length is negative and Substring
-        // throws.
+        // If the underscore comes after the last dot, this length is negative and the file is
+        // skipped.
         int guid_len = s - guid_s;
+        if (guid_len < 0)
+          continue;
         var guidstr = file.Substring(guid_s, guid_len);
         Guid guid;
         var isOK = Guid.TryParseExact(guidstr, "N", out guid);
@@ -1644,7 +1646,7 @@ namespace PcToPhoneWindow.View
         var orginLeft = this.Left;
         // When hiding, the window slides to 2 units from the screen's right edge, so a sliver
         // stays on screen.
-        left = width - 2;
+        left = width - 2 + AppManager.currentScreen.Left;
         AlwaysOnDisplay.GetInstance().ExpandAnimationShow(true);
         DelayWorker.DelayInvoke(100, () => {
           var scr = AppManager.currentScreen;
@@ -1657,7 +1659,7 @@ namespace PcToPhoneWindow.View
         var winWidth = this.Width;
         var winLeft = this.Left;
         _logger.Info($"Screen Width = {width}; WindowWidth = {winWidth}; WindowLeft = {winLeft}; doAnimation");
-        left = width - this.Width;
+        left = width - this.Width + AppManager.currentScreen.Left;
         AppManager.Instance.MainViewModel.WndDesireRect.Left = left;
         AlwaysOnDisplay.GetInstance().ExpandAnimationShow(false);
       }
