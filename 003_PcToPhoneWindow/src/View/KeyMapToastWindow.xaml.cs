@@ -20,6 +20,7 @@ namespace PcToPhoneWindow.View
             InitializeComponent();
             this.Owner = AppManager.Instance.MainView;
             this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            this.Closed += (s, e) => { if (instance == this) instance = null; };
         }
 
         #region 单例
