@@ -270,7 +270,7 @@ namespace PcToPhoneWindow.View
                 //电脑发送到手机的数据+电脑接收文件的数据
                 message = "正在传输文件...";
             }
-            else message = countPc != 0 ? "正在发送文件到手机..." : "正在发送文件到电脑...";
+            else message = countPc != 0 ? "正在发送文件到电脑..." : "正在发送文件到手机...";
             tbx_message.Text = message;
             tbx_message_auxiliary_ing.Text = string.Format("文件传输完成： {0} /{1}", FileCount - count, FileCount);
             var failCount = GetFailCount();
