@@ -61,6 +61,7 @@ namespace PcToPhoneWindow.View
         private EmPopUpType currentType = EmPopUpType.POPUP_NORMAL;
         private Action cancelaction;
         private bool isdialog = false;
+        private bool dialogconfirmed = false;
 
         public static PhonePluginWindow GetInstance()
         {
@@ -205,7 +206,7 @@ namespace PcToPhoneWindow.View
         public void PopShow(int time = 30000,Action cancelaction= null)
         {
             // Clear the modal flag so a popup reused after an earlier PopShowDialog does not try
-            // to set DialogResult.
+            // to record a dialog result.
             isdialog = false;
             Show();
             isshow = true;
@@ -253,6 +254,8 @@ namespace PcToPhoneWindow.View
         {
             // With dis_time at 0, mouse leave never schedules a hide while the dialog is open.
             isdialog = true;
+            dialogconfirmed = false;
+            cancelaction = null;
             isshow = true;
             dis_time = 0;
             if (currentType == EmPopUpType.POPUP_QUIT)
@@ -275,8 +278,9 @@ namespace PcToPhoneWindow.View
             {
                 BigDataMethod.showEvent("AU2009");
             }
-            // The result is true only when connectButton_Click set DialogResult.
-            return ShowDialog().Value;
+            // The result is true only when connectButton_Click set the confirm flag.
+            ShowDialog();
+            return dialogconfirmed;
         }
 
         private void Delay_Hide()
@@ -480,11 +484,11 @@ namespace PcToPhoneWindow.View
                     SaveToRegedit("PopUpAuto", false, RegistryValueKind.DWord);
                 }
             }
-            // DialogResult can only be set on a window opened with ShowDialog. On a window opened
-            // with Show, WPF throws InvalidOperationException, so the flag guards this.
+            // The confirm flag only matters for a window opened with ShowDialog. The window is
+            // only hidden, not closed, so the shared instance stays usable.
             if (isdialog)
             {
-                DialogResult = true;
+                dialogconfirmed = true;
             }
         }
 
