@@ -18,6 +18,7 @@ namespace PcToPhoneWindow.View
             // The owner is the main view, so the dialog stays above it. Startup location ends up
             // Manual because Show computes Left and Top itself.
             Owner = AppManager.Instance.MainView;
+            Closed += (s, e) => { if (_instance == this) _instance = null; };
             this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
             this.WindowStartupLocation = WindowStartupLocation.Manual;
         }
