@@ -17,9 +17,9 @@ namespace PcToPhoneWindow
     internal struct WindowCompositionAttributeData { public WindowCompositionAttribute Attribute; public IntPtr Data; public int SizeOfData; }
 
     /// <summary>
-    /// Numeric values differ from declaration order; DISABLED is 1 and GRADIENT is 0.
+    /// Numeric values follow declaration order; DISABLED is 0 and GRADIENT is 1.
     /// </summary>
-    internal enum AccentState { ACCENT_DISABLED = 1, ACCENT_ENABLE_GRADIENT = 0, ACCENT_ENABLE_TRANSPARENTGRADIENT = 2, ACCENT_ENABLE_BLURBEHIND = 3, ACCENT_INVALID_STATE = 4 }
+    internal enum AccentState { ACCENT_DISABLED = 0, ACCENT_ENABLE_GRADIENT = 1, ACCENT_ENABLE_TRANSPARENTGRADIENT = 2, ACCENT_ENABLE_BLURBEHIND = 3, ACCENT_INVALID_STATE = 4 }
 
     internal struct DEV_BROADCAST_HDR
     {
