@@ -23,7 +23,7 @@ namespace Communication.BlueTooth
         public void WriteBlock(byte[] bs)
         {
             if (fswriter == null)
-                fswriter = File.Open(file, FileMode.OpenOrCreate);
+                fswriter = File.Open(file, FileMode.Create);
             fswriter.Write(bs,0,bs.Length);
             nblock++;
             double per = (100.0 * nblock) /maxblock;
