@@ -349,13 +349,13 @@ namespace Communication.BlueTooth
         public int TurnOff()
         {
             _logger.Info("bluetooth turn off");
-            // CloseAll nulls the manager, so GetRadio returns null next and radio.TurnOff is not
-            // reached; the result is then -1.
-            CloseAll();
+            // The radio is turned off before CloseAll nulls the manager; the result is -1 when no
+            // radio is available.
             int ret = -1;
             wclBluetoothRadio radio = GetRadio();
             if (radio != null)
                 ret = radio.TurnOff();
+            CloseAll();
             return ret;
         }
         public bool IsAvailable()
@@ -690,8 +690,8 @@ namespace Communication.BlueTooth
         }
 
         /// <summary>
-        /// Unlike the server path, only the first decoded message is handled per packet; any
-        /// further queued messages wait for the next packet.
+        /// As on the server path, every decoded message is handled per packet, draining the
+        /// queue until PopData returns null.
         /// </summary>
         private void Client_OnData(Object Sender, Byte[] Data)
         {
@@ -707,29 +707,33 @@ namespace Communication.BlueTooth
                 {
                     wclBluetooth.wclRfCommClient Client = (wclBluetooth.wclRfCommClient)Sender;
                     MessageData mdata = d.PopData();
-                    String str = mdata.GetText();
-                    if (TransManager.IsLogDetail)
-                        _logger.Info("Client_OnData [" + Client.Address.ToString("X") + "] " + str.Substring(0, Math.Min(15, str.Length)) + "...");
-                    try
+                    while (mdata != null)
                     {
-                        String ret = String.Empty;
-                        if (OnClientReceiveData != null)
+                        String str = mdata.GetText();
+                        if (TransManager.IsLogDetail)
+                            _logger.Info("Client_OnData [" + Client.Address.ToString("X") + "] " + str.Substring(0, Math.Min(15, str.Length)) + "...");
+                        try
                         {
-                            long fromaddr = Client.Address;
-                            ShareEndUser p = blueConns.Find((ulong)fromaddr);
-                            if (p != null)
+                            String ret = String.Empty;
+                            if (OnClientReceiveData != null)
                             {
-                                OnClientReceiveData(p, str);
-                            }
-                            else
-                            {
-                                _logger.Error("can not find bluetooth");
+                                long fromaddr = Client.Address;
+                                ShareEndUser p = blueConns.Find((ulong)fromaddr);
+                                if (p != null)
+                                {
+                                    OnClientReceiveData(p, str);
+                                }
+                                else
+                                {
+                                    _logger.Error("can not find bluetooth");
+                                }
                             }
                         }
-                    }
-                    catch (Exception e)
-                    {
-                        _logger.Error(e);
+                        catch (Exception e)
+                        {
+                            _logger.Error(e);
+                        }
+                        mdata = d.PopData();
                     }
 
                 }
