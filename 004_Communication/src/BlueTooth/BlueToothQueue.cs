@@ -167,12 +167,13 @@ namespace Communication.BlueTooth
             }
         }
         /// <summary>
-        /// Peer is looked up by the client's address, so an entry created with a random BleAddr is
-        /// not found here.
+        /// Peer is looked up by the client's address, then by the attached client, so an entry
+        /// created with a random BleAddr is also found here.
         /// </summary>
         public void UnRegisterLocateClient(wclBluetooth.wclRfCommClient Client)
         {
-            ShareEndUser bluetoothObj = Find((ulong)Client.Address);
+            ShareEndUser bluetoothObj = Find((ulong)Client.Address)
+                ?? UIDeviceList.FirstOrDefault(t => t.BlueClient != null && t.BlueClient.ClientSelf == Client);
             if (bluetoothObj != null)
             {
                 _logger.Info(string.Format("蓝牙断开本端.. {0}", bluetoothObj));
@@ -257,15 +258,15 @@ namespace Communication.BlueTooth
         }
 
         /// <summary>
-        /// Throws on a duplicate address key, including when BleAddr equals WifiAddrUInt.
+        /// A duplicate address key, including when BleAddr equals WifiAddrUInt, maps to the user added last.
         /// </summary>
         private void List_Add(ShareEndUser user)
         {
             if (user.BleAddr != 0)
-                DicMap.Add(user.BleAddr, user);
+                DicMap[user.BleAddr] = user;
             if (user.WifiAddrUInt != 0)
             {
-                DicMap.Add(user.WifiAddrUInt, user);
+                DicMap[user.WifiAddrUInt] = user;
             }
             UIDeviceList.Add(user);
         }
