@@ -218,6 +218,9 @@ namespace Communication.BlueTooth
         internal void StopBeacon()
         {
             _logger.Info("Custom  StopBeacon");
+            dispatcherTimer.Stop();
+            wclBluetoothLeCustomBeacon2.Stop();
+            wclBluetoothLeCustomBeacon3.Stop();
             if (wclBluetoothLeCustomBeacon.Advertising)
             {
                 _logger.Info("Custom beacon is Advertising. Stopping...");
