@@ -62,8 +62,15 @@ namespace Communication.Wifi
         /// </summary>
         public async void SendMessage(byte[] sendData)
         {
-            IByteBuffer sendInitialMessage = Unpooled.WrappedBuffer(sendData);
-            await clientChannel.WriteAndFlushAsync(sendInitialMessage);
+            try
+            {
+                IByteBuffer sendInitialMessage = Unpooled.WrappedBuffer(sendData);
+                await clientChannel.WriteAndFlushAsync(sendInitialMessage);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "SendMessage " + ex.Message);
+            }
         }
         #endregion
 
