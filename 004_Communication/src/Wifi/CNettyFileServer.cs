@@ -72,7 +72,7 @@ namespace Communication.Wifi
             List<IChannelId> removelist = null;
             foreach(var i in serverChannelsHandler)
             {
-                if (i.Value.BlueAddr == deviceID)
+                if (i.Value.BlueAddr == deviceID && !i.Key.Equals(channelID))
                 {
                     if (removelist == null) removelist = new List<IChannelId>();
                     removelist.Add(i.Key);
@@ -132,7 +132,7 @@ namespace Communication.Wifi
             foreach (var c in serverChannelsHandler.Values)
             {
                 var s=c.GetCClientDevicel();
-                if (s.BlueAddr == szDeviceID)
+                if (s != null && s.BlueAddr == szDeviceID)
                 {
                     channel = s;
                     break;
