@@ -250,7 +250,7 @@ namespace Communication.Wifi
 
         wclWiFi.wclWiFiBssType ClientGetNetworkBss()
         {
-            return wclWiFi.wclWiFiBssType.bssIndependent;
+            return wclWiFi.wclWiFiBssType.bssInfrastructure;
        }
 
         void ClientClose()
