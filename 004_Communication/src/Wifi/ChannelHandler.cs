@@ -97,7 +97,7 @@ namespace Communication.Wifi
 				}
 				if (_status == StatusByteStream.S_HEAD)		//_status 2
 				{
-					if (bufferIn.ReadableBytes <= 0) { _logger.Info("===Nothing to read for body parsing, return it==="); return; }
+					if (bufferIn.ReadableBytes <= 0 && (head.type != (Int32)DataType.T_FILE_DATA || head.size != 0)) { _logger.Info("===Nothing to read for body parsing, return it==="); return; }
 					bool bResult = parseBody(ch, bufferIn);		//解析包体
 					if (!bResult)
 					{
@@ -250,13 +250,13 @@ namespace Communication.Wifi
 					}
 				}
 				long need = Math.Min(head.size, canRead);//计算剩余读取量
-				if (need <= 0 || canRead <= 0)
+				if (head.size != 0 && (need <= 0 || canRead <= 0))
 				{
 					_logger.Info(string.Format("Parse body failed, type is {0}, need is {1}, canRead is {2}", head.type, need, canRead));
 					pos = 0;
 					return false;
 				}
-				bufferIn.ReadBytes(bw, (int)need);
+				if (need > 0) bufferIn.ReadBytes(bw, (int)need);
 				head.size -= need;
 				CNettyFileServer.GetInstance()._OnProcessChange(blueID, szGUID, _szFileName, filesize, filesize - head.size, nIndex, nTotal);
 				if (head.size == 0)
