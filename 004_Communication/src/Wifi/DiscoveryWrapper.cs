@@ -161,7 +161,15 @@ namespace Communication.Wifi
                     if (wfdDevice != null && wfdDevice.ConnectionStatus ==
                         WiFiDirectConnectionStatus.Connected)
                     {
-                        DisConnectP2P();
+                        try
+                        {
+                            await Close(_discoveredDevice);
+                        }
+                        catch (Exception e)
+                        {
+                            _logger.Debug($"DisConnectP2P failed _discoveredDevice: {_discoveredDevice} {e}.");
+                        }
+                        _discoveredDevice = null;
                         Thread.Sleep(3000);
                     }
                 }
