@@ -450,6 +450,13 @@ namespace ZalreFen.League
                 }
             }
 
+            FManager.OnNumericComparison -= Manager_OnNumericComparison;
+            FManager.OnPasskeyNotification -= Manager_OnPasskeyNotification;
+            FManager.OnPasskeyRequest -= Manager_OnPasskeyRequest;
+            FManager.OnPinRequest -= Manager_OnPinRequest;
+            FManager.OnDeviceFound -= Manager_OnDeviceFound;
+            FManager.OnDiscoveringCompleted -= Manager_OnDiscoveringCompleted;
+            FManager.OnDiscoveringStarted -= Manager_OnDiscoveringStarted;
             FManager.OnNumericComparison += Manager_OnNumericComparison;
             FManager.OnPasskeyNotification += Manager_OnPasskeyNotification;
             FManager.OnPasskeyRequest += Manager_OnPasskeyRequest;
@@ -496,7 +503,8 @@ namespace ZalreFen.League
 
         private void Manager_OnNumericComparison(object Sender, wclBluetooth.wclBluetoothRadio Radio, Int64 Address, uint Number, out bool Confirm)
         {
-            Confirm = true;
+            Confirm = MessageBox.Show(string.Format("Address: {0:X12}, Numeric comparison: {1}", Address, Number),
+                "Bluetooth", MessageBoxButton.YesNo) == MessageBoxResult.Yes;
             _logger.Info("Address: {0:X12}, Numeric comparison: {1}", Address, Number.ToString());
         }
 
