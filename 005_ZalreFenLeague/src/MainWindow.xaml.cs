@@ -247,13 +247,21 @@ namespace ZalreFen.League
         private void btnShowFileList_Click(object sender, RoutedEventArgs e)
         {
             serverurl = "http://192.168.137.1:8080/";
-            string url = serverurl + "api/1.0/fileinfo";
-            string str = GetWeb(url, "utf-8");
+            try
+            {
+                string url = serverurl + "api/1.0/fileinfo";
+                string str = GetWeb(url, "utf-8");
 
-            JObject jsonRoot = JObject.Parse(str);
-            List<DownloadFile> downlist = ParseFile(jsonRoot);
+                JObject jsonRoot = JObject.Parse(str);
+                List<DownloadFile> downlist = ParseFile(jsonRoot);
 
-            listboxFiles.ItemsSource = downlist;
+                listboxFiles.ItemsSource = downlist;
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex);
+                MessageBox.Show(ex.Message);
+            }
 
 
 
@@ -556,7 +564,15 @@ namespace ZalreFen.League
             for (int i = 0; i < data.Length; i++)
             {
                 string x = value.Substring(i * 2, 2);
-                data[i] = Convert.ToByte(x, 16);
+                try
+                {
+                    data[i] = Convert.ToByte(x, 16);
+                }
+                catch (FormatException)
+                {
+                    MessageBox.Show("Invalid hex value", "Warning", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
             }
             var res = Client.WriteCharacteristicValue(ch, data, Protection());
             if (res != 0)
