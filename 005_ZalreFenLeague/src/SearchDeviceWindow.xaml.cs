@@ -352,7 +352,7 @@ namespace ZalreFen.League
         /// </summary>
         private void SearchPhoneControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            if (SearchPage.Visibility == Visibility.Visible)
+            if ((bool)e.NewValue)
             {
                 if(timer == null)
                 {
