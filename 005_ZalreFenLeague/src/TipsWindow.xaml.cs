@@ -45,6 +45,7 @@ namespace ZalreFen.League
         /// decide whether the pending connection still needs cancelling.
         /// </summary>
         bool isReceive = false;
+        private int popShowSeq = 0;
         private AppManager.EmPopUpType currentType = AppManager.EmPopUpType.POPUP_NORMAL;
         private Action cancelaction = null;
         private int dis_time = 30000;
@@ -111,12 +112,13 @@ namespace ZalreFen.League
             this.ChangeUI(type);
             Show();
             isReceive = false;
+            int seq = ++popShowSeq;
 
             // Auto-close after 60 s. If the user neither accepted nor declined by then, the
             // pending connection is cancelled as well as the window hidden.
             DelayWorker.DelayInvoke(60000, new Action(() =>
             {
-                if (this.Visibility == Visibility.Visible)
+                if (seq == popShowSeq && this.Visibility == Visibility.Visible)
                 {
                     this.Hide();
                     TransStateHolder.Instance.WorkState = EmWorkState.None;
@@ -483,6 +485,10 @@ namespace ZalreFen.League
         /// <param name="e"></param>
         private void SystemEvents_DisplaySettingsChanged(object sender, EventArgs e)
         {
+            if (System.Windows.PresentationSource.FromVisual(this) == null)
+            {
+                return;
+            }
             double scale = GetWinScaleSize();
             _logger.Info($"xyz  DisplaySettingsChanged ======= scale = {scale}");
             SetLocation(scale);
