@@ -823,52 +823,45 @@ namespace ZalreFen.League
                         }
                     }
                     
-                    // Connection attempts are started in the order wlan0, wlan1, p2p. Each one
+                    // Connection attempts are made in turn in the order wlan0, wlan1, p2p. Each one
                     // pings the phone's port first and opens the WebSocket only if the ping
-                    // succeeds.
+                    // succeeds; the next one is tried only when the earlier ones failed.
                     isPingSuccess = false; 
                     
-                    if (wlanIp.Length > 0)
-                    {
-                        _logger.Info($"ClientReadValue - *wlanIp*");
-                        Task.Run(()=> {
+                    // p2p is tried unless the phone reports both dualWifi true and zui >= 15.
+                    // For example, dualWifi true with zui 14 still tries p2p.
+                    bool tryP2p = p2pIp.Length > 0 && (dualwifi == false || zui15plus == false);
+                    Task.Run(()=> {
+                        bool connected = false;
+                        if (wlanIp.Length > 0)
+                        {
+                            _logger.Info($"ClientReadValue - *wlanIp*");
                             if (WebSocketPorter.Instance.PingServer(wlanIp, PhonePort))
                             {
                                 WebSocketPorter.Instance.ConnectToServer(Instance, wlanIp, PhonePort);
+                                connected = true;
                                 isPingSuccess = true;
                             }
-                        });
-                    }
-
-                    if (isPingSuccess == false)
-                    {
-                        if (LegacyIp.Length > 0)
+                        }
+                        if (connected == false && LegacyIp.Length > 0)
                         {
                             _logger.Info($"ClientReadValue - *LegacyIp*");
-                            Task.Run(()=> {
-                                if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
-                                {
-                                    WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
-                                    isPingSuccess = true;
-                                }
-                            });
+                            if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
+                            {
+                                WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
+                                connected = true;
+                                isPingSuccess = true;
+                            }
                         }
-                    }
-                    if (isPingSuccess == false)
-                    {
-                        // p2p is tried unless the phone reports both dualWifi true and zui >= 15.
-                        // For example, dualWifi true with zui 14 still tries p2p.
-                        if (p2pIp.Length > 0 && (dualwifi == false || zui15plus == false))
+                        if (connected == false && tryP2p)
                         {
                             _logger.Info($"ClientReadValue - *p2pIp*");
-                            Task.Run(()=> {
-                                if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
-                                {
-                                    WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
-                                }
-                            });
+                            if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
+                            {
+                                WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
+                            }
                         }
-                    }
+                    });
                     // With zui below 15 the legacy AP started at entry is stopped again and Wi-Fi
                     // Direct is used toward the phone MAC. Otherwise the AP keeps running.
                     if (zui15plus == false)
@@ -1033,45 +1026,38 @@ namespace ZalreFen.League
                    
                     isPingSuccess = false;
 
-                    if (wlanIp.Length > 0)
-                    {
-                        _logger.Info($"ClientReadValue - *wlanIp*");
-                        Task.Run(()=> {
+                    bool tryP2p = p2pIp.Length > 0 && (dualwifi == false || zui15plus == false);
+                    Task.Run(()=> {
+                        bool connected = false;
+                        if (wlanIp.Length > 0)
+                        {
+                            _logger.Info($"ClientReadValue - *wlanIp*");
                             if (WebSocketPorter.Instance.PingServer(wlanIp, PhonePort))
                             {
                                 WebSocketPorter.Instance.ConnectToServer(Instance, wlanIp, PhonePort);
+                                connected = true;
                                 isPingSuccess = true;
                             }
-                        });
-                    }
-
-                    if (isPingSuccess == false)
-                    {
-                        if (LegacyIp.Length > 0)
+                        }
+                        if (connected == false && LegacyIp.Length > 0)
                         {
                             _logger.Info($"ClientReadValue - *LegacyIp*");
-                            Task.Run(()=> {
-                                if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
-                                {
-                                    WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
-                                    isPingSuccess = true;
-                                }
-                            });
+                            if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
+                            {
+                                WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
+                                connected = true;
+                                isPingSuccess = true;
+                            }
                         }
-                    }
-                    if (isPingSuccess == false)
-                    {
-                        if (p2pIp.Length > 0 && (dualwifi == false || zui15plus == false))
+                        if (connected == false && tryP2p)
                         {
                             _logger.Info($"ClientReadValue - *p2pIp*");
-                            Task.Run(()=> {
-                                if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
-                                {
-                                    WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
-                                }
-                            });
+                            if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
+                            {
+                                WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
+                            }
                         }
-                    }
+                    });
                 }
 
                 // Invoke is synchronous, so Bluetooth is closed and the GATT server restarted on
