@@ -236,6 +236,7 @@ namespace ZalreFen.League
             {
                 _logger.Info($"==connect this server connect {client.Url} failed.");
             }
+            client.Close();
             return ret;
         }
 
