@@ -206,11 +206,17 @@ namespace ZalreFen.League.Wifi
             {
                 _logger.Info("===> _discoveredDevice Reset");
                 // When the target changes and the old device is still connected, it is
-                // disconnected first. The 3-second sleep gives the radio time to drop the link,
-                // because DisConnectP2P is async void and is not awaited.
+                // disconnected first. The 3-second sleep gives the radio time to drop the link.
                 if (_discoveredDevice != null && dev != null && dev.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
                 {
-                    DisConnectP2P();
+                    try
+                    {
+                        await Close(_discoveredDevice);
+                    }
+                    catch (Exception e)
+                    {
+                        _logger.Debug($"DisConnectP2P failed _discoveredDevice: {_discoveredDevice} {e}.");
+                    }
                     Thread.Sleep(3000);
                 }
 
@@ -380,12 +386,21 @@ namespace ZalreFen.League.Wifi
                                 // conn_state and _discoveredDevice are cleared before the
                                 // recursive call. Otherwise the guards above would make it return
                                 // at once without reconnecting.
+                                try
+                                {
+                                    await Close(_discoveredDevice);
+                                }
+                                catch (Exception closeEx)
+                                {
+                                    _logger.Info($"===>Close before retry failed {closeEx}");
+                                }
+                                await Task.Delay(1000);
                                 conn_state = 0;
-                                DisConnectP2P();
                                 _discoveredDevice = null;
                                 // This call is not awaited, and it may repeat for as long as the
                                 // ping keeps failing.
                                 NewDeviceFound2(deviceInfo);
+                                return;
                             }
                         }
                         catch (Exception ex)
