@@ -61,9 +61,9 @@ namespace LanneLin.Common
 
         public void Execute(object parameter)
         {
-            // A non-null parameter always goes to _commandpara, so a command built from a
-            // parameterless Action must be bound without a CommandParameter.
-            if (parameter != null)
+            // A non-null parameter goes to _commandpara when it is set; a command built from a
+            // parameterless Action ignores any CommandParameter.
+            if (parameter != null && _commandpara != null)
             {
                 _commandpara(parameter);
             }
