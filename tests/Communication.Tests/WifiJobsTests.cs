@@ -173,6 +173,34 @@ namespace Communication.Tests
         }
 
         [Fact]
+        public async Task AnEmptyFileFromThePhone_AHeaderWithNoBody_IsSavedToo()
+        {
+            Phone phone = NewPhone();
+            await Connect(phone);
+            string saveDir = Path.Combine(_dir, "saved");
+            Directory.CreateDirectory(saveDir);
+            TransferInfo asked = null;
+            Action<TransferInfo> onAsk = t =>
+            {
+                asked = t;
+                t.SavePath = saveDir;
+                CommunicationLayer.Instance.DoAcceptTrans(t);
+            };
+            CommunicationLayer.Instance.OnReceiveTransInfo += onAsk;
+            try
+            {
+                phone.Offer(NewFile("empty.txt", 0));
+
+                Assert.True(Until(() => asked != null && asked.TranState == EmTransState.Finish));
+                Assert.Empty(File.ReadAllBytes(Path.Combine(saveDir, "empty.txt")));
+            }
+            finally
+            {
+                CommunicationLayer.Instance.OnReceiveTransInfo -= onAsk;
+            }
+        }
+
+        [Fact]
         public async Task RefusalAndCancelOfAPhoneFileReachTheOtherSide()
         {
             Phone phone = NewPhone();
