@@ -75,7 +75,7 @@ namespace PcToPhoneWindow.View
 
         private void Border_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            PcToPhoneWindow.App.SendMsgToMainForm(1257, "AToWWindow47");
+            PcToPhoneWindow.App.SendMsgToMainForm(PcToPhoneWindow.App.AToW_SHOW_MESSAGE, "AToWWindow47");
             SetRegeditData();
             Close();
         }

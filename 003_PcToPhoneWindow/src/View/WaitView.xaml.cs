@@ -178,7 +178,7 @@ namespace PcToPhoneWindow.View
             {
                 return;
             }
-            App.SendMsgToMainForm(1257, "AToWWindow47");
+            App.SendMsgToMainForm(App.AToW_SHOW_MESSAGE, "AToWWindow47");
         }
     }
 }
