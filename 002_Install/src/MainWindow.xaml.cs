@@ -583,7 +583,7 @@ namespace Install
             }
             else
             {
-                freeSpace.Foreground = new SolidColorBrush(Color.FromArgb((byte)(255), 252, 104, 104));
+                freeSpace.Foreground = new SolidColorBrush(Color.FromArgb(255, 252, 104, 104));
                 freeSpace.Text = "剩余空间：空间不足，请修改路径";
                 SpaceEnough = false;
             }

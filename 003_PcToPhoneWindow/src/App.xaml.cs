@@ -661,14 +661,14 @@ namespace PcToPhoneWindow
 
             //右键退出菜单
             System.Windows.Forms.MenuItem exitItem = new System.Windows.Forms.MenuItem();
-            exitItem.Text = (string)GlobalClass.GetString("App.Exit");
+            exitItem.Text = GlobalClass.GetString("App.Exit");
             exitItem.Click += CloseWindow;
             trayMenu.MenuItems.Add(exitItem);
 
             // Created but not added here. It is inserted only while connected, by
             // MainViewModel_VMConnectWindow.
             BreakLinkMenu = new System.Windows.Forms.MenuItem();
-            BreakLinkMenu.Text = (string)GlobalClass.GetString("App.Disconnect");
+            BreakLinkMenu.Text = GlobalClass.GetString("App.Disconnect");
             BreakLinkMenu.Click += BreakLinkClick;
 
             trayIcon.ContextMenu = trayMenu;

@@ -151,7 +151,7 @@ namespace PcToPhoneWindow
                 IntPtr window = WraperAPI.FindWindow("EvritraTray", "EvritraTray");
                 if (window != IntPtr.Zero)
                 {
-                    WraperAPI.PostMessage((IntPtr)window, 3023, (IntPtr)0, (IntPtr)0);
+                    WraperAPI.PostMessage(window, 3023, (IntPtr)0, (IntPtr)0);
                 }
 
                 isReady = isok;

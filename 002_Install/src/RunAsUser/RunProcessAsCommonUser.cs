@@ -212,7 +212,7 @@ namespace RunAsUser
             // under Win32 command-line parsing rules.
             if (!CreateProcessWithTokenW(
                  newToken,
-                (UInt32)LOGON_WITH_PROFILE,
+                LOGON_WITH_PROFILE,
                 null,
                 processpath,
                 NORMAL_PRIORITY_CLASS | CREATE_UNICODE_ENVIRONMENT,

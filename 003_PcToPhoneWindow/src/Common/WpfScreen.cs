@@ -118,7 +118,7 @@ namespace PcToPhoneWindow.Common
         /// </summary>
         private double GetStartWindowRate()
         {
-            return (double)WindowDPI.GetSystemDPI() / 96.0;
+            return WindowDPI.GetSystemDPI() / 96.0;
         }
 
         /// <summary>

@@ -805,7 +805,7 @@ namespace PcToPhoneWindow.Control
 
             if ("".Equals(InitFloderName))
             {
-                InitFloderName = device.GetOriginalName((MediaDevice)device);
+                InitFloderName = device.GetOriginalName(device);
                 if (!"".Equals(InitFloderName) && InitFloderName.Contains(":"))
                 {
                     InitFloderName = "";
@@ -979,8 +979,8 @@ namespace PcToPhoneWindow.Control
                     else
                     {
                         _logger.Info("==IsPreloading running ，so return ===");
-                        DelayWorker.CancelInvoke((Action)SecondaryCheck);
-                        DelayWorker.DelayInvoke(10000, (Action)SecondaryCheck);
+                        DelayWorker.CancelInvoke(SecondaryCheck);
+                        DelayWorker.DelayInvoke(10000, SecondaryCheck);
                     }
                   
                 }
@@ -1229,7 +1229,7 @@ namespace PcToPhoneWindow.Control
                 {
                     if ("".Equals(InitFloderName))
                     {
-                        name = device.GetOriginalName((MediaDevice)device);
+                        name = device.GetOriginalName(device);
                         InitFloderName = name;
                     }
                     else
@@ -2530,7 +2530,7 @@ namespace PcToPhoneWindow.Control
                         AppManager.Instance.MainViewModel.CurrentTransferInfoList.Add(name1);
                         _logger.Info(string.Format(" DownloadMultipleFiles --->>> sourcePath = {0}, DownloadPath = {1}, name = {2}", infoPath[i], savePath[i], name1));
                     }
-                    ss = AppManager.Instance.CreateUSBPackageFrom((string[])null, infoPath, savePath, GetFilesSize(infoPath));
+                    ss = AppManager.Instance.CreateUSBPackageFrom(null, infoPath, savePath, GetFilesSize(infoPath));
                 }
 
                 AppManager.Instance.MainView.ShowMessageWindow(EmEndType.EM_PHONE, transInfos.Count);

@@ -82,7 +82,6 @@ namespace PcToPhoneWindow.Control
         }
         private void UserControl_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            Visibility visability = (Visibility)this.Visibility;
         }
         public void ApplyMap()
         {

@@ -89,7 +89,7 @@ namespace PcToPhoneWindow.View
 
       InitSettings();
 
-      var handle=(IntPtr) ((HwndSource) PresentationSource.FromVisual(this)).Handle;
+      var handle=((HwndSource) PresentationSource.FromVisual(this)).Handle;
 
 
       Thread thread = new Thread(SetBackground);
@@ -1009,14 +1009,14 @@ namespace PcToPhoneWindow.View
 
     private void btn_volume_add(object sender, RoutedEventArgs e)
     {
-      IntPtr mainWindowWdnHandle = (IntPtr)((HwndSource)PresentationSource.FromVisual(this)).Handle;
+      IntPtr mainWindowWdnHandle = ((HwndSource)PresentationSource.FromVisual(this)).Handle;
       var msg = "";
       WraperAPI.scr_do_action(mainWindowWdnHandle, (int)ANDROID_CALL_ACTION.ASTKGetVol, "add", ref msg);
       BigDataMethod.clickEvent("AU3005");
     }
     private void btn_volume_sub(object sender, RoutedEventArgs e)
     {
-      IntPtr mainWindowWdnHandle = (IntPtr)((HwndSource)PresentationSource.FromVisual(this)).Handle;
+      IntPtr mainWindowWdnHandle = ((HwndSource)PresentationSource.FromVisual(this)).Handle;
       var msg = "";
       WraperAPI.scr_do_action(mainWindowWdnHandle, (int)ANDROID_CALL_ACTION.ASTKGetVol, "sub", ref msg);
       BigDataMethod.clickEvent("AU3006");

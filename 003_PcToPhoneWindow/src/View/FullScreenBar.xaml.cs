@@ -120,7 +120,7 @@ namespace PcToPhoneWindow.View
         {
             System.Drawing.Rectangle rect = Winform.Screen.PrimaryScreen.Bounds;
             double rate = PrimaryScreen.GetDpiRate();
-            return new Rect(0, 0, Math.Round((double)rect.Width / rate), Math.Round((double)rect.Height / rate));
+            return new Rect(0, 0, Math.Round(rect.Width / rate), Math.Round(rect.Height / rate));
         }
         private void SetSize()
         {
@@ -435,7 +435,7 @@ namespace PcToPhoneWindow.View
             double oldH = Height;
             _logger.Info($"全屏尺寸 {rect} {Width} {Height}");
             int phoneH = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Height;
-            double phoneRate = (double)(AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width) / (double)phoneH;
+            double phoneRate = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width / (double)phoneH;
             double wToH__OriginH = oldW/ phoneRate;
             double hToW__OriginW = oldH * phoneRate;
             double postW = 0;
@@ -514,7 +514,7 @@ namespace PcToPhoneWindow.View
             double oldH = Height;
             _logger.Info($"全屏尺寸 {rect} {Width} {Height}");
             int phoneH = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Height;
-            double phoneRate = (double)(AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width) / (double)phoneH;
+            double phoneRate = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width / (double)phoneH;
             double wToH__OriginH = oldW / phoneRate;
             double hToW__OriginW = oldH * phoneRate;
             double postW = 0;
@@ -546,7 +546,7 @@ namespace PcToPhoneWindow.View
             double oldW = rect.Width;
             double oldH = rect.Height;
             int phoneH = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Height;
-            double phoneRate = (double)(AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width) / (double)phoneH;
+            double phoneRate = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width / (double)phoneH;
             double wToH__OriginH = oldW / phoneRate;
             double hToW__OriginW = oldH * phoneRate;
             double postW = 0;
@@ -576,7 +576,7 @@ namespace PcToPhoneWindow.View
             double oldW = rect.Width;
             double oldH = rect.Height;
             int phoneH = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Height;
-            double phoneRate = (double)(AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width) / (double)phoneH;
+            double phoneRate = AppManager.Instance.MainViewModel.PhoneDesireRect_S.Width / (double)phoneH;
             double wToH__OriginH = oldW / phoneRate;
             double hToW__OriginW = oldH * phoneRate;
             double postW = 0;

@@ -62,7 +62,7 @@ namespace Communication.BlueTooth
         /// <summary>
         /// The value is (4 &lt;&lt; 3) | 5 = 37.
         /// </summary>
-        public const Byte SdpServiceNameAttributeType = (Byte)(4 << 3) | 5;
+        public const Byte SdpServiceNameAttributeType = (4 << 3) | 5;
 
         System.Guid SERIALPORTSERIVCECLASS = new Guid("{5e8945bf-1397-a5e2-02c5-0800200c9a67}");// 随便写的
 
@@ -685,7 +685,7 @@ namespace Communication.BlueTooth
             System.Windows.Application.Current.Dispatcher.BeginInvoke(new Action(() => //全局统一调用线程，确定是UI锁定了这个方法，可以不用加锁
             {
                 if (OnClientConnected != null)
-                    OnClientConnected(p, (int)Error);
+                    OnClientConnected(p, Error);
             }));
         }
 

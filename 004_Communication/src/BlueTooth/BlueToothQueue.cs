@@ -92,7 +92,7 @@ namespace Communication.BlueTooth
             {
                 if (bluetoothObj.BlueClient.ClientRemote != null)
                 {
-                    _logger.Info(string.Format("ClientRemote 替换 {0}", ((wclBluetooth.wclRfCommServerClientConnection)(bluetoothObj.BlueClient.ClientRemote)).Server.State));
+                    _logger.Info(string.Format("ClientRemote 替换 {0}", bluetoothObj.BlueClient.ClientRemote.Server.State));
                 }
                 bluetoothObj.BlueClient.ClientRemote = Client;
                 bluetoothObj.LastActiveTime = DateTime.Now;

@@ -119,7 +119,7 @@ namespace Communication.Wifi
         }
         public void _OnClientSendProcessResult(ulong blueID, string guid, int index, int total,int fileTotalsize)
         {
-            OnClientSendProcessResult?.Invoke(blueID, guid, index, total, (long)fileTotalsize);
+            OnClientSendProcessResult?.Invoke(blueID, guid, index, total, fileTotalsize);
         }
         public void _OnRevComfirmed(ulong blueID, string guid, string filename)
         {

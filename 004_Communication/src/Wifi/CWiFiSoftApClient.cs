@@ -151,7 +151,7 @@ namespace Communication.Wifi
         bool EnumNetworks_ByInterfaces(Guid Id)
         {
             bool bInfo=false;
-            wclWiFi.wclWiFiAvailableNetworkFilter Filter = (wclWiFi.wclWiFiAvailableNetworkFilter)0;
+            wclWiFi.wclWiFiAvailableNetworkFilter Filter = 0;
             Filter |= wclWiFi.wclWiFiAvailableNetworkFilter.anfIncludeAllAdhocProfiles;
             Filter |= wclWiFi.wclWiFiAvailableNetworkFilter.anfIncludeAllManualHiddenProfiles;
 

@@ -139,7 +139,7 @@ namespace ZalreFen.League.DPI
             appDpiScaleByBase  = appDpiScale / startBaseScale;
 
 
-            double screenwidth = ((double)System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width );
+            double screenwidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
             // e.g. a 2560-wide screen gives 2560 / 1920 = 1.333.
             resolutionScale = screenwidth / 1920;                                               //当前分辨率
             
