@@ -23,7 +23,7 @@ namespace PcToPhoneWindow.View
             this.WindowStartupLocation = WindowStartupLocation.Manual;
         }
         /// <summary>
-        /// Shared instance for GetInstance. The Yes/No handlers and ForceClose reset it to null, so
+        /// Shared instance for GetInstance. The Yes/No handlers, ForceClose and closing reset it to null, so
         /// the next GetInstance builds a new window, since a closed WPF window cannot be shown
         /// again.
         /// </summary>

@@ -57,8 +57,8 @@ namespace Communication.Wifi
         #region 不发文件头，专用于发字典数据40W个
         /// <summary>
         /// Writes the bytes as they are, with no length or type prefix, so the receiver must
-        /// already know how to split this stream. Being async void, callers cannot await it and
-        /// write errors are not returned to them.
+        /// already know how to split this stream. Being async void, callers cannot await it;
+        /// write errors are only logged.
         /// </summary>
         public async void SendMessage(byte[] sendData)
         {
