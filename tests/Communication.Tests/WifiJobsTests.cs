@@ -138,12 +138,15 @@ namespace Communication.Tests
             Assert.Null(phone.WaitForFile("c.bin", 300));
         }
 
-        [Fact]
-        public async Task AFileFromThePhoneIsSavedUnderItsNameWhenAccepted()
+        [Theory]
+        [InlineData("photo.jpg", 400000)]
+        // An empty file is a header with no body after it.
+        [InlineData("empty.txt", 0)]
+        public async Task AFileFromThePhoneIsSavedUnderItsNameWhenAccepted(string name, int size)
         {
             Phone phone = NewPhone();
             ShareEndUser user = await Connect(phone);
-            string source = NewFile("photo.jpg", 400000);
+            string source = NewFile(name, size);
             string saveDir = Path.Combine(_dir, "saved");
             Directory.CreateDirectory(saveDir);
             TransferInfo asked = null;
@@ -161,38 +164,10 @@ namespace Communication.Tests
                 Assert.True(Until(() => asked != null && asked.TranState == EmTransState.Finish));
                 Assert.Equal(uuid, asked.TransId);
                 Assert.Equal(EmTransDir.Receive, asked.TransDir);
-                string saved = Path.Combine(saveDir, "photo.jpg");
+                string saved = Path.Combine(saveDir, name);
                 Assert.Equal(saved, ((PacketFile)asked.Package).FileFullPath);
                 Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(saved));
                 Assert.Empty(Directory.GetFiles(saveDir, "*.temp"));
-            }
-            finally
-            {
-                CommunicationLayer.Instance.OnReceiveTransInfo -= onAsk;
-            }
-        }
-
-        [Fact]
-        public async Task AnEmptyFileFromThePhone_AHeaderWithNoBody_IsSavedToo()
-        {
-            Phone phone = NewPhone();
-            await Connect(phone);
-            string saveDir = Path.Combine(_dir, "saved");
-            Directory.CreateDirectory(saveDir);
-            TransferInfo asked = null;
-            Action<TransferInfo> onAsk = t =>
-            {
-                asked = t;
-                t.SavePath = saveDir;
-                CommunicationLayer.Instance.DoAcceptTrans(t);
-            };
-            CommunicationLayer.Instance.OnReceiveTransInfo += onAsk;
-            try
-            {
-                phone.Offer(NewFile("empty.txt", 0));
-
-                Assert.True(Until(() => asked != null && asked.TranState == EmTransState.Finish));
-                Assert.Empty(File.ReadAllBytes(Path.Combine(saveDir, "empty.txt")));
             }
             finally
             {
