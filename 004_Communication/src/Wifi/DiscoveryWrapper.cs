@@ -161,15 +161,7 @@ namespace Communication.Wifi
                     if (wfdDevice != null && wfdDevice.ConnectionStatus ==
                         WiFiDirectConnectionStatus.Connected)
                     {
-                        try
-                        {
-                            await Close(_discoveredDevice);
-                        }
-                        catch (Exception e)
-                        {
-                            _logger.Debug($"DisConnectP2P failed _discoveredDevice: {_discoveredDevice} {e}.");
-                        }
-                        _discoveredDevice = null;
+                        await DisConnectP2P();
                         Thread.Sleep(3000);
                     }
                 }
@@ -401,7 +393,7 @@ namespace Communication.Wifi
                 _discoveredDevice = null;
         }
 
-        public async void DisConnectP2P()
+        public async Task DisConnectP2P()
         {
       
             _logger.Debug($"DisConnectP2P _discoveredDevice: {_discoveredDevice}.");

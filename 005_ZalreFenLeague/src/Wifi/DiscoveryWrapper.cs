@@ -209,14 +209,7 @@ namespace ZalreFen.League.Wifi
                 // disconnected first. The 3-second sleep gives the radio time to drop the link.
                 if (_discoveredDevice != null && dev != null && dev.ConnectionStatus == WiFiDirectConnectionStatus.Connected)
                 {
-                    try
-                    {
-                        await Close(_discoveredDevice);
-                    }
-                    catch (Exception e)
-                    {
-                        _logger.Debug($"DisConnectP2P failed _discoveredDevice: {_discoveredDevice} {e}.");
-                    }
+                    await DisConnectP2P();
                     Thread.Sleep(3000);
                 }
 
@@ -386,17 +379,9 @@ namespace ZalreFen.League.Wifi
                                 // conn_state and _discoveredDevice are cleared before the
                                 // recursive call. Otherwise the guards above would make it return
                                 // at once without reconnecting.
-                                try
-                                {
-                                    await Close(_discoveredDevice);
-                                }
-                                catch (Exception closeEx)
-                                {
-                                    _logger.Info($"===>Close before retry failed {closeEx}");
-                                }
+                                await DisConnectP2P();
                                 await Task.Delay(1000);
                                 conn_state = 0;
-                                _discoveredDevice = null;
                                 // This call is not awaited, and it may repeat for as long as the
                                 // ping keeps failing.
                                 NewDeviceFound2(deviceInfo);
@@ -656,10 +641,10 @@ namespace ZalreFen.League.Wifi
         }
 
         /// <summary>
-        /// This method is async void, so callers cannot await it, and _discoveredDevice is cleared
-        /// at once, before Close finishes.
+        /// _discoveredDevice is cleared once Close has finished or failed; callers that go on to
+        /// remember another device await it.
         /// </summary>
-        public async void DisConnectP2P()
+        public async Task DisConnectP2P()
         {
             _logger.Debug($"DisConnectP2P _discoveredDevice: {_discoveredDevice}.");
             if (_discoveredDevice != null)
