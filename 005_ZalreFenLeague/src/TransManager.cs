@@ -749,6 +749,43 @@ namespace ZalreFen.League
         /// sent and whether Wi-Fi Direct is started after the GATT exchange.
         /// </summary>
         public bool zui15plus = false;
+
+        /// <summary>
+        /// Tries the phone's addresses in turn, wlan0, wlan1, then p2p (only when tryP2p): each is
+        /// pinged on the phone's port, and the WebSocket is opened to the first that answers.
+        /// </summary>
+        private void ConnectToFirstAnswering(string wlanIp, string LegacyIp, string p2pIp, bool tryP2p)
+        {
+            if (wlanIp.Length > 0)
+            {
+                _logger.Info($"ClientReadValue - *wlanIp*");
+                if (WebSocketPorter.Instance.PingServer(wlanIp, PhonePort))
+                {
+                    WebSocketPorter.Instance.ConnectToServer(Instance, wlanIp, PhonePort);
+                    isPingSuccess = true;
+                    return;
+                }
+            }
+            if (LegacyIp.Length > 0)
+            {
+                _logger.Info($"ClientReadValue - *LegacyIp*");
+                if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
+                {
+                    WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
+                    isPingSuccess = true;
+                    return;
+                }
+            }
+            if (tryP2p)
+            {
+                _logger.Info($"ClientReadValue - *p2pIp*");
+                if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
+                {
+                    WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
+                }
+            }
+        }
+
         // Client -> Server
         public bool ClientReadValue(String data)
         {
@@ -831,37 +868,7 @@ namespace ZalreFen.League
                     // p2p is tried unless the phone reports both dualWifi true and zui >= 15.
                     // For example, dualWifi true with zui 14 still tries p2p.
                     bool tryP2p = p2pIp.Length > 0 && (dualwifi == false || zui15plus == false);
-                    Task.Run(()=> {
-                        bool connected = false;
-                        if (wlanIp.Length > 0)
-                        {
-                            _logger.Info($"ClientReadValue - *wlanIp*");
-                            if (WebSocketPorter.Instance.PingServer(wlanIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, wlanIp, PhonePort);
-                                connected = true;
-                                isPingSuccess = true;
-                            }
-                        }
-                        if (connected == false && LegacyIp.Length > 0)
-                        {
-                            _logger.Info($"ClientReadValue - *LegacyIp*");
-                            if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
-                                connected = true;
-                                isPingSuccess = true;
-                            }
-                        }
-                        if (connected == false && tryP2p)
-                        {
-                            _logger.Info($"ClientReadValue - *p2pIp*");
-                            if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
-                            }
-                        }
-                    });
+                    Task.Run(() => ConnectToFirstAnswering(wlanIp, LegacyIp, p2pIp, tryP2p));
                     // With zui below 15 the legacy AP started at entry is stopped again and Wi-Fi
                     // Direct is used toward the phone MAC. Otherwise the AP keeps running.
                     if (zui15plus == false)
@@ -1027,37 +1034,7 @@ namespace ZalreFen.League
                     isPingSuccess = false;
 
                     bool tryP2p = p2pIp.Length > 0 && (dualwifi == false || zui15plus == false);
-                    Task.Run(()=> {
-                        bool connected = false;
-                        if (wlanIp.Length > 0)
-                        {
-                            _logger.Info($"ClientReadValue - *wlanIp*");
-                            if (WebSocketPorter.Instance.PingServer(wlanIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, wlanIp, PhonePort);
-                                connected = true;
-                                isPingSuccess = true;
-                            }
-                        }
-                        if (connected == false && LegacyIp.Length > 0)
-                        {
-                            _logger.Info($"ClientReadValue - *LegacyIp*");
-                            if (WebSocketPorter.Instance.PingServer(LegacyIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, LegacyIp, PhonePort);
-                                connected = true;
-                                isPingSuccess = true;
-                            }
-                        }
-                        if (connected == false && tryP2p)
-                        {
-                            _logger.Info($"ClientReadValue - *p2pIp*");
-                            if (WebSocketPorter.Instance.PingServer(p2pIp, PhonePort))
-                            {
-                                WebSocketPorter.Instance.ConnectToServer(Instance, p2pIp, PhonePort);
-                            }
-                        }
-                    });
+                    Task.Run(() => ConnectToFirstAnswering(wlanIp, LegacyIp, p2pIp, tryP2p));
                 }
 
                 // Invoke is synchronous, so Bluetooth is closed and the GATT server restarted on
