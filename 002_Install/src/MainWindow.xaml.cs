@@ -357,15 +357,13 @@ namespace Install
             catch (Exception ex)
             {
                 LogHelper.Error(ex);
-                MessageBox.Show("安装失败");
-                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
+                BackToStartAfterFailure();
                 return;
             }
 
             if (!installer.ReleaseEmbeddedFile())
             {
-                MessageBox.Show("安装失败");
-                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
+                BackToStartAfterFailure();
                 return;
             }
             installer.StartInstall();
@@ -375,10 +373,19 @@ namespace Install
             installer.RemoveEmbeddedFile(); //删除嵌入的exe
             if (installer.NsisState != RunNsisState.finish)
             {
-                MessageBox.Show("安装失败");
-                this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
+                BackToStartAfterFailure();
             }
 
+        }
+
+        /// <summary>
+        /// Tells the user the install failed and shows the start screen again; runs on the install
+        /// thread.
+        /// </summary>
+        private void BackToStartAfterFailure()
+        {
+            Failure();
+            this.Dispatcher.Invoke(new Action(() => { installer.State = InstallState.BeforeInstall; }));
         }
 
         private void Button_Click_InstallDir(object sender, RoutedEventArgs e)
