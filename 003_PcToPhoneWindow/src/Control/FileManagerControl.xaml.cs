@@ -488,8 +488,13 @@ namespace PcToPhoneWindow.Control
             return path.Replace("(", "\\(").Replace(")", "\\)");
         }
 
+        /// <summary>
+        /// One single-quoted device shell word for a path, taking back the bracket escapes that
+        /// ConvertSpecialStr put in; double quotes are escaped for the adb command line.
+        /// </summary>
         private string ToShellArg(string value)
         {
+            value = value.Replace("\\(", "(").Replace("\\)", ")");
             string quoted = "'" + value.Replace("'", "'\\''") + "'";
             return Regex.Replace(quoted, "(\\\\*)\"", "$1$1\\\"");
         }
@@ -620,7 +625,7 @@ namespace PcToPhoneWindow.Control
             string phoneNum = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
 
             string path = "sdcard" + folderName;
-            string command = string.Format(@"-s {0} shell ""ls -Al  {1}""", phoneNum, ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")")));
+            string command = string.Format(@"-s {0} shell ""ls -Al  {1}""", phoneNum, ToShellArg(path));
             _logger.Info(string.Format("getFolder > commond = {0}", command));    
             return RunResult(command).Trim('\n').Trim('\r');
         }
@@ -631,7 +636,7 @@ namespace PcToPhoneWindow.Control
             //手机序列号
             string phoneNum = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
 
-            string command = string.Format("adb  -s {0} shell \" ls -A {1} | wc -l\" ", phoneNum, ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")")));
+            string command = string.Format("adb  -s {0} shell \" ls -A {1} | wc -l\" ", phoneNum, ToShellArg(path));
             string count = AppManager.Instance.RunResult(command);
             return count.Replace("\r", "").Replace("\n", "");
         }
@@ -2834,7 +2839,7 @@ namespace PcToPhoneWindow.Control
                     Task.Run(() => {
 
                         string deviceID = AppManager.Instance.MainViewModel.SelectEndUser.DeviceId;
-                        path = ToShellArg(path.Replace("\\(", "(").Replace("\\)", ")"));
+                        path = ToShellArg(path);
                         string command = string.Format("adb  -s {0} shell rm -r \"{1}\"", deviceID, path);
                         _logger.Info(string.Format("  DeleteFile  -> commond = {0}", command));
                         AppManager.Instance.RunResult(command);
