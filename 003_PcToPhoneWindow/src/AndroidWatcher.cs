@@ -204,14 +204,12 @@ namespace PcToPhoneWindow
                 if (!AppManager.Instance.MainViewModel.IsConnect)
                 {
                     _logger.Error("error conn state isconn = false;");
-                    detectedimer.Change(TIME_INTER, -1);
                     return;
                 }
 
                 if (AppManager.Instance.CurrentSession.ConnState != EmSessionState.Connected)
                 {
                     _logger.Error(string.Format("CurrentSession  state error {0};", AppManager.Instance.CurrentSession.ConnState));
-                    detectedimer.Change(TIME_INTER, -1);
                     return;
                 }
                 string program = string.Empty;
@@ -247,7 +245,10 @@ namespace PcToPhoneWindow
             {
                 _logger.Error(ex);
             }
-            detectedimer.Change(TIME_INTER, -1);
+            finally
+            {
+                detectedimer.Change(TIME_INTER, -1);
+            }
         }
         public string getCurrentPackageName()
         {
