@@ -1085,7 +1085,7 @@ namespace ZalreFen.League
             ShareEndUser user = FindUserFromAddress(Address);
 
             JObject action1 = new JObject();
-            if (user != null || true)
+            if (user != null)
             {
                 string mac = EvritraBusiness.LocalWifiMacAddr;
                 // 设备是否忙
