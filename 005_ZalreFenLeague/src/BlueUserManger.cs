@@ -515,13 +515,14 @@ namespace ZalreFen.League
 
         private void Manager_OnPasskeyRequest(object Sender, wclBluetooth.wclBluetoothRadio Radio, Int64 Address, out uint Passkey)
         {
-            Passkey = 123456;
+            // The passkey is the one the other device shows, typed in by the user (0 when none is).
+            uint.TryParse(Microsoft.VisualBasic.Interaction.InputBox(string.Format("Address: {0:X12}, Passkey:", Address), "Bluetooth"), out Passkey);
             _logger.Info("Address: {0:X12}, Passkey request: {1}", Address, Passkey.ToString());
         }
 
         private void Manager_OnPinRequest(object Sender, wclBluetooth.wclBluetoothRadio Radio, Int64 Address, out string Pin)
         {
-            Pin = "0000";
+            Pin = Microsoft.VisualBasic.Interaction.InputBox(string.Format("Address: {0:X12}, PIN:", Address), "Bluetooth");
             _logger.Info("Address: {0:X12}, Pin request: {1}", Address, Pin);
         }
 
