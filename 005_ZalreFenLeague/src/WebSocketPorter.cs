@@ -741,8 +741,7 @@ namespace ZalreFen.League
 
             httpserver = new HttpServer(System.Net.IPAddress.Parse("0.0.0.0"), Port, true);
             RemoteCertificateValidationCallback remoteCertificateValidationCallback = new RemoteCertificateValidationCallback(RemoteCertificateValidationCallback1);
-            byte[] buffer = EvritraBusiness.GetEmbedBytes("ZalreFen.League.Res.Cert.pfx");
-            httpserver.SslConfiguration.ServerCertificate = new X509Certificate2(buffer);
+            httpserver.SslConfiguration.ServerCertificate = ServerCertificate.Load();
             httpserver.SslConfiguration.ClientCertificateRequired = false;
             httpserver.SslConfiguration.CheckCertificateRevocation = false;
             httpserver.SslConfiguration.ClientCertificateValidationCallback += remoteCertificateValidationCallback;

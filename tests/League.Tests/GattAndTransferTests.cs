@@ -1,7 +1,9 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Communication.Model;
 using Newtonsoft.Json.Linq;
 using ZalreFen.League;
@@ -71,7 +73,8 @@ namespace League.Tests
         private static byte[] Download(string taskId)
         {
             var get = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{WebSocketPorter.Instance.Port}/download?taskId={taskId}");
-            get.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            string served = null;
+            get.ServerCertificateValidationCallback = (s, c, ch, e) => { served = c.GetCertHashString(); return true; };
             get.Timeout = 10000;
             try
             {
@@ -79,6 +82,9 @@ namespace League.Tests
                 using (var body = new MemoryStream())
                 {
                     response.GetResponseStream().CopyTo(body);
+                    // The server's certificate is this install's own, kept in the user's ZalreFen folder.
+                    string own = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalreFen", "League.pfx");
+                    Assert.Equal(new X509Certificate2(File.ReadAllBytes(own)).GetCertHashString(), served);
                     return body.ToArray();
                 }
             }

@@ -29,7 +29,7 @@ namespace League.Tests
             listener.Stop();
 
             server = new HttpServer(IPAddress.Loopback, Port, true);
-            using (Stream pfx = typeof(TransManager).Assembly.GetManifestResourceStream("ZalreFen.League.Res.Cert.pfx"))
+            using (Stream pfx = typeof(PhoneStandIn).Assembly.GetManifestResourceStream("League.Tests.PhoneCert.pfx"))
             using (var bytes = new MemoryStream())
             {
                 pfx.CopyTo(bytes);
