@@ -37,6 +37,8 @@ namespace PcToPhoneWindow.Control
             // Binds the list to the device list held by AppManager; the refresh handler only
             // starts a scan and never rebinds.
             lbUsers.ItemsSource = AppManager.Instance.GetLeagueDeviceList();
+            // A refresh's spin ends once the scan lists a device.
+            AppManager.Instance.GetLeagueDeviceList().CollectionChanged += (s, args) => { if (args.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add) story.Stop(); };
 
             InitStoryBoard();
 
