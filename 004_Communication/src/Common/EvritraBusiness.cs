@@ -592,30 +592,6 @@ namespace Communication.Common
             }
         }
 
-        /// <summary>
-        /// A resource embedded in any loaded assembly of the program.
-        /// </summary>
-        public static byte[] GetEmbedBytes(string name)
-        {
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (asm.IsDynamic)
-                    continue;
-                using (Stream s = asm.GetManifestResourceStream(name))
-                {
-                    if (s == null)
-                        continue;
-                    using (MemoryStream ms = new MemoryStream())
-                    {
-                        s.CopyTo(ms);
-                        return ms.ToArray();
-                    }
-                }
-            }
-            _logger.Error("no resource " + name);
-            return null;
-        }
-
         #endregion
 
         #region thumbnails
